@@ -380,7 +380,7 @@ namespace TacticalSquads
                         {
                             StopDrag(p);
                         }
-                        Revive(patient, announce: false);
+                        Revive(patient);
                     }
                     else if (patient.data != null)
                     {
@@ -410,7 +410,7 @@ namespace TacticalSquads
                 // reach. When a teammate can be healed, the interact key always means heal.
                 if (Input.GetKeyDown(C.InteractKey.Value) && patient == null && m_nearWeapon != null)
                 {
-                    Equip(p, m_nearWeapon, drop: true);
+                    Equip(p, m_nearWeapon, swap: true);
                 }
             }
         }

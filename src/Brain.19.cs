@@ -161,6 +161,8 @@ namespace TacticalSquads
             m_teams[0].Reset();
             m_teams[1].Reset();
             ResetRadio();
+            // What the armies learned about each other belongs to this battle only.
+            m_adapt[0].Reset(); m_adapt[1].Reset();
         }
 
         private void EvaluateTeams(float now)
@@ -296,6 +298,101 @@ namespace TacticalSquads
             if (text == tm.lastOrder && now - tm.lastOrderTime < 12f) return;
             tm.nextOrder = now + 3.5f; tm.lastOrder = text; tm.lastOrderTime = now;
             Say(l, text); l.nextShout = now + 3f;
+        }
+
+        // === Адаптация к тактике врага ===
+        // Каждая армия копит наблюдения за тем, что враг делает в этом бою, и,
+        // набрав их, отвечает: против обстрела ложится и бежит перебежками,
+        // против взрывов расходится, стрелки пятятся от набегов, задние смотрят в тыл.
+        private void AdaptTick(float now)
+        {
+            // Learning is per battle: outside one (placement) both memories start over.
+            if (!IsBattle()) { m_adapt[0].Reset(); m_adapt[1].Reset(); return; }
+            if (!C.Adaptation.Value) return;
+            // One tick is ThinkInterval seconds of watching, so charge and flank count
+            // enemy-seconds; AdaptSpeed scales every observation, near misses included.
+            float k = C.ThinkInterval.Value * C.AdaptSpeed.Value;
+            for (int t = 0; t < 2; t++)
+            {
+                AdaptMemory m = m_adapt[t];
+                TeamState tm = m_teams[t];
+                foreach (Agent e in m_team[1 - t])
+                {
+                    Agent v = e.target;
+                    if (v == null || v.team != t) continue;
+                    float d = Flat(e.pos, v.pos);
+                    // A melee man within 8 m of the shooter he is after is a run at our shooters.
+                    if (!e.ranged && v.ranged && d < 8f) m.charge += k;
+                    // An enemy more than 3 m behind our centre, on the near side of his victim,
+                    // came round behind us.
+                    if (d < 15f && Vector3.Dot(e.pos - tm.center, tm.front) < -3f && Vector3.Dot(e.pos - v.pos, tm.front) < 0f) m.flank += k;
+                }
+                // A new adaptation at most every 6 s, so each one is called out on its own.
+                // Example: at AdaptSpeed 2 the army needs 6 long-range near misses instead of 12.
+                string[] line = null;
+                if (now >= m.nextSay)
+                {
+                    if (!m.vsFire && m.fire >= 12f) { m.vsFire = true; line = s_adFire; }
+                    else if (!m.vsBlast && m.blast >= 6f) { m.vsBlast = true; line = s_adBlast; }
+                    else if (!m.vsCharge && m.charge >= 12f) { m.vsCharge = true; line = s_adCharge; }
+                    else if (!m.vsFlank && m.flank >= 12f) { m.vsFlank = true; line = s_adFlank; }
+                }
+                foreach (Agent a in m_team[t])
+                {
+                    // Every soldier carries his army's answers; the deciders read them from a.ad.
+                    a.ad.vsFire = m.vsFire; a.ad.vsBlast = m.vsBlast; a.ad.vsCharge = m.vsCharge; a.ad.vsFlank = m.vsFlank;
+                    // Against flankers the men at the back glance behind about once every 8 s,
+                    // through the alarm turn, unless they are fighting.
+                    if (m.vsFlank && a.active && !a.data.inRange && now - a.alarmStart > 8f
+                        && Vector3.Dot(a.pos - tm.center, tm.front) < -3f && UnityEngine.Random.value < C.ThinkInterval.Value / 8f)
+                    {
+                        a.alarmStart = now; a.alarmLen = 1.5f; a.alarmPos = a.pos - tm.front * 10f;
+                        if (C.Comms.Value && now >= a.nextShout && UnityEngine.Random.value < 0.2f) { Say(a, Pick(s_rearGuard)); a.nextShout = now + 6f; }
+                    }
+                }
+                if (line == null) continue;
+                m.nextSay = now + 6f;
+                if (!C.Comms.Value) continue;
+                // The main squad's leader calls it out, else any free man; the nearest one in
+                // earshot answers.
+                Agent spk = tm.main != null && tm.main.leader != null && tm.main.leader.seen == m_tick && tm.main.leader.active ? tm.main.leader : null;
+                if (spk == null) foreach (Agent a in m_team[t]) if (a.active) { spk = a; break; }
+                if (spk == null) continue;
+                Agent ack = null; float ad = C.HearRadius.Value;
+                foreach (Agent a in m_team[t])
+                    if (a != spk && a.active && Flat(a.pos, spk.pos) < ad) { ad = Flat(a.pos, spk.pos); ack = a; }
+                Say(spk, Pick(line)); spk.nextShout = now + 4f;
+                if (ack != null) SayLater(ack, Pick(s_adAck), 1.3f);
+            }
+        }
+
+        // Что армия уже учла - хвост строки статуса команды.
+        private string AdaptLine(int t)
+        {
+            AdaptMemory m = m_adapt[t];
+            if (!m.Any) return "";
+            string s = (m.vsFire ? ", " + Loc.T("обстрел издалека") : "") + (m.vsBlast ? ", " + Loc.T("взрывчатка") : "")
+                + (m.vsCharge ? ", " + Loc.T("набеги на стрелков") : "") + (m.vsFlank ? ", " + Loc.T("обходы с тыла") : "");
+            return Loc.T("  | учли: ") + s.Substring(2);
+        }
+
+        /// <summary>
+        /// A round that passed close to one of ours is evidence of how the enemy shoots. An
+        /// explosive one counts once for every man it came near, a plain one counts once, and only
+        /// when fired from 15 m or more.
+        /// </summary>
+        private void AdaptNearMiss(Agent a, MoveTransform proj)
+        {
+            if (!C.Adaptation.Value) return;
+            // The Explosion lookup runs once per projectile.
+            if (!m_projBoom.TryGetValue(proj, out bool boom))
+                m_projBoom[proj] = boom = proj.GetComponentInChildren<Explosion>(true) != null;
+            AdaptMemory m = m_adapt[a.team];
+            if (boom) m.blast += C.AdaptSpeed.Value;
+            else if (m_projSeen.Add(proj) && (!m_shotOrigin.TryGetValue(proj, out Vector3 from) || Flat(from, a.pos) >= 15f))
+                m.fire += C.AdaptSpeed.Value;
+            // Both caches are cleared together past 3000 entries, like the shot caches.
+            if (m_projBoom.Count > 3000) { m_projBoom.Clear(); m_projSeen.Clear(); }
         }
 
         // === Доставка сигналов и отсылок ===
@@ -603,6 +700,35 @@ namespace TacticalSquads
             if (C.Comms.Value && a.closestAttacker != null)
                 Shout(a, MsgType.Help, a.closestAttacker, Pick(s_retreat), now, force: true);
             SetNav(a, a.retreatDir, "retreat", 1f);
+            a.ignoreInRange = true;
+            return true;
+        }
+
+        // === Отход с огнём ===
+        // Стрелок, к которому бежит враг с ближним оружием, не ждёт его: шаг-другой
+        // назад - и снова стреляет. Если армия учла набеги (vsCharge) - раньше и дальше.
+        private bool KiteDecide(Agent a, float now)
+        {
+            Agent e = a.nearestEnemy;
+            if (now >= a.kiteUntil)
+            {
+                if (!C.RangedTactics.Value || !a.ranged || now < a.nextKite || a.pOrder != POrder.None) return false;
+                // Only a melee enemy coming for this shooter (or already within 3 m) counts; two
+                // or more on him are Retreat's business.
+                if (e == null || e.ranged || (e.target != a && a.nearestEnemyDist > 3f) || a.meleeAttackersClose > 1) return false;
+                bool eager = C.Adaptation.Value && a.ad.vsCharge;
+                // Steps back from 5 m, or 9 m once the army has learned; under 1.2 m it is too late.
+                if (a.nearestEnemyDist > (eager ? 9f : 5f) || a.nearestEnemyDist < 1.2f) return false;
+                a.kiteGoal = Snap(a.pos + SlideDir(a.pos, Flatten(a.pos - e.pos, -a.fwd)) * (eager ? 4f : 2.5f));
+                a.kiteUntil = now + (eager ? 1f : 0.7f);
+                // Between steps he stands and shoots for 1-1.6 s, a fifth less when eager.
+                a.nextKite = a.kiteUntil + UnityEngine.Random.Range(1f, 1.6f) * (eager ? 0.8f : 1f);
+                if (C.Comms.Value && now >= a.nextShout && UnityEngine.Random.value < 0.3f)
+                { Say(a, Pick(s_kite)); a.nextShout = now + 5f; }
+            }
+            // The step ends early once the runner is gone or the spot is reached.
+            else if (e == null || Flat(a.pos, a.kiteGoal) < 0.6f) { a.kiteUntil = 0f; return false; }
+            SetNav(a, a.kiteGoal, "kite", 1f);
             a.ignoreInRange = true;
             return true;
         }

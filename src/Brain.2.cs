@@ -657,7 +657,7 @@ namespace TacticalSquads
             if (SeekWeapon(a, now)) return;     // unarmed: find and pick up a gun first
             if (UpgradeWeapon(a, now)) return;  // armed: is there something better nearby?
             if (TeamSearchDecide(a, tm, now)) return;
-            if (RearGuardDecide(a, now)) return;
+            if (RearguardDecide(a, now)) return;
             if (Stare(a, now)) return;
             if (SuppressDecide(a, now)) return;
             if (PerchDecide(a, tm, now)) return;
@@ -699,8 +699,8 @@ namespace TacticalSquads
             if (ranged && !a.ranged) { a.mode = "fight"; return; }
 
             bool charging = now < a.chargeUntil;
-            // With tactics disabled every team behaves as Mixed.
-            Tactic tac = C.Tactics.Value ? tm.tactic : Tactic.Mixed;
+            // With tactics disabled every team behaves as Advance.
+            Tactic tac = C.Tactics.Value ? tm.tactic : Tactic.Advance;
 
             // Formation keeping applies only while the squad is advancing and the unit is not
             // charging, not under Assault and not order-managed.

@@ -175,7 +175,7 @@ namespace TacticalSquads
                 // 2.4, raised to 2.5; 10 men give 4.2; 20 men give 7.2, cut to 7.
                 tm.hedgeR = Mathf.Clamp((1.2f + tm.count * 0.3f), 2.5f, 7f);
                 // Any running maneuver is ended before the circle order is given.
-                if (tm.man != Maneuver.None) EndManeuver(t, tm, now, 20f);
+                if (tm.man != ManPhase.None) EndManeuver(t, tm, now, 20f);
                 tm.nextOrder = 0f;
                 Order(tm, main(tm), Pick(s_hedgeOrder), now);
                 // At most two acknowledgements are spoken, each with a 50% chance, never by the
@@ -689,7 +689,7 @@ namespace TacticalSquads
             Rigidbody rb = a.data.mainRig;
             // An agent that has been out of Standing posture for over 0.8 s counts as settled,
             // which disables the fall, spin and muscle checks.
-            bool settling = a.posture != Posture.Standing && now - a.postureSince > 0.8f;
+            bool settling = a.posture != 0 && now - a.postureSince > 0.8f;
             // 1) mid-fall / tumbling / off balance: except once settled on the
             //    ground, where the signals are jitter rather than instability
             if (!settling && rb != null && (Mathf.Abs(rb.velocity.y) > 2.2f || rb.angularVelocity.magnitude > 4f)) unsteady = true;

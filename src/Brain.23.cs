@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using BepInEx;
 using BepInEx.Configuration;
@@ -136,6 +137,51 @@ namespace TacticalSquads
         private readonly List<Bubble> m_bubbles = new List<Bubble>();
         private string[] m_silentKeys = new string[0];
         private string[] m_talkKeys = new string[0];
+
+        // Shots are heard this far (m), fresh contacts and danger zones last this long (s), and
+        // the same figure serves as an angle offset and a time bound for planned talk.
+        private const float HearShot = 45f;
+        private const string Vowels = "аеёиоуыэюяАЕЁИОУЫЭЮЯaeiouAEIOU";
+        private const string TeacherName = "UNIT_SECRET_TEACHER";
+        private const string QuickTab = "Главное", PresetTab = "Наборы и профили";
+        // Read by the static PointerOverPostfix.
+        private static bool MenuBlocking;
+        private static Rect m_helpBtnRect;
+        private static bool s_cineDone, s_editorLooked, s_lastCross, s_outnum, s_teacherLogged;
+        private static float s_cineNextTry, s_teacherNextLook;
+        private static int s_cineTries;
+        private static FieldInfo s_cineUnitField;
+        private static PropertyInfo s_editorInst;
+        private static GameObject[] s_teacherMoves;
+        private GUIStyle m_bigStyle, m_bubbleStyle, m_cmdStyle, m_helpStyle, m_hintStyle, m_popupStyle,
+            m_statusStyle, m_style, m_tagStyle;
+        private GUIStyle m_mChanged, m_mHint, m_mName, m_mNameChanged, m_mTab, m_mTabOn, m_mTitle;
+        private List<SearchBlock> m_blocks;
+        private List<string> m_sections;
+        private bool m_cmdOk, m_cursorSaved, m_gridAllow10, m_gridAllow30, m_gridReady, m_menuOpen,
+            m_menuPlaced, m_metaPlanned, m_pathErrorLogged, m_patrolInBattle, m_paused,
+            m_savedCursorVisible, m_seekerSearched, m_snHands, m_snUndead, m_specHooked, m_specMoved,
+            m_specOn;
+        private Agent m_cmdTarget, m_dragged, m_dragger, m_healTarget, m_nearCorpse, m_nearHurt,
+            m_nearSpent, m_nearWounded, m_player, m_spec;
+        private float m_cmdTargetUntil, m_cmdUntil, m_curTagDur, m_flashUntil, m_healProgress,
+            m_lastSmartTick, m_menuMsgUntil, m_metaAt, m_nextBlockTick, m_nextBodyCheck, m_nextCmd,
+            m_nextErrorLog, m_nextHeartbeat, m_nextIntelClean, m_nextPatrolBattleCheck,
+            m_nextPreTalk, m_nextSgTick, m_specSavedNear, m_timer, m_woundedDist;
+        private int m_coverBudget, m_curTag, m_fireBudget, m_intelRR, m_mask, m_menuTab, m_pathBudget,
+            m_perchBudget, m_roofBudget, m_shotN, m_siegeBudget, m_silentVer, m_stairTick, m_tick,
+            m_wbPathBudget, m_winBudget;
+        private string m_cmdText, m_flash, m_menuMsg, m_snRef, m_tnRef;
+        private Behaviour m_disabledEventSystem;
+        private Holdable m_nearWeapon;
+        private CursorLockMode m_savedCursorLock;
+        private Seeker m_seeker;
+        private NNConstraint m_nn;
+        private Camera m_specCam;
+        private Vector3 m_specEye, m_specSavedPos;
+        private Quaternion m_specRot, m_specSavedRot;
+        private Vector2 m_menuScroll;
+        private ConfigEntry<KeyCode> m_waitKey;
 
         /// <summary>
         /// Runs once per agent per decision tick, either detecting a bad hold or advancing a
@@ -479,7 +525,7 @@ namespace TacticalSquads
                 a.winSince = -1f;
                 return false;
             }
-            if ((a.api != null && a.api.IsPossessed) || a.pOrder != Agent.POrder.Free || now < a.holdOrderUntil
+            if ((a.api != null && a.api.IsPossessed) || a.pOrder != POrder.None || now < a.holdOrderUntil
                 || a.siege != null || a.isMedic || a.isRider)
             {
                 a.winHas = false;

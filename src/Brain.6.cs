@@ -638,11 +638,11 @@ namespace TacticalSquads
             a.roleChecks++;
             a.nextRoleCheck = now + 3f;
             // The order matters: non-targeting units become Support first, then ranged, then
-            // riders, and only the remaining melee units are split into Tank or Frontline.
+            // riders, and only the remaining melee units are split into Shield or Melee.
             if (!a.enemyTargeting) { a.role = Role.Support; return; }
             if (a.ranged) { a.role = Role.Ranged; return; }
             if (a.isRider) { a.role = Role.Cavalry; return; }
-            a.role = LooksShielded(a.unit) ? Role.Tank : Role.Frontline;
+            a.role = LooksShielded(a.unit) ? Role.Shield : Role.Melee;
         }
 
         private static bool LooksShielded(Unit u)

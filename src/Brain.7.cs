@@ -85,7 +85,7 @@ namespace TacticalSquads
                 // Example: 6 shooters need ceil(1.5) = 2 with a clear, in-range view. A lone
                 // shooter still needs 1.
                 int rangedNeed = Math.Max(1, Mathf.CeilToInt(tm.rangedCount * 0.25f));
-                Tactic tactic = C.Tactics.Value ? tm.tactic : Tactic.Center;
+                Tactic tactic = C.Tactics.Value ? tm.tactic : Tactic.Advance;
                 float nearE = de;
                 // Pushing has hysteresis. It starts at a force ratio of 2 and holds until the
                 // ratio falls below 1.6, so a ratio near 2 does not flip the state every tick.
@@ -169,7 +169,7 @@ namespace TacticalSquads
                             // A flank maneuver is allowed with at least three fighters and no
                             // other maneuver running, when the team outnumbers past the assault
                             // ratio or the enemy is mostly ranged.
-                            bool man_ok = (fighters >= 3) && (tm.man == Maneuver.None) && (tm.ratio > C.AssaultRatio.Value || en.rangedShare > 0.55f);
+                            bool man_ok = (fighters >= 3) && (tm.man == ManPhase.None) && (tm.ratio > C.AssaultRatio.Value || en.rangedShare > 0.55f);
                             // The maneuver flag changes at most once every 10 s, and only
                             // switching it on issues an order.
                             if (man_ok != tm.maneuver && now - tm.maneuverSince > 10f)
@@ -408,7 +408,7 @@ namespace TacticalSquads
                 // Everyone loses the slot first, so agents who are inactive, in a squad or under a
                 // personal order end the tick without one.
                 a.hasSlot = false;
-                if (!a.active || a.sqGroup != 0 || a.pOrder != PersonalOrder.None) continue;  // в отряде или с личным приказом — слот не назначаем
+                if (!a.active || a.sqGroup != 0 || a.pOrder != POrder.None) continue;  // в отряде или с личным приказом — слот не назначаем
                 switch (a.role)
                 {
                     case Role.Shield: sh.Add(a); break;

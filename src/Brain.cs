@@ -28,6 +28,11 @@ namespace TacticalSquads
         public bool Running { get; private set; }
 
         /// <summary>
+        /// The live Brain, set in Awake; the Harmony patches read it.
+        /// </summary>
+        internal static Brain Instance { get; private set; }
+
+        /// <summary>
         /// Shortcut that reads TacticalPlugin.C on every access.
         /// </summary>
         private static Cfg C => TacticalPlugin.C;
@@ -118,6 +123,48 @@ namespace TacticalSquads
             return null;
         }
 
+        /// <summary>Who fired a recorded shot: the unit the projectile names as its spawner, else the nearest
+        /// standing unit of the projectile's team within 3 m of where the shot was recorded.</summary>
+        private Agent ShooterAt(Patches.ShotEvent ev)
+        {
+            // The TeamHolder comes from ScanProjectiles' cache; a projectile already gone leaves the
+            // team unknown, and then any side's unit may match.
+            TeamHolder h = null;
+            if (!ReferenceEquals(ev.mt, null) && !m_projTeam.TryGetValue(ev.mt, out h) && ev.mt != null)
+                m_projTeam[ev.mt] = h = ev.mt.GetComponent<TeamHolder>();
+            int team = h != null ? (int)h.team : -1;
+            Unit spawner = h != null ? h.spawner : null;
+            Agent best = null; float bd = 9f;
+            foreach (var a in m_agents)
+            {
+                if (team >= 0 && a.team != team) continue;
+                if (spawner != null && a.unit == spawner) return a;
+                float d = (a.pos - ev.pos).sqrMagnitude;
+                if (d < bd) { bd = d; best = a; }
+            }
+            return best;
+        }
+
+        /// <summary>Keeps the shot for AttackerOf and, with ReactToShots on, alarms the shooter's enemies who are
+        /// not fighting yet: a round passing within 2.5 m (kind 1) or a shot fired within 30 m (kind 0).</summary>
+        private void NoteShotForAlarm(Agent sh, Vector3 pos, Vector3 dir, float at, float now)
+        {
+            // AlarmTick drops shots after 3 s; the cap only bounds a long burst between ticks.
+            if (m_recentShots.Count >= 512) m_recentShots.RemoveAt(0);
+            m_recentShots.Add(new RecentShot { shooter = sh, pos = pos, dir = dir, at = at });
+            if (!C.ReactToShots.Value) return;
+            foreach (var b in m_team[1 - sh.team])
+            {
+                // Seeing a target in range means he is already fighting.
+                if (b.data.inRange && b.data.CanSeeTarget) continue;
+                // The same line test as AttackerOf, measured to 1 m above him, up to 80 m out.
+                Vector3 to = b.pos + Vector3.up - pos;
+                float along = Vector3.Dot(to, dir);
+                if (along > 0.5f && along < 80f && (to - dir * along).sqrMagnitude < 6.25f) RaiseAlarm(b, sh.pos, sh, now, 1);
+                else if (Flat(b.pos, pos) < 30f) RaiseAlarm(b, sh.pos, sh, now, 0);
+            }
+        }
+
         /// <summary>Turns a unit toward the alarm source and, if he sees the shooter, hands him over as a target.</summary>
         private void RaiseAlarm(Agent a, Vector3 src, Agent shooter, float now, int kind)
         {
@@ -157,7 +204,7 @@ namespace TacticalSquads
             // to other logic.
             if (now - a.alarmStart > a.alarmLen) return false;
             if (a.data.inRange && a.data.CanSeeTarget) return false;     // vision is fresher than sound
-            if (a.pOrder != PlayerOrder.None) return false;
+            if (a.pOrder != POrder.None) return false;
             // The turn is computed on the flat plane.
             Vector3 d = a.alarmPos - a.pos; d.y = 0f;
             if (d.sqrMagnitude < 0.25f) return false;                    // already there - vanilla reaction takes over
@@ -341,7 +388,7 @@ namespace TacticalSquads
             // Every early exit zeroes boundUntil, so the next tick that qualifies starts with a
             // fresh rush.
             if (a.api != null && a.api.IsPossessed) { a.boundUntil = 0f; return; }
-            if (a.forceStop || a.absSpeed == 0f || !BoundMode(a.mode) || a.pOrder != PlayerOrder.None)
+            if (a.forceStop || a.absSpeed == 0f || !BoundMode(a.mode) || a.pOrder != POrder.None)
             { a.boundUntil = 0f; return; }
             if (!a.ignoreInRange && a.data != null && a.data.inRange) { a.boundUntil = 0f; return; }
             // Partial steering without a nav destination rules out bounding.
