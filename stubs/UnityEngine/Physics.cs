@@ -179,7 +179,7 @@ namespace UnityEngine
                     hitInfo = new RaycastHit { point = new Vector3(origin.x + d.x * t, 0f, origin.z + d.z * t), normal = Vector3.up, distance = t };
                 }
             }
-            foreach (BoxCollider b in Boxes())
+            foreach (BoxCollider b in Engine.s_boxes)
             {
                 if (!Counts(b, layerMask, q)) continue;
                 if (b.Ray(origin, d, best, out float t, out Vector3 n))
@@ -209,7 +209,7 @@ namespace UnityEngine
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q)
         {
             if (GroundCounts(layerMask) && position.y - radius <= 0f) return true;
-            foreach (BoxCollider b in Boxes())
+            foreach (BoxCollider b in Engine.s_boxes)
                 if (Counts(b, layerMask, q) && (b.Closest(position) - position).sqrMagnitude <= radius * radius) return true;
             return false;
         }
@@ -219,7 +219,7 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q)
         {
             if (GroundCounts(layerMask) && Math.Min(start.y, end.y) - radius <= 0f) return true;
-            foreach (BoxCollider b in Boxes())
+            foreach (BoxCollider b in Engine.s_boxes)
             {
                 if (!Counts(b, layerMask, q)) continue;
                 // the distance from a point of the segment to a convex box is convex along the segment: ternary search

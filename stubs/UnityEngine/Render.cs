@@ -123,6 +123,6 @@ namespace UnityEngine
         static Texture2D s_white;
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
         /// <summary>A 4x4 white texture (made again after Host.Reset).</summary>
-        public static Texture2D whiteTexture => s_white != null ? s_white : (s_white = new Texture2D(4, 4) { name = "UnityWhite" });
+        public static Texture2D whiteTexture => s_white != null ? s_white : (s_white = new Texture2D(4, 4) { name = "white" });
     }
 }
