@@ -156,8 +156,9 @@ namespace TacticalSquads
                         return c;
                 }
             }
-            // Zero means every candidate was blocked; Unstick then does no escape steering.
-            return Vector3.zero;
+            // With every candidate blocked the agent heads back toward the last spot where it was
+            // really moving; with none recorded, zero makes Unstick do no escape steering.
+            return a.usGood != Vector3.zero ? Flatten(a.usGood - a.pos, -d).normalized : Vector3.zero;
         }
 
         // nearest free ally who could pull: close to us, horizontally and vertically
