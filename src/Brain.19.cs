@@ -389,8 +389,14 @@ namespace TacticalSquads
                 m_projBoom[proj] = boom = proj.GetComponentInChildren<Explosion>(true) != null;
             AdaptMemory m = m_adapt[a.team];
             if (boom) m.blast += C.AdaptSpeed.Value;
-            else if (m_projSeen.Add(proj) && (!m_shotOrigin.TryGetValue(proj, out Vector3 from) || Flat(from, a.pos) >= 15f))
-                m.fire += C.AdaptSpeed.Value;
+            else if (m_projSeen.Add(proj))
+            {
+                // Measured from the shooter the round names: the first-seen spot can lie far down range.
+                TeamHolder th = proj.GetComponent<TeamHolder>();
+                Rigidbody by = th != null && th.spawner != null && th.spawner.data != null ? th.spawner.data.mainRig : null;
+                Vector3 from = by != null ? by.position : m_shotOrigin.TryGetValue(proj, out Vector3 o) ? o : a.pos + Vector3.forward * 15f;
+                if (Flat(from, a.pos) >= 15f) m.fire += C.AdaptSpeed.Value;
+            }
             // Both caches are cleared together past 3000 entries, like the shot caches.
             if (m_projBoom.Count > 3000) { m_projBoom.Clear(); m_projSeen.Clear(); }
         }

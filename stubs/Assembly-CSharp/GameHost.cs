@@ -288,6 +288,9 @@ public static class GameHost
         return e;
     }
 
+    /// <summary>The unit sits on a mount (Unit.IsRider): a cavalryman.</summary>
+    public static void Mount(Unit u) => u.IsRider = true;
+
     /// <summary>The unit's entity.</summary>
     public static Entity EntityOf(Unit u) => u != null && u.GetComponent<GameObjectEntity>() != null ? u.GetComponent<GameObjectEntity>().Entity : Entity.Null;
 

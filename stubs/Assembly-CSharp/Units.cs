@@ -266,18 +266,24 @@ public class DataHandler : MonoBehaviour
         if (mainRig == null) return;
         float total = mainRig.mass;
         foreach (var p in m_parts) total += p.Key.mass;
+        Vector3 push = Vector3.zero;
         foreach (var p in m_parts)
         {
             Rigidbody r = p.Key;
             if (r == null) continue;
             Vector3 dv = r.velocity;
-            mainRig.velocity += dv * (r.mass / total);
+            push += dv * (r.mass / total);
             // the part moves with the hip; its own velocity only carries the next pushes
             r.velocity = Vector3.zero;
             r.angularVelocity = Vector3.zero;
             r.transform.localPosition = p.Value;
             r.transform.localRotation = Quaternion.identity;
         }
+        // standing on the ground, the feet hold against sideways pushes on the body: friction up to its
+        // weight and how hard the pushes press it down
+        if (!Dead && fallTime <= 0f && mainRig.position.y - GroundY < 1.2f)
+            push -= Vector3.ClampMagnitude(new Vector3(push.x, 0f, push.z), Mathf.Max(0f, -push.y) + 9.81f * dt);
+        mainRig.velocity += push;
         if (!Dead)
         {
             if (fallTime > 0f) fallTime = Mathf.Max(0f, fallTime - dt);

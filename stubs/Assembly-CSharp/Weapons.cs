@@ -161,6 +161,15 @@ public class Holdable : MonoBehaviour
     {
         m_drops++;
     }
+
+    /// <summary>Each fixed step a loose object lying on something (no vertical motion) is slowed by friction.</summary>
+    void FixedUpdate()
+    {
+        if (held || rig == null || rig.isKinematic || Mathf.Abs(rig.velocity.y) > 0.05f) return;
+        Vector3 v = rig.velocity;
+        Vector3 f = Vector3.MoveTowards(new Vector3(v.x, 0f, v.z), Vector3.zero, 6f * Time.deltaTime);
+        rig.velocity = new Vector3(f.x, v.y, f.z);
+    }
 }
 
 /// <summary>The hands of a unit and what they hold.</summary>
