@@ -266,7 +266,7 @@ namespace UnityEngine
         /// <summary>
         /// A clean start in the same process: destroys every object (OnDisable/OnDestroy run), and puts time,
         /// input, the GUI (screen, skin, pending clicks), physics (gravity, contacts), Camera.onPreCull/onPostRender,
-        /// cursor, screen size, scene, persistentDataPath, system language, the random seed (0), the log and the
+        /// cursor, screen size, scene, persistentDataPath, system language, the random seed (0), the instance ids, the log and the
         /// error list back to their defaults.
         /// </summary>
         public static void Reset()
@@ -285,6 +285,7 @@ namespace UnityEngine
             Application.s_dataPath = null;
             Application.s_language = SystemLanguage.English;
             Random.InitState(0);
+            Object.s_nextId = 0;
             s_log.Clear();
             s_errors.Clear();
         }

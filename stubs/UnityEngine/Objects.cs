@@ -13,7 +13,7 @@ namespace UnityEngine
 
     public class Object
     {
-        static int s_nextId;
+        internal static int s_nextId;
         internal bool m_destroyed;
         internal int m_id;
         string m_name = "";
