@@ -1,6 +1,7 @@
 // A plain stand-in of the game's pathfinding (the Pathfinding namespace and AstarPath), for building and
-// testing the plug-in: a flat grid graph over the battlefield whose cells are walkable where no map box
-// stands, A* searches between the nearest nodes of two points, and a seeker that straightens paths.
+// testing the plug-in: a grid graph over the battlefield whose cells are walkable on the ground where no map
+// box stands, or else on the box's top, A* searches between the nearest nodes of two points, and a seeker
+// that straightens paths.
 // Only the members the plug-in and the game stand-in use.
 using System;
 using System.Collections.Generic;
@@ -172,7 +173,15 @@ public class AstarPath : MonoBehaviour
         if (active == this) active = null;
     }
 
-    /// <summary>Builds the graph: a cell is walkable when no box of the obstacle layers stands in it from 0.15 to 1.95 m (lower boxes are steps).</summary>
+    /// <summary>Highest step between neighbouring nodes that a unit climbs.</summary>
+    public float maxClimb = 0.5f;
+
+    /// <summary>
+    /// Builds the graph: a cell is walkable when no box of the obstacle layers stands in it from 0.15 to 1.95 m
+    /// above the ground (lower boxes are steps); where one does, its node stands on the top of the highest box
+    /// there when that top is as free. A unit steps from a node to a neighbour at most maxClimb higher, or down
+    /// any height (it drops off a box); areas join the nodes it can walk between both ways.
+    /// </summary>
     public void Scan()
     {
         m_nodes = new GraphNode[width, depth];
@@ -180,11 +189,15 @@ public class AstarPath : MonoBehaviour
             for (int z = 0; z < depth; z++)
             {
                 Vector3 p = CellCenter(x, z);
-                float r = nodeSize * 0.35f;
-                if (Physics.CheckCapsule(p + Vector3.up * (0.15f + r), p + Vector3.up * (1.95f - r), r, obstacleMask, QueryTriggerInteraction.Ignore)) continue;
+                if (Blocked(p))
+                {
+                    if (!Physics.Raycast(p + Vector3.up * 1000f, Vector3.down, out RaycastHit top, 2000f, obstacleMask, QueryTriggerInteraction.Ignore)) continue;
+                    p.y = top.point.y;
+                    if (Blocked(p)) continue;
+                }
                 m_nodes[x, z] = new GraphNode { x = x, z = z, m_position = p };
             }
-        // areas: flood fills over the same moves the search makes
+        // areas: flood fills over the moves the search makes both ways (no drops)
         uint area = 0;
         var stack = new Stack<GraphNode>();
         for (int x = 0; x < width; x++)
@@ -200,7 +213,7 @@ public class AstarPath : MonoBehaviour
                     for (int k = 0; k < 8; k++)
                     {
                         GraphNode m = Next(n, k);
-                        if (m == null || m.m_area != 0) continue;
+                        if (m == null || m.m_area != 0 || n.m_position.y - m.m_position.y > maxClimb) continue;
                         m.m_area = area;
                         stack.Push(m);
                     }
@@ -208,13 +221,19 @@ public class AstarPath : MonoBehaviour
             }
     }
 
-    /// <summary>The neighbour of the node in direction k (0-3 straight, 4-7 diagonal, no cutting corners), or null.</summary>
+    bool Blocked(Vector3 p)
+    {
+        float r = nodeSize * 0.35f;
+        return Physics.CheckCapsule(p + Vector3.up * (0.15f + r), p + Vector3.up * (1.95f - r), r, obstacleMask, QueryTriggerInteraction.Ignore);
+    }
+
+    /// <summary>The neighbour of the node in direction k (0-3 straight, 4-7 diagonal, no cutting corners) at most a climb higher, or null.</summary>
     GraphNode Next(GraphNode n, int k)
     {
         int nx = n.x + s_dx[k], nz = n.z + s_dz[k];
         if (nx < 0 || nz < 0 || nx >= width || nz >= depth) return null;
         GraphNode m = m_nodes[nx, nz];
-        if (m == null) return null;
+        if (m == null || m.m_position.y - n.m_position.y > maxClimb) return null;
         if (k >= 4 && (m_nodes[n.x + s_dx[k], n.z] == null || m_nodes[n.x, n.z + s_dz[k]] == null)) return null;
         return m;
     }
@@ -236,9 +255,11 @@ public class AstarPath : MonoBehaviour
         Cell(position, out int cx, out int cz);
         cx = Mathf.Clamp(cx, 0, width - 1); cz = Mathf.Clamp(cz, 0, depth - 1);
         int maxR = Math.Max(width, depth);
+        GraphNode best = null; float bd = float.MaxValue;
         for (int r = 0; r <= maxR; r++)
         {
-            GraphNode best = null; float bd = float.MaxValue;
+            // a node of a farther ring is at least (r - 1) cells away
+            if (best != null && (r - 1) * nodeSize * (r - 1) * nodeSize >= bd) break;
             for (int x = cx - r; x <= cx + r; x++)
                 for (int z = cz - r; z <= cz + r; z++)
                 {
@@ -246,19 +267,16 @@ public class AstarPath : MonoBehaviour
                     if (x < 0 || z < 0 || x >= width || z >= depth) continue;
                     GraphNode n = m_nodes[x, z];
                     if (n == null) continue;
-                    float d = (new Vector3(n.m_position.x - position.x, 0f, n.m_position.z - position.z)).sqrMagnitude;
+                    float d = (n.m_position - position).sqrMagnitude;
                     if (d < bd) { bd = d; best = n; }
                 }
-            if (best != null)
-            {
-                // the point on the node's cell nearest to the position
-                float h = nodeSize * 0.5f;
-                Vector3 np = new Vector3(Mathf.Clamp(position.x, best.m_position.x - h, best.m_position.x + h), 0f,
-                                         Mathf.Clamp(position.z, best.m_position.z - h, best.m_position.z + h));
-                return new NNInfo { node = best, position = np };
-            }
         }
-        return default(NNInfo);
+        if (best == null) return default(NNInfo);
+        // the point on the node's cell nearest to the position
+        float h = nodeSize * 0.5f;
+        Vector3 np = new Vector3(Mathf.Clamp(position.x, best.m_position.x - h, best.m_position.x + h), best.m_position.y,
+                                 Mathf.Clamp(position.z, best.m_position.z - h, best.m_position.z + h));
+        return new NNInfo { node = best, position = np };
     }
 
     /// <summary>Queues the path; here it is calculated at once.</summary>
@@ -269,17 +287,20 @@ public class AstarPath : MonoBehaviour
         active.Calculate(p);
     }
 
-    /// <summary>True when the straight way between the points crosses only walkable cells.</summary>
+    /// <summary>True when the straight way between the points crosses only walkable cells, none more than a climb above the last.</summary>
     internal bool Clear(Vector3 a, Vector3 b)
     {
         if (m_nodes == null) Scan();
         float len = Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
         int steps = Mathf.Max(1, Mathf.CeilToInt(len / (nodeSize * 0.25f)));
+        GraphNode last = null;
         for (int i = 0; i <= steps; i++)
         {
             Vector3 p = Vector3.Lerp(a, b, i / (float)steps);
             Cell(p, out int x, out int z);
             if (x < 0 || z < 0 || x >= width || z >= depth || m_nodes[x, z] == null) return false;
+            if (last != null && m_nodes[x, z].m_position.y - last.m_position.y > maxClimb) return false;
+            last = m_nodes[x, z];
         }
         return true;
     }
