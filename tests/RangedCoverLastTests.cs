@@ -6,22 +6,9 @@ using Xunit;
 
 namespace TacticalSquads.Tests
 {
-    /// <summary>Helpers of this file: the plug-in's agent of a unit, traits, stepping while recording modes.</summary>
+    /// <summary>Helpers of this file: stepping while recording modes, what an agent knows.</summary>
     internal static class RangedCoverLast
     {
-        public static Agent Agent(Harness h, Unit u)
-        {
-            var byData = (Dictionary<DataHandler, Agent>)AccessTools.Field(typeof(Brain), "m_byData").GetValue(h.Brain);
-            return byData.TryGetValue(u.data, out Agent a) ? a : null;
-        }
-
-        /// <summary>Sets the agent's traits (seeded from instance IDs, which depend on what ran before).</summary>
-        public static void Traits(Agent a)
-        {
-            if (a == null) return;
-            a.courage = 1f; a.loyalty = a.discipline = a.caution = a.smarts = 0.6f; a.side = 1;
-        }
-
         /// <summary>Steps 0.05 s frames for the given time with set traits, recording the unit's modes in order.</summary>
         public static List<string> Modes(Harness h, Unit u, float seconds, System.Action<Agent> each = null)
         {
@@ -29,9 +16,9 @@ namespace TacticalSquads.Tests
             for (int i = 0; i < Mathf.RoundToInt(seconds / 0.05f); i++)
             {
                 Host.Step(0.05f);
-                Agent a = Agent(h, u);
+                Agent a = RangedCover.Agent(h, u);
                 if (a == null) continue;
-                Traits(a);
+                RangedCoverMore.Traits(a);
                 if (seen.Count == 0 || seen[seen.Count - 1] != a.mode) seen.Add(a.mode);
                 each?.Invoke(a);
             }
@@ -41,7 +28,7 @@ namespace TacticalSquads.Tests
         /// <summary>True when the unit's agent knows where the enemy is (the plug-in's Intel).</summary>
         public static bool Knows(Harness h, Unit who, Unit enemy)
         {
-            object[] args = { Agent(h, who), Agent(h, enemy), Harness.C.IntelMemory.Value, null };
+            object[] args = { RangedCover.Agent(h, who), RangedCover.Agent(h, enemy), Harness.C.IntelMemory.Value, null };
             return args[0] != null && args[1] != null && (bool)AccessTools.Method(typeof(Brain), "Intel").Invoke(h.Brain, args);
         }
 
@@ -69,7 +56,7 @@ namespace TacticalSquads.Tests
                 GameHost.Possess(foe);
                 GameHost.StartBattle();
                 List<string> modes = RangedCoverLast.Modes(h, shooter, 1f);
-                Agent a = RangedCoverLast.Agent(h, shooter);
+                Agent a = RangedCover.Agent(h, shooter);
                 Assert.Equal(on, modes.Contains("hold-high"));
                 if (on)
                 {
@@ -99,7 +86,7 @@ namespace TacticalSquads.Tests
                 GameHost.Possess(foe);
                 GameHost.StartBattle();
                 List<string> modes = RangedCoverLast.Modes(h, shooter, 4.2f);
-                Agent a = RangedCoverLast.Agent(h, shooter);
+                Agent a = RangedCover.Agent(h, shooter);
                 Vector3 p = shooter.data.mainRig.position;
                 Assert.Equal(on, modes.Contains("high-ground"));
                 if (on)
@@ -189,16 +176,16 @@ namespace TacticalSquads.Tests
                 for (int i = 0; i < 20 && (a == null || !a.hasCoverSpot); i++)
                 {
                     // the mate holds his cover behind the tall wall (he can't see the enemy from there)
-                    Agent m = RangedCoverLast.Agent(h, mate);
+                    Agent m = RangedCover.Agent(h, mate);
                     if (m != null)
                     {
-                        RangedCoverLast.Traits(m);
+                        RangedCoverMore.Traits(m);
                         m.hasCoverSpot = m.hasThreatPos = true; m.hasPeek = false;
                         m.coverSpot = new Vector3(10f, 0f, -1f); m.threatPos = foePos;
                     }
                     Host.Step(0.05f);
-                    a = RangedCoverLast.Agent(h, shooter);
-                    RangedCoverLast.Traits(a);
+                    a = RangedCover.Agent(h, shooter);
+                    RangedCoverMore.Traits(a);
                 }
                 Assert.True(a.hasCoverSpot && a.lowWall);
                 float angle = Vector3.Angle(RangedCoverLast.Flat(a.coverSpot - foePos), RangedCoverLast.Flat(new Vector3(10f, 0f, -1f) - foePos));
@@ -234,7 +221,7 @@ namespace TacticalSquads.Tests
                 float loaded = -1f, waitedFrom = -1f, peekedAt = -1f;
                 List<string> modes = RangedCoverLast.Modes(h, shooter, 5.2f, a =>
                 {
-                    RangedCoverLast.Traits(RangedCoverLast.Agent(h, spotter));
+                    RangedCoverMore.Traits(RangedCover.Agent(h, spotter));
                     a.peekWaitMax = 1f;
                     if (loaded < 0f && !gun.IsOnCooldown()) loaded = Time.time;
                     if (a.mode == "wait-peek" && waitedFrom < 0f)

@@ -6,28 +6,9 @@ using Xunit;
 
 namespace TacticalSquads.Tests
 {
-    /// <summary>Helpers of this file: the plug-in's agent of a unit, modes seen over time, its intel.</summary>
+    /// <summary>Helpers of this file: set traits, an agent's intel, a hidden enemy.</summary>
     internal static class RangedCoverMore
     {
-        public static Agent Agent(Harness h, Unit u)
-        {
-            var byData = (Dictionary<DataHandler, Agent>)AccessTools.Field(typeof(Brain), "m_byData").GetValue(h.Brain);
-            return byData.TryGetValue(u.data, out Agent a) ? a : null;
-        }
-
-        /// <summary>Steps 0.05 s frames for the given time, recording every mode the unit's agent had.</summary>
-        public static HashSet<string> Modes(Harness h, Unit u, float seconds)
-        {
-            var seen = new HashSet<string>();
-            for (int i = 0; i < Mathf.RoundToInt(seconds / 0.05f); i++)
-            {
-                Host.Step(0.05f);
-                Agent a = Agent(h, u);
-                if (a != null) seen.Add(a.mode);
-            }
-            return seen;
-        }
-
         /// <summary>Sets the agent's traits (seeded from instance IDs, which depend on what ran before).</summary>
         public static void Traits(Agent a)
         {
@@ -38,7 +19,7 @@ namespace TacticalSquads.Tests
         /// <summary>What the unit's agent knows of the enemy now (the plug-in's Intel), null for nothing.</summary>
         public static Sighting Intel(Harness h, Unit who, Unit enemy)
         {
-            object[] args = { Agent(h, who), Agent(h, enemy), Harness.C.IntelMemory.Value, null };
+            object[] args = { RangedCover.Agent(h, who), RangedCover.Agent(h, enemy), Harness.C.IntelMemory.Value, null };
             return (bool)AccessTools.Method(typeof(Brain), "Intel").Invoke(h.Brain, args) ? (Sighting)args[3] : null;
         }
 
@@ -142,9 +123,9 @@ namespace TacticalSquads.Tests
                 GameHost.Possess(foe);
                 GameHost.StartBattle();
                 Host.Run(0.3f);
-                foreach (Unit u in new[] { rifle, bow }) RangedCoverMore.Agent(h, u).pronePref = 1;
+                foreach (Unit u in new[] { rifle, bow }) RangedCover.Agent(h, u).pronePref = 1;
                 Host.Run(1.5f);
-                Agent r = RangedCoverMore.Agent(h, rifle), b = RangedCoverMore.Agent(h, bow);
+                Agent r = RangedCover.Agent(h, rifle), b = RangedCover.Agent(h, bow);
                 Assert.True(rifle.data.inRange && bow.data.inRange);
                 Assert.Equal(on ? 2 : 0, r.posture);
                 Assert.Equal(on ? 1 : 0, b.posture);
@@ -170,7 +151,7 @@ namespace TacticalSquads.Tests
                 GameHost.StartBattle();
                 Host.Run(1f);
                 RangedCoverMore.HideBehindWall(foe, 20f);
-                Assert.Equal(on, RangedCoverMore.Modes(h, shooter, 1.2f).Contains("suppress"));
+                Assert.Equal(on, RangedCover.Modes(h, shooter, 1.2f).Contains("suppress"));
 
                 h = new Harness();
                 Harness.C.Suppression.Value = on;
@@ -178,7 +159,7 @@ namespace TacticalSquads.Tests
                 for (int i = 0; i < 3; i++) GameHost.SpawnUnit(1, new Vector3(-3f + 3f * i, 0f, 12f), true);
                 GameHost.StartBattle();
                 Host.Run(0.4f);                                   // the three shots have passed him
-                Agent a = RangedCoverMore.Agent(h, pinned);
+                Agent a = RangedCover.Agent(h, pinned);
                 if (on) Assert.True(a.suppression >= 2.8f, $"{a.suppression}");
                 else Assert.Equal(0f, a.suppression);
             }
@@ -201,10 +182,10 @@ namespace TacticalSquads.Tests
             for (int i = 0; i < 200 && !reloadedInCover; i++)
             {
                 Host.Step(0.05f);
-                Agent a = RangedCoverMore.Agent(h, shooter);
+                Agent a = RangedCover.Agent(h, shooter);
                 if (a == null) continue;
                 RangedCoverMore.Traits(a);
-                RangedCoverMore.Traits(RangedCoverMore.Agent(h, foe));
+                RangedCoverMore.Traits(RangedCover.Agent(h, foe));
                 if (a.mode == "reload-cover")
                 {
                     reloadedInCover = true;
@@ -230,9 +211,9 @@ namespace TacticalSquads.Tests
                 Unit archer = GameHost.SpawnUnit(Team.Red, new Vector3(0f, 6f, -10f), UnitKind.Archer);
                 Unit foe = GameHost.SpawnUnit(1, new Vector3(0f, 0f, 8f), false);
                 GameHost.StartBattle();
-                HashSet<string> modes = RangedCoverMore.Modes(h, archer, 1f);
+                HashSet<string> modes = RangedCover.Modes(h, archer, 1f);
                 Assert.Equal(on, modes.Contains("roof-fire"));
-                if (on) Assert.True(RangedCoverMore.Agent(h, archer).forceStop && archer.data.mainRig.position.y > 5f);
+                if (on) Assert.True(RangedCover.Agent(h, archer).forceStop && archer.data.mainRig.position.y > 5f);
             }
         }
     }
@@ -265,7 +246,7 @@ namespace TacticalSquads.Tests
                 // the finder comes upon the body, facing it
                 finder.data.mainRig.position = body + new Vector3(-6f, 0f, 0f);
                 Host.Run(0.6f);
-                Agent f = RangedCoverMore.Agent(h, finder), m = RangedCoverMore.Agent(h, mate);
+                Agent f = RangedCover.Agent(h, finder), m = RangedCover.Agent(h, mate);
                 float now = Time.time;
                 if (on)
                 {
@@ -336,10 +317,10 @@ namespace TacticalSquads.Tests
                 for (int i = 0; i < 120; i++)
                 {
                     Host.Step(0.05f);
-                    Agent a = RangedCoverMore.Agent(h, shooter);
+                    Agent a = RangedCover.Agent(h, shooter);
                     if (a == null) continue;
                     RangedCoverMore.Traits(a);                   // courage 1: no extra ambush chance from fear
-                    RangedCoverMore.Traits(RangedCoverMore.Agent(h, foe));
+                    RangedCoverMore.Traits(RangedCover.Agent(h, foe));
                     if (modes.Count == 0 || modes[modes.Count - 1] != a.mode) modes.Add(a.mode);
                     if (a.mode == "corner-ambush" && a.cornerAmbushSince >= 0f && a.forceStop) ambushed = true;
                 }

@@ -8,32 +8,6 @@ using Xunit;
 
 namespace TacticalSquads.Tests
 {
-    /// <summary>What these tests share: the plug-in's agents and stepping.</summary>
-    internal static class Ub
-    {
-        public static Cfg C => TacticalPlugin.C;
-
-        public static T BF<T>(string name) => (T)AccessTools.Field(typeof(Brain), name).GetValue(Brain.Instance);
-
-        /// <summary>The plug-in's agent of the unit (null before it saw the unit).</summary>
-        public static Agent A(Unit u)
-        {
-            var d = BF<Dictionary<UnitAPI, Agent>>("m_byApi");
-            return d.TryGetValue(u.api, out Agent a) ? a : null;
-        }
-
-        /// <summary>Steps 0.02 s frames until cond holds (true) or the time is up (false).</summary>
-        public static bool RunUntil(float seconds, Func<bool> cond)
-        {
-            for (float t = 0f; t < seconds; t += 0.02f)
-            {
-                Host.Step();
-                if (cond()) return true;
-            }
-            return false;
-        }
-    }
-
     /// <summary>Job 9: weapon upgrade and carry.</summary>
     public class UpgradeCarryTests
     {
@@ -48,9 +22,9 @@ namespace TacticalSquads.Tests
             foreach (bool on in new[] { true, false })
             {
                 var h = new Harness();
-                Ub.C.WeaponUpgrade.Value = on;
-                Ub.C.PickupWeapons.Value = true;
-                Ub.C.Patrols.Value = false;
+                Jd.C.WeaponUpgrade.Value = on;
+                Jd.C.PickupWeapons.Value = true;
+                Jd.C.Patrols.Value = false;
                 Unit u = GameHost.SpawnUnit(0, new Vector3(0f, 0f, -60f), false);
                 Unit donor = GameHost.SpawnUnit(0, new Vector3(20f, 0f, -60f), false);
                 GameHost.SpawnUnit(1, new Vector3(0f, 0f, 60f), false);
@@ -61,10 +35,10 @@ namespace TacticalSquads.Tests
                 GameHost.Kill(donor);
                 Host.Run(0.5f);
                 better.rig.position = u.data.mainRig.position + new Vector3(5f, 0f, 0f);
-                Agent a = Ub.A(u);
+                Agent a = Jd.A(u);
                 a.nextUpgradeCheck = Time.time;   // the search scheduled 60-360 s in comes due now
                 bool went = false;
-                bool swapped = Ub.RunUntil(4f, () => { went |= a.mode == "get-better-weapon"; return u.holdingHandler.rightObject == better; });
+                bool swapped = Jd.RunUntil(4f, () => { went |= a.mode == "get-better-weapon"; return u.holdingHandler.rightObject == better; });
                 Assert.Equal(on, swapped);
                 Assert.Equal(on, went);
                 if (!on) { Assert.Same(mine, u.holdingHandler.rightObject); continue; }
@@ -86,8 +60,8 @@ namespace TacticalSquads.Tests
             foreach (bool on in new[] { true, false })
             {
                 var h = new Harness();
-                Ub.C.WeaponCarry.Value = on;
-                Ub.C.StairAssist.Value = Ub.C.Rushes.Value = true;   // steps are found; the squad goes in rushes
+                Jd.C.WeaponCarry.Value = on;
+                Jd.C.StairAssist.Value = Jd.C.Rushes.Value = true;   // steps are found; the squad goes in rushes
                 for (int i = 0; i < 6; i++)
                     GameHost.AddBox(new Vector3(0f, 0.1f + i * 0.1f, 2f + i * 0.3f + (6 - i) * 0.15f), new Vector3(40f, 0.2f + i * 0.2f, (6 - i) * 0.3f), "Step");
                 Unit u = GameHost.SpawnUnit(0, new Vector3(0f, 0f, -2f), false);
@@ -97,9 +71,9 @@ namespace TacticalSquads.Tests
                 Holdable sword = u.holdingHandler.rightObject;
                 Agent a = null;
                 float pitch = -90f; bool carried = false, held = false;
-                Ub.RunUntil(2.5f, () =>
+                Jd.RunUntil(2.5f, () =>
                 {
-                    a = Ub.A(u);
+                    a = Jd.A(u);
                     pitch = Mathf.Max(pitch, Mathf.Asin(Mathf.Clamp(sword.rig.transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg);
                     if (a == null || Time.time >= a.carryUntil) return false;
                     carried = true;
@@ -129,11 +103,11 @@ namespace TacticalSquads.Tests
             foreach (bool on in new[] { true, false })
             {
                 var h = new Harness();
-                Ub.C.Bait.Value = on;
-                Ub.C.OffAngles.Value = true;
-                Ub.C.CornerAmbushChance.Value = 1f;
-                Ub.C.CornerAmbushTime.Value = 60f;
-                Ub.C.Formation.Value = false;
+                Jd.C.Bait.Value = on;
+                Jd.C.OffAngles.Value = true;
+                Jd.C.CornerAmbushChance.Value = 1f;
+                Jd.C.CornerAmbushTime.Value = 60f;
+                Jd.C.Formation.Value = false;
                 Host.Run(12f);   // the game ran a while before this fight, so an ambush can be dated 12 s back
                 GameHost.AddBox(new Vector3(0f, 1.5f, -6f), new Vector3(4f, 3f, 0.6f));
                 Unit amb = GameHost.SpawnUnit(0, new Vector3(0f, 0f, -8f), true);
@@ -143,25 +117,25 @@ namespace TacticalSquads.Tests
                 AccessTools.Field(typeof(Unit), "m_walkSpeed").SetValue(foe, 0f);   // he stays where he is
                 GameHost.StartBattle();
                 Agent aa = null, fa = null;
-                Assert.True(Ub.RunUntil(4f, () =>
+                Assert.True(Jd.RunUntil(4f, () =>
                 {
-                    aa = Ub.A(amb); fa = Ub.A(friend);
+                    aa = Jd.A(amb); fa = Jd.A(friend);
                     if (fa != null) fa.courage = 1f;
                     return aa != null && aa.cornerAmbushSince >= 0f && Time.time - aa.cornerAmbushSince > 1.5f;
                 }), "the rifleman lies in ambush at the corner");
                 aa.cornerAmbushSince -= 12f;   // held for 12 s already
-                BaitState bs = Ub.BF<BaitState[]>("m_bait")[0];
-                bool went = Ub.RunUntil(4f, () => fa.mode == "bait-go");
+                BaitState bs = Jd.BF<BaitState[]>("m_bait")[0];
+                bool went = Jd.RunUntil(4f, () => fa.mode == "bait-go");
                 Assert.Equal(on, went);
                 if (!on) { Assert.Null(bs.bait); Assert.Null(fa.baitOf); continue; }
                 Assert.Same(fa, bs.bait);
                 Assert.Same(aa, bs.amb);
-                Assert.Same(Ub.A(foe), bs.enemy);
+                Assert.Same(Jd.A(foe), bs.enemy);
                 Vector3 toE = bs.enemy.pos - aa.pos; toE.y = 0f; toE.Normalize();
                 Assert.True(Vector3.Dot(bs.lure - aa.pos, toE) > 7f, "the lure lies out toward the enemy");
                 Assert.True(Vector3.Dot(bs.home - aa.pos, toE) < -5f, "home lies behind the ambush");
                 Assert.True(fa.navDest == bs.lure || Vector3.Dot(fa.steerDir, toE) > 0.5f, "heads for the lure");
-                Assert.True(Ub.RunUntil(6f, () => fa.mode == "bait-back"), "shows himself and runs back");
+                Assert.True(Jd.RunUntil(6f, () => fa.mode == "bait-back"), "shows himself and runs back");
                 Assert.Equal(3, bs.phase);
             }
         }
@@ -181,7 +155,7 @@ namespace TacticalSquads.Tests
             foreach (bool on in new[] { true, false })
             {
                 var h = new Harness();
-                Ub.C.FireShooters.Value = on;
+                Jd.C.FireShooters.Value = on;
                 GameHost.AddBox(new Vector3(7.7f, 2.4f, 12.8f), new Vector3(8f, 4.8f, 8f), "Tower");
                 // an earth ramp on the tower's east side: its top rises from the ground at x = 25.7 to the tower's top at x = 11.7
                 float slope = Mathf.Atan2(4.8f, 14f) * Mathf.Rad2Deg;
@@ -200,10 +174,10 @@ namespace TacticalSquads.Tests
                 for (int i = 0; i < 4; i++) GameHost.SpawnUnit(1, new Vector3(-3f + i * 2f, 0f, 22f), false);
                 GameHost.StartBattle(size: 80f);
                 Agent a = null;
-                bool perch = Ub.RunUntil(1f, () => (a = Ub.A(s))?.mode == "fire-to-perch");
+                bool perch = Jd.RunUntil(1f, () => (a = Jd.A(s))?.mode == "fire-to-perch");
                 Assert.Equal(on, perch);
                 if (!on) continue;
-                Assert.True(a.fsSpot.y >= Ub.C.FireHeight.Value, "the perch is up on the tower: " + a.fsSpot);
+                Assert.True(a.fsSpot.y >= Jd.C.FireHeight.Value, "the perch is up on the tower: " + a.fsSpot);
                 Host.Run(0.6f);   // the game asks for its next path
                 var route = (List<Vector3>)AccessTools.Field(typeof(Unit), "m_route").GetValue(s);
                 Assert.NotEmpty(route);
