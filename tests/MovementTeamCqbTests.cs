@@ -416,24 +416,32 @@ namespace TacticalSquads.Tests
         }
 
         /// <summary>
-        /// A unit on a 3 m high platform, its enemy beyond the edge, stops at the edge or walks
-        /// along it and stays up; with EdgeGuard off it walks off and falls.
+        /// A swordsman on a 3.5 m tower whose enemy stands at its foot, and one on a 5 m roof whose enemy is
+        /// beyond it: with no way down, both stop at the edge or walk along it and stay up; with EdgeGuard off
+        /// one of them walks off and falls.
         /// </summary>
         [Fact]
-        public void EdgeGuardKeepsAUnitOnAPlatform()
+        public void EdgeGuardKeepsUnitsOnATowerAndARoof()
         {
             foreach (bool on in new[] { true, false })
             {
                 var h = new Harness();
                 Jd.C.EdgeGuard.Value = on;
-                GameHost.AddBox(new Vector3(0f, 1.5f, 0f), new Vector3(8f, 3f, 8f), "Platform");
-                Unit u = GameHost.SpawnUnit(0, new Vector3(0f, 3f, 0f), false);
-                GameHost.SpawnUnit(1, new Vector3(0f, 0f, 20f), false);
+                GameHost.AddBox(new Vector3(-6f, 1.75f, 0f), new Vector3(6f, 3.5f, 6f), "Tower");
+                Unit tower = GameHost.SpawnUnit(0, new Vector3(-6f, 3.5f, 0f), false);
+                GameHost.SpawnUnit(1, new Vector3(-6f, 0f, 18f), false);
+                GameHost.AddBox(new Vector3(8f, 2.5f, 2f), new Vector3(7f, 5f, 5f), "Roof");
+                Unit roof = GameHost.SpawnUnit(0, new Vector3(8f, 5f, 2f), false);
+                GameHost.SpawnUnit(1, new Vector3(14f, 0f, 20f), false);
                 GameHost.StartBattle();
                 bool guarded = false;
-                Jd.RunUntil(5f, () => { guarded |= Jd.A(u)?.mode?.StartsWith("edge") == true; return false; });
+                bool fell = Jd.RunUntil(15f, () =>
+                {
+                    guarded |= Jd.A(tower)?.mode?.StartsWith("edge") == true || Jd.A(roof)?.mode?.StartsWith("edge") == true;
+                    return tower.data.mainRig.position.y < 3f || roof.data.mainRig.position.y < 4.5f;
+                });
                 Assert.Equal(on, guarded);
-                Assert.Equal(on, u.data.mainRig.position.y > 3f);
+                Assert.Equal(!on, fell);
             }
         }
 

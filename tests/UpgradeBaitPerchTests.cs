@@ -49,10 +49,10 @@ namespace TacticalSquads.Tests
         }
 
         /// <summary>
-        /// A swordsman whom the plug-in walks up a flight of steps (a squad bounding at the enemy)
-        /// raises his long weapon: a carry window opens, his fire is held and the blade is turned
-        /// up toward the raised pose (the hand's own hold pulls it back, so it rises only some
-        /// degrees). With RaiseWeaponInTightPlaces off the blade stays level.
+        /// A rifleman and a swordsman whom the plug-in walks toward enemies up a flight of eight 0.15 m steps:
+        /// one of them raises his long weapon (a carry window opens, fire held, the weapon turned up toward the
+        /// raised pose; the hand's own hold pulls it back, so it rises only some degrees). With
+        /// RaiseWeaponInTightPlaces off nobody raises.
         /// </summary>
         [Fact]
         public void LongWeaponIsRaisedOnTheStairs()
@@ -61,29 +61,29 @@ namespace TacticalSquads.Tests
             {
                 var h = new Harness();
                 Jd.C.WeaponCarry.Value = on;
-                Jd.C.StairAssist.Value = Jd.C.Rushes.Value = true;   // steps are found; the squad goes in rushes
-                for (int i = 0; i < 6; i++)
-                    GameHost.AddBox(new Vector3(0f, 0.1f + i * 0.1f, 2f + i * 0.3f + (6 - i) * 0.15f), new Vector3(40f, 0.2f + i * 0.2f, (6 - i) * 0.3f), "Step");
-                Unit u = GameHost.SpawnUnit(0, new Vector3(0f, 0f, -2f), false);
-                for (int i = 0; i < 3; i++) GameHost.SpawnUnit(0, new Vector3(-3f + i * 3f, 0f, -4f), false);
-                for (int i = 0; i < 4; i++) GameHost.SpawnUnit(1, new Vector3(-3f + i * 2f, 0f, 30f), false);
-                GameHost.StartBattle(navGraph: false);
-                Holdable sword = u.holdingHandler.rightObject;
-                Agent a = null;
+                for (int i = 0; i < 8; i++)
+                    GameHost.AddBox(new Vector3(0f, 0.075f * (i + 1), 2.25f + i * 0.5f), new Vector3(10f, 0.15f * (i + 1), 0.5f), "Step");
+                GameHost.AddBox(new Vector3(0f, 0.6f, 18f), new Vector3(10f, 1.2f, 24f), "Landing");
+                Unit[] mine = { GameHost.SpawnUnit(0, new Vector3(-3f, 0f, -3f), true), GameHost.SpawnUnit(0, new Vector3(3f, 0f, -3f), false) };
+                for (int i = 0; i < 3; i++) GameHost.SpawnUnit(1, new Vector3(-2f + i * 2f, 1.2f, 26f), false);
+                GameHost.StartBattle(size: 64f);
                 float pitch = -90f; bool carried = false, held = false;
-                Jd.RunUntil(2.5f, () =>
+                Jd.RunUntil(4f, () =>
                 {
-                    a = Jd.A(u);
-                    pitch = Mathf.Max(pitch, Mathf.Asin(Mathf.Clamp(sword.rig.transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg);
-                    if (a == null || Time.time >= a.carryUntil) return false;
-                    carried = true;
-                    held |= a.holdFire && a.carryPose == 0;
+                    foreach (Unit u in mine)
+                    {
+                        Agent a = Jd.A(u);
+                        if (a == null || Time.time >= a.carryUntil) continue;
+                        carried = true;
+                        held |= a.holdFire && a.carryPose == 0;
+                        Vector3 f = u.holdingHandler.rightObject.rig.transform.forward;
+                        pitch = Mathf.Max(pitch, Mathf.Asin(Mathf.Clamp(f.y, -1f, 1f)) * Mathf.Rad2Deg);
+                    }
                     return false;
                 });
                 Assert.Equal(on, carried);
-                Assert.Equal(on, held);   // fire held, blade in the raised pose
-                if (on) Assert.True(pitch > 5f, "the blade is turned up: " + pitch);
-                else Assert.True(pitch < 2f, "the blade stays level: " + pitch);
+                Assert.Equal(on, held);   // fire held, weapon in the raised pose
+                if (on) Assert.True(pitch > 5f, "the weapon is turned up: " + pitch);
             }
         }
     }

@@ -129,8 +129,12 @@ namespace TacticalSquads.Tests
                 bool crawled = WW.RunUntil(() => a.crawling, 2.5f);
                 Assert.Equal(crawl, crawled);
                 if (!crawl) continue;
-                Vector3 away = u.data.mainRig.position - GameHost.Units.Single(x => x.Team == Team.Blue).data.mainRig.position; away.y = 0f;
+                Vector3 start = u.data.mainRig.position;
+                Vector3 away = start - GameHost.Units.Single(x => x.Team == Team.Blue).data.mainRig.position; away.y = 0f;
                 Assert.True(Vector3.Dot(a.crawlDir, away.normalized) > 0.3f, "crawls toward the shooter: " + a.crawlDir);
+                Host.Run(10f);
+                float gone = Vector3.Dot(u.data.mainRig.position - start, away.normalized);
+                Assert.True(gone > 3f, "crawled away from the shooter: " + gone);
             }
         }
 

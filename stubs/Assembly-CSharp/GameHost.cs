@@ -214,7 +214,9 @@ public static class GameHost
         Rigidbody rb = wgo.AddComponent<Rigidbody>();
         rb.mass = 2f; rb.useGravity = false; rb.angularDrag = 2f;
         BoxCollider col = wgo.AddComponent<BoxCollider>();
-        col.size = new Vector3(0.08f, 0.08f, 1f);
+        // lengths of such weapons: a longsword 1.25 m, a rifle 1.4 m, a bow 1.6 m
+        float length = kind == UnitKind.Melee ? 1.25f : kind == UnitKind.Ranged ? 1.4f : 1.6f;
+        col.size = new Vector3(0.08f, 0.08f, length);
         Holdable h = wgo.AddComponent<Holdable>();
         h.rig = rb;
         h.pidData = new PidData { rig = rb };
@@ -233,7 +235,7 @@ public static class GameHost
             bool bow = kind == UnitKind.Archer;
             rw.maxRange = bow ? 25f : 30f;
             rw.internalCooldown = bow ? 2.5f : 2f;
-            Transform muzzle = Child(wgo.transform, "Muzzle", new Vector3(0f, 0f, 0.55f)).transform;
+            Transform muzzle = Child(wgo.transform, "Muzzle", new Vector3(0f, 0f, length * 0.5f + 0.05f)).transform;
             Child(wgo.transform, "Grip", new Vector3(0f, -0.05f, 0.2f)).AddComponent<HandLeft>();
             rw.Setup(Projectile(bow), muzzle);
             u.m_AttackDistance = rw.maxRange; u.m_PreferedDistance = rw.maxRange * 0.8f; u.m_walkSpeed = 3f;

@@ -1,7 +1,7 @@
 // A plain stand-in of the game's pathfinding (the Pathfinding namespace and AstarPath), for building and
 // testing the plug-in: a grid graph over the battlefield whose cells are walkable on the ground where no map
-// box stands, or else on the box's top, A* searches between the nearest nodes of two points, and a seeker
-// that straightens paths.
+// box stands, or else on the box's top, A* searches from the nearest node of the start to the nearest node of
+// the end that the start reaches, and a seeker that straightens paths.
 // Only the members the plug-in and the game stand-in use.
 using System;
 using System.Collections.Generic;
@@ -179,8 +179,9 @@ public class AstarPath : MonoBehaviour
     /// <summary>
     /// Builds the graph: a cell is walkable when no box of the obstacle layers stands in it from 0.15 to 1.95 m
     /// above the ground (lower boxes are steps); where one does, its node stands on the top of the highest box
-    /// there when that top is as free. A unit steps from a node to a neighbour at most maxClimb higher, or down
-    /// any height (it drops off a box); areas join the nodes it can walk between both ways.
+    /// there when that top is as free and no drop of more than maxClimb lies near the cell. A unit steps
+    /// from a node to a neighbour at most maxClimb higher or lower (a ramp or steps lead up and down, a sheer drop
+    /// does not); areas join the nodes it can walk between.
     /// </summary>
     public void Scan()
     {
@@ -193,11 +194,11 @@ public class AstarPath : MonoBehaviour
                 {
                     if (!Physics.Raycast(p + Vector3.up * 1000f, Vector3.down, out RaycastHit top, 2000f, obstacleMask, QueryTriggerInteraction.Ignore)) continue;
                     p.y = top.point.y;
-                    if (Blocked(p)) continue;
+                    if (Blocked(p) || NearDrop(p)) continue;
                 }
                 m_nodes[x, z] = new GraphNode { x = x, z = z, m_position = p };
             }
-        // areas: flood fills over the moves the search makes both ways (no drops)
+        // areas: flood fills over the moves the search makes
         uint area = 0;
         var stack = new Stack<GraphNode>();
         for (int x = 0; x < width; x++)
@@ -213,7 +214,7 @@ public class AstarPath : MonoBehaviour
                     for (int k = 0; k < 8; k++)
                     {
                         GraphNode m = Next(n, k);
-                        if (m == null || m.m_area != 0 || n.m_position.y - m.m_position.y > maxClimb) continue;
+                        if (m == null || m.m_area != 0) continue;
                         m.m_area = area;
                         stack.Push(m);
                     }
@@ -227,13 +228,24 @@ public class AstarPath : MonoBehaviour
         return Physics.CheckCapsule(p + Vector3.up * (0.15f + r), p + Vector3.up * (1.95f - r), r, obstacleMask, QueryTriggerInteraction.Ignore);
     }
 
-    /// <summary>The neighbour of the node in direction k (0-3 straight, 4-7 diagonal, no cutting corners) at most a climb higher, or null.</summary>
+    // a node on a box top stands only where the floor, none of it more than a climb lower, reaches past its cell
+    // by a body's radius (the wall check's 0.35 of a cell): the nearest point on a node keeps off an edge
+    bool NearDrop(Vector3 p)
+    {
+        float r = nodeSize * (0.5f + 0.35f);
+        foreach (Vector3 o in new[] { Vector3.right, -Vector3.right, Vector3.forward, -Vector3.forward })
+            if (!Physics.Raycast(p + o * r + Vector3.up * 1000f, Vector3.down, out RaycastHit hit, 2000f, obstacleMask, QueryTriggerInteraction.Ignore)
+                || hit.point.y < p.y - maxClimb) return true;
+        return false;
+    }
+
+    /// <summary>The neighbour of the node in direction k (0-3 straight, 4-7 diagonal, no cutting corners) at most a climb higher or lower, or null.</summary>
     GraphNode Next(GraphNode n, int k)
     {
         int nx = n.x + s_dx[k], nz = n.z + s_dz[k];
         if (nx < 0 || nz < 0 || nx >= width || nz >= depth) return null;
         GraphNode m = m_nodes[nx, nz];
-        if (m == null || m.m_position.y - n.m_position.y > maxClimb) return null;
+        if (m == null || Mathf.Abs(m.m_position.y - n.m_position.y) > maxClimb) return null;
         if (k >= 4 && (m_nodes[n.x + s_dx[k], n.z] == null || m_nodes[n.x, n.z + s_dz[k]] == null)) return null;
         return m;
     }
@@ -248,7 +260,10 @@ public class AstarPath : MonoBehaviour
     }
 
     /// <summary>The walkable node nearest to the position (searched in growing rings of cells).</summary>
-    public NNInfo GetNearest(Vector3 position, NNConstraint constraint)
+    public NNInfo GetNearest(Vector3 position, NNConstraint constraint) => GetNearest(position, constraint, 0);
+
+    // area 0: any node; else only nodes of that area
+    NNInfo GetNearest(Vector3 position, NNConstraint constraint, uint area)
     {
         if (m_nodes == null) Scan();
         if (constraint != null && !constraint.graphMask.Contains(0)) return default(NNInfo);
@@ -266,7 +281,7 @@ public class AstarPath : MonoBehaviour
                     if (Math.Max(Math.Abs(x - cx), Math.Abs(z - cz)) != r) continue;
                     if (x < 0 || z < 0 || x >= width || z >= depth) continue;
                     GraphNode n = m_nodes[x, z];
-                    if (n == null) continue;
+                    if (n == null || (area != 0 && n.m_area != area)) continue;
                     float d = (n.m_position - position).sqrMagnitude;
                     if (d < bd) { bd = d; best = n; }
                 }
@@ -287,7 +302,7 @@ public class AstarPath : MonoBehaviour
         active.Calculate(p);
     }
 
-    /// <summary>True when the straight way between the points crosses only walkable cells, none more than a climb above the last.</summary>
+    /// <summary>True when the straight way between the points crosses only walkable cells, none more than a climb above or below the last.</summary>
     internal bool Clear(Vector3 a, Vector3 b)
     {
         if (m_nodes == null) Scan();
@@ -299,7 +314,7 @@ public class AstarPath : MonoBehaviour
             Vector3 p = Vector3.Lerp(a, b, i / (float)steps);
             Cell(p, out int x, out int z);
             if (x < 0 || z < 0 || x >= width || z >= depth || m_nodes[x, z] == null) return false;
-            if (last != null && m_nodes[x, z].m_position.y - last.m_position.y > maxClimb) return false;
+            if (last != null && Mathf.Abs(m_nodes[x, z].m_position.y - last.m_position.y) > maxClimb) return false;
             last = m_nodes[x, z];
         }
         return true;
@@ -314,7 +329,9 @@ public class AstarPath : MonoBehaviour
         m_searches++;
         ABPath ab = p as ABPath;
         if (ab == null) { p.Fail("Only ABPath is supported"); return; }
-        NNInfo s = GetNearest(ab.startPoint, ab.nnConstraint), e = GetNearest(ab.endPoint, ab.nnConstraint);
+        // an end that the start can't reach moves to the nearest node that it can
+        NNInfo s = GetNearest(ab.startPoint, ab.nnConstraint);
+        NNInfo e = s.node != null ? GetNearest(ab.endPoint, ab.nnConstraint, s.node.m_area) : default(NNInfo);
         if (s.node == null || e.node == null) { p.Fail("No node near the start or the end"); return; }
         ab.startNode = s.node; ab.endNode = e.node;
         var came = new Dictionary<GraphNode, GraphNode>();

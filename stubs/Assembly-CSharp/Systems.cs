@@ -222,7 +222,7 @@ namespace Landfall.TABS.AI.Systems
                 d.targetMainRig = tu.data.mainRig;
                 Vector3 to = tu.data.mainRig.position - d.mainRig.position;
                 Vector3 flat = new Vector3(to.x, 0f, to.z);
-                d.distanceToTarget = flat.magnitude;
+                d.distanceToTarget = to.magnitude;   // in space: an enemy out of reach overhead or below is out of range
                 d.inRange = d.distanceToTarget <= u.m_AttackDistance;
                 d.CanSeeTarget = Sight(u, d, tu.data);
                 if (u.api == null || u.api.IsPossessed) continue;

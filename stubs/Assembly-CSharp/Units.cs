@@ -111,9 +111,10 @@ namespace Landfall.TABS
             }
             else
             {
-                // on the ground: friction slows the body
+                // on the ground: a lying body slides on its clothes, a weak friction (2 m/s²) that pushes on it
+                // (a crawl, a drag) overcome
                 Vector3 flat = new Vector3(v.x, 0f, v.z);
-                Vector3 nv = Vector3.MoveTowards(flat, Vector3.zero, 4f * dt);
+                Vector3 nv = Vector3.MoveTowards(flat, Vector3.zero, 2f * dt);
                 rig.velocity = new Vector3(nv.x, v.y, nv.z);
             }
         }

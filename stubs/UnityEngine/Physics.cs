@@ -281,10 +281,9 @@ namespace UnityEngine
                     Vector3 go = dir * Math.Max(0f, best - 1e-4f);
                     t.position += go; c0 += go;
                     if (!hits.Contains(hitBox)) hits.Add(hitBox);
-                    float vn = Vector3.Dot(rb.m_velocity, bn);
-                    if (vn < 0f) rb.m_velocity -= bn * vn;
+                    rb.m_velocity = Off(rb.m_velocity, bn);
                     // the rest of the move slides along the face
-                    move = move - go; move -= bn * Vector3.Dot(move, bn);
+                    move = Along(move - go, bn);
                     len = move.magnitude;
                 }
 
@@ -306,8 +305,7 @@ namespace UnityEngine
                     if (dist > 1e-6f) { if (dist >= radius) continue; n = d / dist; push = radius - dist; }
                     else { n = FaceOut(b, c, out float depth); push = depth + radius; }
                     t.position += n * push; c += n * push;
-                    float vn = Vector3.Dot(rb.m_velocity, n);
-                    if (vn < 0f) rb.m_velocity -= n * vn;
+                    rb.m_velocity = Off(rb.m_velocity, n);
                     if (!hits.Contains(b)) hits.Add(b);
                 }
                 foreach (BoxCollider b in hits)
@@ -323,6 +321,18 @@ namespace UnityEngine
                     Send(pair.Item1, null, pair.Item2, "OnCollisionExit");
             s_touching = now;
         }
+
+        // A face turned up at most 45 degrees is a floor: like the ground, it takes the motion into it vertically and
+        // leaves the motion over it alone, so that a body pressed onto a ramp stands and one walking up it climbs.
+        // Steeper faces take the motion into them along their normal.
+        static Vector3 Along(Vector3 v, Vector3 n)
+        {
+            float vn = Vector3.Dot(v, n);
+            if (n.y >= 0.7f) v.y -= vn / n.y; else v -= n * vn;
+            return v;
+        }
+
+        static Vector3 Off(Vector3 v, Vector3 n) => Vector3.Dot(v, n) < 0f ? Along(v, n) : v;
 
         // a body without colliders still keeps this far from box faces, so that it can't slip along one
         const float SkinWidth = 0.05f;
