@@ -197,8 +197,8 @@ namespace TacticalSquads.Tests
         }
 
         /// <summary>
-        /// An archer on a roof with his target below in range and in sight stands still on the roof and fires
-        /// ("roof-fire") instead of walking down; with RoofShooters off he does not.
+        /// An archer on a roof behind a 1 m parapet, with his target below in range and in sight over it, stands
+        /// still on the roof and fires ("roof-fire") instead of walking down; with RoofShooters off he does not.
         /// </summary>
         [Fact]
         public void AShooterOnARoofStaysUpAndFiresUnlessRoofShootersIsOff()
@@ -208,12 +208,13 @@ namespace TacticalSquads.Tests
                 var h = new Harness();
                 Harness.C.RoofShooters.Value = on;
                 GameHost.AddBox(new Vector3(0f, 3f, -10f), new Vector3(4f, 6f, 4f), "House");
-                Unit archer = GameHost.SpawnUnit(Team.Red, new Vector3(0f, 6f, -10f), UnitKind.Archer);
+                GameHost.AddBox(new Vector3(0f, 6.5f, -8.1f), new Vector3(4f, 1f, 0.2f), "Parapet");
+                Unit archer = GameHost.SpawnUnit(Team.Red, new Vector3(0f, 6f, -9f), UnitKind.Archer);
                 Unit foe = GameHost.SpawnUnit(1, new Vector3(0f, 0f, 8f), false);
                 GameHost.StartBattle();
                 HashSet<string> modes = RangedCover.Modes(h, archer, 1f);
                 Assert.Equal(on, modes.Contains("roof-fire"));
-                if (on) Assert.True(RangedCover.Agent(h, archer).forceStop && archer.data.mainRig.position.y > 5f);
+                if (on) Assert.True(RangedCover.Agent(h, archer).forceStop && archer.data.mainRig.position.y > 5f && archer.data.CanSeeTarget);
             }
         }
     }

@@ -289,6 +289,19 @@ namespace UnityEngine
 
                 // ground plane
                 Shape(rb, out Vector3 c, out radius, out float bottom, out own);
+                // a floor face (a box top, a ramp) under the body holds its lowest point up as the ground does: one
+                // that it came down onto in this step, or one at most a stride's foot lift above it
+                float floor = float.NegativeInfinity;
+                if (bottom < c.y)
+                    foreach (BoxCollider b in boxes)
+                        if (Solid(b, own) && b.Ray(c, Vector3.down, c.y - bottom, out float fd, out Vector3 fn) && fn.y >= 0.7f)
+                            floor = Math.Max(floor, c.y - fd);
+                if (floor > bottom && (floor - bottom <= FootLift || bottom0 >= floor - 1e-3f))
+                {
+                    t.position += new Vector3(0f, floor - bottom, 0f);
+                    c.y += floor - bottom; bottom = floor;
+                    if (rb.m_velocity.y < 0f) rb.m_velocity.y = 0f;
+                }
                 if (bottom < 0f)
                 {
                     t.position += new Vector3(0f, -bottom, 0f);
@@ -336,6 +349,8 @@ namespace UnityEngine
 
         // a body without colliders still keeps this far from box faces, so that it can't slip along one
         const float SkinWidth = 0.05f;
+        // how high a walking foot is lifted in a stride: a floor that rises no more than this under it is stepped onto
+        const float FootLift = 0.1f;
 
         static bool Solid(BoxCollider b, List<BoxCollider> own)
         {
