@@ -732,7 +732,7 @@ namespace TacticalSquads
                 // probe eight directions.
                 for (int k = (r == 0) ? 1 : dirs, i = 0; i < k; i++)
                 {
-                    float ang = i * HearShot * Mathf.Deg2Rad;
+                    float ang = i * (360f / dirs) * Mathf.Deg2Rad;
                     Vector3 probe = a.slot + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * rad;
                     if (!Ground(probe, out Vector3 g))
                         continue;
