@@ -506,6 +506,7 @@ namespace TacticalSquads
                 if (Random.value > C.DownChance.Value) continue;
                 w.downed = true;
                 w.downedAt = now;
+                w.safeSince = now;
                 w.nextMoan = now + 4f;
                 w.rescuer = null;
                 w.dragBy = null;

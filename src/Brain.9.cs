@@ -299,6 +299,7 @@ namespace TacticalSquads
                 // Reached only when a random roll is at or under DownChance.
                 a.downed = true;
                 a.downedAt = now;
+                a.safeSince = now;
                 a.nextMoan = now + 4f;
                 a.rescuer = null;
                 a.dragBy = null;

@@ -55,11 +55,13 @@ namespace TacticalSquads.Tests
                 Harness.C.DownChance.Value = 1f;
                 Harness.C.SelfAidTime.Value = 2f;
                 Unit u = WW.Line(1, -80f)[0];
+                Host.Run(Harness.C.SelfAidTime.Value);   // some time into the battle
                 GameHost.Damage(u, 75f);   // 25 %: under WoundThreshold, over HelpThreshold
                 bool down = WW.RunUntil(() => A(h, u).downed, 1f);
                 Assert.Equal(on, down);
                 if (!on) { Assert.False(WW.RunUntil(() => A(h, u).downed, 3f)); Assert.Equal(25f, u.data.health); continue; }
                 Assert.True(u.data.fallTime > 0f);   // lies on the ground
+                Assert.False(WW.RunUntil(() => !A(h, u).downed, Harness.C.SelfAidTime.Value - 0.3f));
                 // safe (no enemy near, no shooter) for SelfAidTime: bandages himself and gets up
                 Assert.True(WW.RunUntil(() => !A(h, u).downed, Harness.C.SelfAidTime.Value + 2f));
                 Assert.Equal(25f + Harness.C.SelfAidAmount.Value * 100f, u.data.health, 2);
