@@ -614,10 +614,10 @@ namespace TacticalSquads
             // walk there and face the target.
             if (now < a.highUntil)
             {
-                // The perch is dropped if the target moves beyond 1.05× attack range, or the line
-                // from 1.2 m above the perch to the target is blocked. Within 1 m of the perch,
+                // The perch is dropped if the target moves beyond 1.05× attack range of it, or the
+                // line from 1.2 m above the perch to the target is blocked. Within 1 m of the perch,
                 // the agent stops and turns toward the target.
-                if (Flat(a.pos, v.pos) > a.attackRange * 1.05f
+                if (Flat(a.highGoal, v.pos) > a.attackRange * 1.05f
                     || !HasLos(a.highGoal + Vector3.up * 1.2f, v.pos)) { a.highUntil = 0f; return false; }
                 Vector3 to = a.highGoal - a.pos; to.y = 0f;
                 if (to.magnitude > 1f) { SetNav(a, a.highGoal, "high-ground", 0.9f); return true; }

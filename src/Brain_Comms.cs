@@ -420,7 +420,7 @@ namespace TacticalSquads
             if (now < a.highUntil)
             {
                 // Revalidate: the target may have moved out of range or out of sight of the perch.
-                if (Flat(a.pos, tgt.pos) > a.attackRange * 1.05f
+                if (Flat(a.highGoal, tgt.pos) > a.attackRange * 1.05f
                     || !HasLos(a.highGoal + Vector3.up * 1.2f, tgt.pos))
                 { a.highUntil = 0f; return false; }
                 Vector3 d = a.highGoal - a.pos; d.y = 0f;

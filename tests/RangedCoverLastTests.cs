@@ -101,6 +101,24 @@ namespace TacticalSquads.Tests
         }
 
         /// <summary>
+        /// A shooter 1.1 times his range from the target picks a perch within range of it on the rise and keeps
+        /// it until he stands up there.
+        /// </summary>
+        [Fact]
+        public void AShooterJustOutOfRangeKeepsThePerchHeChose()
+        {
+            var h = new Harness();
+            GameHost.AddBox(new Vector3(3.574f, 0.8143f, -10f), new Vector3(5.8f, 0.4f, 4f), "Ramp").transform.rotation = Quaternion.Euler(0f, 0f, 21.8f);
+            GameHost.AddBox(new Vector3(9f, 1f, -10f), new Vector3(6f, 2f, 6f), "Rise");
+            Unit shooter = GameHost.SpawnUnit(0, new Vector3(1f, 0f, -10f), true);
+            GameHost.Possess(GameHost.SpawnUnit(1, new Vector3(24.3f, 0f, 13.3f), false));   // 33 m off, 27 m from the rise
+            GameHost.StartBattle();
+            List<string> modes = RangedCoverLast.Modes(h, shooter, 8f);
+            Assert.Equal("high-ground", modes[0]);
+            Assert.True(shooter.data.mainRig.position.y > 2.5f, $"{shooter.data.mainRig.position} {string.Join(",", modes)}");
+        }
+
+        /// <summary>
         /// A shooter whose line to a seen enemy is cut by a wall (put up after he saw him) looks for a window
         /// after WindowDelay: he walks to a spot from which the shot clears ("to-window") and stands there
         /// ("window"), kneeling at the sill, seeing the enemy; with WindowShooting off he never does.
