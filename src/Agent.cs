@@ -235,7 +235,7 @@ namespace TacticalSquads
         public float wallLookUntil;
         public float healAllyUntil;
         public float nextAllyScan;
-            public POrder pOrder;
+            public PlayerOrder pOrder;
         public float pOrderUntil;
         public Vector3 pHold;
         public int pSlot;

@@ -222,7 +222,7 @@ namespace TacticalSquads
         public float nextAllyScan;
 
         // --- приказ игрока ---
-        public POrder pOrder;
+        public PlayerOrder pOrder;
         public float pOrderUntil;
         public Vector3 pHold;
         public int pSlot;

@@ -529,7 +529,7 @@ namespace TacticalSquads
             {
                 if (o == a || !o.active || o.downed || o.isMedic) continue;
                 if (o.api != null && o.api.IsPossessed) continue;
-                if (o.pOrder != POrder.None || o.rescueTarget != null || o.evac
+                if (o.pOrder != PlayerOrder.None || o.rescueTarget != null || o.evac
                     || o.scoutFor != null || o.ambushPartner != null || o.cornerAmbushSince >= 0f) continue;
                 float dd = Flat(o.pos, a.pos);
                 if (dd >= bd) continue;

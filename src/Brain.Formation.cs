@@ -408,7 +408,7 @@ namespace TacticalSquads
                 // Everyone loses the slot first, so agents who are inactive, in a squad or under a
                 // personal order end the tick without one.
                 a.hasSlot = false;
-                if (!a.active || a.sqGroup != 0 || a.pOrder != POrder.None) continue;  // в отряде или с личным приказом — слот не назначаем
+                if (!a.active || a.sqGroup != 0 || a.pOrder != PlayerOrder.None) continue;  // в отряде или с личным приказом — слот не назначаем
                 switch (a.role)
                 {
                     case Role.Shield: sh.Add(a); break;

@@ -31,7 +31,7 @@ namespace TacticalSquads {
       }
     }
     private bool LoneSense(Agent a, Squad sq, float now) {
-      if (a.downed || a.data == null || a.sqGroup != 0 || a.pOrder != POrder.None) { a.loneUntil = 0f; return false; }
+      if (a.downed || a.data == null || a.sqGroup != 0 || a.pOrder != PlayerOrder.None) { a.loneUntil = 0f; return false; }
       // Игрок управляет лично - самодействие не в его пользу
       if (a.api != null && a.api.IsPossessed) { a.loneUntil = 0f; return false; }
       if (m_teams[a.team].hedgehog) { a.loneUntil = 0f; return false; }
@@ -211,7 +211,7 @@ namespace TacticalSquads {
       foreach (Agent o in m_team[a.team]) {
         if (o == a || o.downed || o.data == null) continue;
         if (Flat(o.pos, a.pos) > 12f) continue;
-        if (o.sqGroup != 0 || o.pOrder != POrder.None || o.rescueTarget != null) continue;
+        if (o.sqGroup != 0 || o.pOrder != PlayerOrder.None || o.rescueTarget != null) continue;
         if (o.api != null && o.api.IsPossessed) continue;
         if (now < o.loneUntil) continue;
         if (now >= o.nextCockyRoll) {
@@ -288,7 +288,7 @@ namespace TacticalSquads {
       foreach (Agent g in s_group) {
         // Agents with a group, order or rescue still count toward the strength above but are not
         // sent.
-        if (g.sqGroup != 0 || g.pOrder != POrder.None || g.rescueTarget != null) continue;
+        if (g.sqGroup != 0 || g.pOrder != PlayerOrder.None || g.rescueTarget != null) continue;
         g.counterTarget = nearest;
         g.counterUntil = now + 7f;
         g.focusTarget = nearest;

@@ -50,7 +50,7 @@ namespace TacticalSquads
                 {
                     if (!s.active || s.downed || s.isMedic || s.rescueTarget != null) continue;
                     if (s.role != Role.Rifle && s.role != Role.Cavalry) continue;
-                    if (s.nearestEnemyDist <= 12f || s.sqGroup != 0 || s.pOrder != POrder.None) continue;
+                    if (s.nearestEnemyDist <= 12f || s.sqGroup != 0 || s.pOrder != PlayerOrder.None) continue;
                     m_manCand.Add(s);
                 }
                 if (m_manCand.Count < 5) return;
@@ -671,7 +671,7 @@ namespace TacticalSquads
         // a medic that's free: no rescue, not healing the player, not in close fighting
         private static bool MedicFree(Agent l, float now)
         {
-            return l.isMedic && l.active && !l.downed && l.rescueTarget == null && now >= l.rescueCooldown && l.pOrder != POrder.HealPlayer &&
+            return l.isMedic && l.active && !l.downed && l.rescueTarget == null && now >= l.rescueCooldown && l.pOrder != PlayerOrder.HealPlayer &&
                 (l.meleeAttackersClose <= 0 || l.nearestEnemyDist >= 3f) && l.nearestEnemyDist > 4f;
         }
 
@@ -703,7 +703,7 @@ namespace TacticalSquads
         // battle-lull field dressing: a hurt standing ally inside 28m gets patched in place
         private bool MedicPatchUp(Agent l, float now, float dt)
         {
-            if (!l.isMedic || l.rescueTarget != null || l.pOrder != POrder.None) { l.healAlly = null; return false; }
+            if (!l.isMedic || l.rescueTarget != null || l.pOrder != PlayerOrder.None) { l.healAlly = null; return false; }
             Agent p = l.healAlly;
             // The patch is dropped if the ally vanished, fell, recovered above 85%, hit the heal
             // cap, an enemy came within 4 m, or the 15 s window ran out.

@@ -478,7 +478,7 @@ namespace TacticalSquads
         static bool MedicFree(Agent l, float now)
         {
             return l.isMedic && l.active && !l.downed && l.rescueTarget == null && now >= l.rescueCooldown
-                && l.pOrder != POrder.HealPlayer
+                && l.pOrder != PlayerOrder.HealPlayer
                 && !(l.meleeAttackersClose > 0 && l.nearestEnemyDist < 3f) && l.nearestEnemyDist > 4f;
         }
 
@@ -508,7 +508,7 @@ namespace TacticalSquads
         {
             // Only an idle medic with no player order patches up; any other state drops the
             // current ally.
-            if (!a.isMedic || a.rescueTarget != null || a.pOrder != POrder.None) { a.healAlly = null; return false; }
+            if (!a.isMedic || a.rescueTarget != null || a.pOrder != PlayerOrder.None) { a.healAlly = null; return false; }
             Agent al = a.healAlly;
             // The ally is dropped when not updated this tick, downed, inactive, healed past 0.85,
             // out of heals, with an enemy within 4 of the medic, or after the 15 s window; the

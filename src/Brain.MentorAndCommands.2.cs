@@ -474,7 +474,7 @@ namespace TacticalSquads
             if (a.api != null && a.api.IsPossessed) return;
             // Only agents that are currently held still are released.
             if (!a.forceStop && a.absSpeed != 0f) return;
-            if (a.pOrder != POrder.None || now < a.holdOrderUntil) return;
+            if (a.pOrder != PlayerOrder.None || now < a.holdOrderUntil) return;
             string m = a.mode;
             if (m == "drag" || m == "evac" || m == "revive" || m == "dodge") return;
             bool aiming = a.ranged && a.data.inRange && a.data.CanSeeTarget;
@@ -567,11 +567,11 @@ namespace TacticalSquads
             if (a.pTag == 0 || now >= a.pTagUntil || a.downed || m_player == null) return false;
             switch (a.pTag)
             {
-                case 1: return a.pOrder == POrder.Follow && a.pLeader == m_player;
-                case 2: return a.pOrder == POrder.Hold && a.pLeader == m_player;
-                case 3: return a.pOrder == POrder.HealPlayer && a.pLeader == m_player;
+                case 1: return a.pOrder == PlayerOrder.Follow && a.pLeader == m_player;
+                case 2: return a.pOrder == PlayerOrder.Hold && a.pLeader == m_player;
+                case 3: return a.pOrder == PlayerOrder.HealPlayer && a.pLeader == m_player;
                 case 4: return (a.overwatchFor == m_player && now < a.overwatchUntil)
-                               || (a.pOrder == POrder.Follow && a.pLeader == m_player);
+                               || (a.pOrder == PlayerOrder.Follow && a.pLeader == m_player);
                 default: return true;
             }
         }
@@ -687,7 +687,7 @@ namespace TacticalSquads
                 }
                 else
                 {
-                    a.pOrder = POrder.Follow;
+                    a.pOrder = PlayerOrder.Follow;
                     a.pLeader = p;
                     a.pOrderUntil = now + 10f;
                     a.pSlot = n;
@@ -713,7 +713,7 @@ namespace TacticalSquads
                 if (n >= 8) break;
                 if (Busy(a)) continue;
                 if (a.loyalty + a.discipline < 0.5f && Random.value < 0.5f) continue;
-                a.pOrder = POrder.Follow;
+                a.pOrder = PlayerOrder.Follow;
                 a.pLeader = p;
                 a.pOrderUntil = now + 25f;
                 a.pSlot = n;

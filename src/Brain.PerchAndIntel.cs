@@ -234,7 +234,7 @@ namespace TacticalSquads
         {
             // Every early exit clears hasPerch, so a stale spot is not resumed later.
             if (!C.HighPerch.Value || m_mask == 0 || a.isRider || a.isMedic || (a.api != null && a.api.IsPossessed)
-                || a.pOrder != POrder.None)
+                || a.pOrder != PlayerOrder.None)
             { a.hasPerch = false; return false; }
             // Melee attackers close by, or an enemy within 5 m (ranged) or 9 m (melee), cancels
             // the perch.
@@ -651,7 +651,7 @@ namespace TacticalSquads
                     if (!a.active || a.downed || a.isMedic || a.rescueTarget != null) continue;
                     if (a.role != Role.Melee && a.role != Role.Cavalry) continue;
                     if (a.nearestEnemyDist <= 12f) continue;         // уже вперемешку - отвлекать некуда
-                    if (a.sqGroup != 0 || a.pOrder != POrder.None) continue;
+                    if (a.sqGroup != 0 || a.pOrder != PlayerOrder.None) continue;
                     cand.Add(a);
                 }
                 if (cand.Count < 5) return;                           // слишком мало кандидатов

@@ -26,7 +26,7 @@ namespace TacticalSquads
             // True means the player order fully decided the agent this tick. False hands the agent
             // back to the normal AI, either because no order is active or because the order lapsed
             // or yields to a close fight.
-            if (a.pOrder == POrder.None)
+            if (a.pOrder == PlayerOrder.None)
             {
                 return false;
             }
@@ -39,11 +39,11 @@ namespace TacticalSquads
                 // Only a heal order that ran out of time while the leader is still present gets
                 // the apology line. A leader who vanished, died or was released cancels the order
                 // silently.
-                if (a.pOrder == POrder.HealPlayer && leader != null && leader.seen == m_tick && now >= a.pOrderUntil)
+                if (a.pOrder == PlayerOrder.HealPlayer && leader != null && leader.seen == m_tick && now >= a.pOrderUntil)
                 {
                     SayLater(a, Loc.T("Не добрался, прости!"), 0.3f);
                 }
-                a.pOrder = POrder.None;
+                a.pOrder = PlayerOrder.None;
                 a.pLeader = null;
                 return false;
             }
@@ -52,7 +52,7 @@ namespace TacticalSquads
             bool canShoot = a.data.inRange && a.data.CanSeeTarget;
             switch (a.pOrder)
             {
-                case POrder.Follow:
+                case PlayerOrder.Follow:
                     {
                         // A melee agent with an enemy within 3.5 m drops the order for this tick
                         // so the normal AI can fight, instead of walking away from the enemy.
@@ -101,7 +101,7 @@ namespace TacticalSquads
                         a.absSpeed = 0f;
                         return true;
                     }
-                case POrder.Hold:
+                case PlayerOrder.Hold:
                     {
                         if (!a.ranged && a.nearestEnemyDist < 3.5f)
                         {
@@ -132,7 +132,7 @@ namespace TacticalSquads
                         }
                         return true;
                     }
-                case POrder.HealPlayer:
+                case PlayerOrder.HealPlayer:
                     {
                         // Unlike follow and hold, the heal order yields to any enemy within 3 m,
                         // ranged or melee.
@@ -163,7 +163,7 @@ namespace TacticalSquads
                         if (a.reviveProgress >= 2f)
                         {
                             a.reviveProgress = 0f;
-                            a.pOrder = POrder.None;
+                            a.pOrder = PlayerOrder.None;
                             a.pLeader = null;
                             // The order ends either way. When the leader already has MaxHeals
                             // heals, no HP is restored and no confirmation appears. Medics restore

@@ -331,7 +331,7 @@ namespace TacticalSquads
             // candidates.
             if (!a.forceStop && a.absSpeed != 0f) return;             // двигается - это не застой
             // Player orders and hold windows are respected, so no forced action is taken.
-            if (a.pOrder != POrder.None || now < a.holdOrderUntil) return;
+            if (a.pOrder != PlayerOrder.None || now < a.holdOrderUntil) return;
             string m = a.mode;
             if (m == "drag" || m == "evac" || m == "revive" || m == "dodge") return;
             bool ranged = a.ranged && a.data.inRange && a.data.CanSeeTarget;
@@ -453,13 +453,13 @@ namespace TacticalSquads
             if (a.pTag == 0 || now >= a.pTagUntil || a.downed || m_player == null) return false;
             switch (a.pTag)
             {
-                case 1: return a.pOrder == POrder.Follow && a.pLeader == m_player;
-                case 2: return a.pOrder == POrder.Hold && a.pLeader == m_player;
-                case 3: return a.pOrder == POrder.HealPlayer && a.pLeader == m_player;
+                case 1: return a.pOrder == PlayerOrder.Follow && a.pLeader == m_player;
+                case 2: return a.pOrder == PlayerOrder.Hold && a.pLeader == m_player;
+                case 3: return a.pOrder == PlayerOrder.HealPlayer && a.pLeader == m_player;
                 // Tag 4 (cover) stays valid while the agent is on overwatch for the player, or
                 // follows the player as a melee escort.
                 case 4: return (a.overwatchFor == m_player && now < a.overwatchUntil) ||
-                               (a.pOrder == POrder.Follow && a.pLeader == m_player);
+                               (a.pOrder == PlayerOrder.Follow && a.pLeader == m_player);
                 // Other tags, such as 5 for focus and 6 for charge, depend only on the timer.
                 default: return true;
             }
@@ -593,7 +593,7 @@ namespace TacticalSquads
                 }
                 else
                 {
-                    a.pOrder = POrder.Follow;
+                    a.pOrder = PlayerOrder.Follow;
                     a.pLeader = p;
                     a.pOrderUntil = now + 10f;
                     // The slot equals the order of acceptance, so escorts get distinct positions.
@@ -620,7 +620,7 @@ namespace TacticalSquads
                 if (Busy(a)) continue;
                 // Отчаянный или надломленный может отказаться (редко)
                 if (a.loyalty + a.discipline < 0.5f && Random.value < 0.5f) continue;
-                a.pOrder = POrder.Follow;
+                a.pOrder = PlayerOrder.Follow;
                 a.pLeader = p;
                 a.pOrderUntil = now + 25f;
                 a.pSlot = group;
@@ -720,7 +720,7 @@ namespace TacticalSquads
             {
                 var a = near[i];
                 if (Busy(a)) continue;
-                a.pOrder = POrder.Hold;
+                a.pOrder = PlayerOrder.Hold;
                 // Each responder holds its own current position, not the player's.
                 a.pHold = a.pos;
                 a.pOrderUntil = now + 25f;
@@ -767,7 +767,7 @@ namespace TacticalSquads
             {
                 var a = team[i];
                 // Agents already healing the player are skipped.
-                if (a == p || !a.active || a.downed || Busy(a) || a.pOrder == POrder.HealPlayer) continue;
+                if (a == p || !a.active || a.downed || Busy(a) || a.pOrder == PlayerOrder.HealPlayer) continue;
                 float d = Flat(a.pos, p.pos) - (a.isMedic ? 25f : 0f); // медику - фора
                 if (!a.isMedic && Flat(a.pos, p.pos) > 20f) continue;
                 if (d < best) { best = d; medic = a; }
@@ -780,7 +780,7 @@ namespace TacticalSquads
                 m_cmdText = Loc.T("ПРИКАЗ «Медик!» - свободного медика рядом нет");
                 return;
             }
-            medic.pOrder = POrder.HealPlayer;
+            medic.pOrder = PlayerOrder.HealPlayer;
             medic.pLeader = p;
             medic.pOrderUntil = now + 20f;
             // Any earlier revive progress is reset, so healing starts from zero.
@@ -816,7 +816,7 @@ namespace TacticalSquads
                 // swept along.
                 if (a.rescueTarget != null) continue; // выносит раненого - не отвлекать
                 // Any standing player order is dropped so that the charge can take over.
-                a.pOrder = POrder.None;
+                a.pOrder = PlayerOrder.None;
                 a.chargeUntil = now + 7f;
                 // Melee responders are pointed at the nearest enemy for 6 s.
                 if (threat != null && !a.ranged)
@@ -848,7 +848,7 @@ namespace TacticalSquads
                 // Everyone led by or covering the player is released, as is anyone whose tag timer
                 // is still running.
                 if (a.pLeader != p && a.overwatchFor != p && a.pTagUntil <= now) continue;
-                a.pOrder = POrder.None;
+                a.pOrder = PlayerOrder.None;
                 a.pLeader = null;
                 a.pTag = 0;
                 a.pTagUntil = 0f;

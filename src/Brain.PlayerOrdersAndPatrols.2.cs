@@ -81,7 +81,7 @@ namespace TacticalSquads
             {
                 if (n >= 10) break;
                 if (Busy(g)) continue;
-                g.pOrder = POrder.Hold; g.pHold = g.pos; g.pOrderUntil = now + 25f; g.pLeader = p;
+                g.pOrder = PlayerOrder.Hold; g.pHold = g.pos; g.pOrderUntil = now + 25f; g.pLeader = p;
                 g.sqGroup = 0;
                 Answer(g, s_pHoldYes, n++);
             }
@@ -120,7 +120,7 @@ namespace TacticalSquads
             for (int i = 0; i < team.Count; i++)
             {
                 Agent a = team[i];
-                if (a == p || !a.active || a.downed || Busy(a) || a.pOrder == POrder.HealPlayer) continue;
+                if (a == p || !a.active || a.downed || Busy(a) || a.pOrder == PlayerOrder.HealPlayer) continue;
                 float sc = Flat(a.pos, p.pos) - (a.isMedic ? 25f : 0f);
                 if (!a.isMedic && Flat(a.pos, p.pos) > 20f) continue;
                 if (sc < score) { score = sc; m = a; }
@@ -132,7 +132,7 @@ namespace TacticalSquads
                 m_cmdOk = false; m_cmdText = Loc.T("ПРИКАЗ «Медик!» - свободного медика рядом нет");
                 return;
             }
-            m.pOrder = POrder.HealPlayer; m.pLeader = p; m.pOrderUntil = now + 20f;
+            m.pOrder = PlayerOrder.HealPlayer; m.pLeader = p; m.pOrderUntil = now + 20f;
             // The 20 s tag makes CmdEase treat this soldier as under the player's command.
             m.reviveProgress = 0f; m.pTag = 3; m.pTagUntil = now + 20f;
             SayLater(m, Pick(s_pMedicYes), 0.5f);
@@ -159,7 +159,7 @@ namespace TacticalSquads
                 if (mm.rescueTarget != null) continue;
                 // Charging clears any hold, follow or heal order; Busy soldiers are not skipped
                 // here.
-                mm.pOrder = POrder.None;
+                mm.pOrder = PlayerOrder.None;
                 mm.chargeUntil = now + 7f;
                 if (tp != null && !mm.ranged) { mm.helpTarget = tp; mm.helpUntil = now + 6f; mm.nextRetarget = 0f; }
                 mm.releasedUntil = now + 6f;
@@ -181,7 +181,7 @@ namespace TacticalSquads
                 // Any soldier with a running tag counts as under command, whoever tagged him.
                 bool mine = a.pLeader == p || a.overwatchFor == p || a.pTagUntil > now;
                 if (!mine) continue;
-                a.pOrder = POrder.None; a.pLeader = null;
+                a.pOrder = PlayerOrder.None; a.pLeader = null;
                 a.pTag = 0; a.pTagUntil = 0f;
                 if (a.overwatchFor == p) a.overwatchUntil = 0f;
                 Answer(a, s_pEaseYes, n++);
@@ -196,22 +196,22 @@ namespace TacticalSquads
         // =====================================================
         private bool PlayerOrderDecide(Agent a, float now, float dt)
         {
-            if (a.pOrder == POrder.None) return false;
+            if (a.pOrder == PlayerOrder.None) return false;
             Agent leader = a.pLeader;
             if (now >= a.pOrderUntil || leader == null || leader.seen != m_tick || leader.data == null || leader.data.Dead ||
                 leader.api == null || !leader.api.IsPossessed)
             {
                 // The apology is said only when time ran out and the player is still present, not
                 // when the player died or left.
-                if (a.pOrder == POrder.HealPlayer && leader != null && leader.seen == m_tick && now >= a.pOrderUntil)
+                if (a.pOrder == PlayerOrder.HealPlayer && leader != null && leader.seen == m_tick && now >= a.pOrderUntil)
                     SayLater(a, Loc.T("Не добрался, прости!"), 0.3f);
-                a.pOrder = POrder.None; a.pLeader = null;
+                a.pOrder = PlayerOrder.None; a.pLeader = null;
                 return false;
             }
             bool aware = a.data.inRange && a.data.CanSeeTarget;      // something worth shooting at
             switch (a.pOrder)
             {
-                case POrder.Follow:
+                case PlayerOrder.Follow:
                 {
                     // Melee wingmen still peel off to fight someone right at their elbow
                     if (!a.ranged && a.nearestEnemyDist < 3.5f) return false;
@@ -240,7 +240,7 @@ namespace TacticalSquads
                     a.absSpeed = 0f;
                     return true;
                 }
-                case POrder.Hold:
+                case PlayerOrder.Hold:
                 {
                     if (!a.ranged && a.nearestEnemyDist < 3.5f) return false;
                     if (Flat(a.pos, a.pHold) > 1.5f) { SetNav(a, Snap(a.pHold), "hold-pos", 1f); a.ignoreInRange = true; return true; }
@@ -250,7 +250,7 @@ namespace TacticalSquads
                     if (!aware && a.target != null) { Vector3 m = a.target.pos - a.pos; m.y = 0f; if (m.sqrMagnitude > 1e-3f) SetSteer(a, m.normalized, 1f, "hold-pos"); }
                     return true;
                 }
-                case POrder.HealPlayer:
+                case PlayerOrder.HealPlayer:
                 {
                     // an enemy this close comes first
                     if (a.nearestEnemyDist < 3f) return false;
@@ -266,7 +266,7 @@ namespace TacticalSquads
                     a.reviveProgress += dt * (a.isMedic ? 1.25f : 1f);
                     if (a.reviveProgress >= 2f)
                     {
-                        a.reviveProgress = 0f; a.pOrder = POrder.None; a.pLeader = null;
+                        a.reviveProgress = 0f; a.pOrder = PlayerOrder.None; a.pLeader = null;
                         // A second heal order can send another soldier while one is already on the
                         // way, so the limit is checked again at the moment of healing.
                         if (leader.healCount < C.MaxHeals.Value)
@@ -403,7 +403,7 @@ namespace TacticalSquads
             TeamState tm = m_teams[t], en = m_teams[1 - t];
             List<Agent> free = new List<Agent>();
             foreach (Agent a in m_team[t])
-                if (a.active && !a.downed && !(a.api != null && a.api.IsPossessed) && a.pOrder == POrder.None) free.Add(a);
+                if (a.active && !a.downed && !(a.api != null && a.api.IsPossessed) && a.pOrder == PlayerOrder.None) free.Add(a);
             if (free.Count < 4) return;
             List<PatrolGroup> gs = m_patrols[t];
             // ---- groups of 2-3: a seed soldier plus his nearest free mates ----

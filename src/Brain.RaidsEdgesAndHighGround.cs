@@ -55,7 +55,7 @@ namespace TacticalSquads
             // unless at least 2 can go.
             int free = 0;
             foreach (Agent g in m_team[t])
-                if (g.role == Role.Cavalry && g.active && !g.downed && g.sqGroup == 0 && g.pOrder == POrder.None && g.rescueTarget == null && free < 8) free++;
+                if (g.role == Role.Cavalry && g.active && !g.downed && g.sqGroup == 0 && g.pOrder == PlayerOrder.None && g.rescueTarget == null && free < 8) free++;
             if (free < 2) return;
             // enough — peel cavalry off the hold
             free = 0; Agent raider = null;
@@ -63,7 +63,7 @@ namespace TacticalSquads
             // the first pass counted. The rider with the highest courage among them becomes the
             // speaker, and on a tie the first one is kept.
             foreach (Agent g in m_team[t])
-                if (g.role == Role.Cavalry && g.active && !g.downed && g.sqGroup == 0 && g.pOrder == POrder.None && g.rescueTarget == null && free < 8)
+                if (g.role == Role.Cavalry && g.active && !g.downed && g.sqGroup == 0 && g.pOrder == PlayerOrder.None && g.rescueTarget == null && free < 8)
                 {
                     g.sqGroup = 3; free++;
                     if (raider == null || g.courage > raider.courage) raider = g;   // bold one talks
@@ -183,7 +183,7 @@ namespace TacticalSquads
                 // s.
                 int talked = 0;
                 foreach (Agent a in m_team[t])
-                    if (a.pOrder != POrder.Follow && C.Comms.Value && talked < 2 && a != main(tm) && UnityEngine.Random.value < 0.5f)
+                    if (a.pOrder != PlayerOrder.Follow && C.Comms.Value && talked < 2 && a != main(tm) && UnityEngine.Random.value < 0.5f)
                     { SayLater(a, Pick(s_hedgeAck), 0.8f + talked * 0.6f); talked++; }
             }
             else if (tm.hedgehog)

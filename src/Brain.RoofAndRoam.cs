@@ -32,7 +32,7 @@ namespace TacticalSquads
             if (!C.RoofShooters.Value || !a.ranged || a.data == null || m_mask == 0)
             { a.roofGo = false; return false; }
             // possessed, riders, medics, ordered or otherwise busy agents don't climb
-            if ((a.api != null && a.api.IsPossessed) || a.isRider || a.isMedic || a.pOrder != POrder.None || now < a.holdOrderUntil || a.siege != null || a.fireShooter)
+            if ((a.api != null && a.api.IsPossessed) || a.isRider || a.isMedic || a.pOrder != PlayerOrder.None || now < a.holdOrderUntil || a.siege != null || a.fireShooter)
             { a.roofGo = false; return false; }
             // Close melee pressure, or any enemy nearer than 7 m, overrides all roof behaviour.
             if (a.meleeAttackersClose > 0 || (a.nearestEnemy != null && a.nearestEnemyDist < 7f))
@@ -193,7 +193,7 @@ namespace TacticalSquads
             // Only applies to ranged agents with data.
             if (!C.HoldHighGround.Value || !a.ranged || a.data == null) return false;
             if (a.api != null && a.api.IsPossessed) return false;
-            if (a.pOrder != POrder.None || now < a.holdOrderUntil || a.siege != null || a.isRider) return false;
+            if (a.pOrder != PlayerOrder.None || now < a.holdOrderUntil || a.siege != null || a.isRider) return false;
             if (a.meleeAttackersClose > 0 || (a.nearestEnemy != null && a.nearestEnemyDist < 6f)) return false;
             Agent t = a.target;
             if (t == null || t.team == a.team || t.downed) return false;
@@ -652,7 +652,7 @@ namespace TacticalSquads
         private bool RoamDecide(Agent a, TeamState tm, float now)
         {
             // Possessed, ordered, siege or rider agents never roam.
-            if (!C.Roam.Value || m_mask == 0 || a.siege != null || a.isRider || (a.api != null && a.api.IsPossessed) || a.pOrder != POrder.None)
+            if (!C.Roam.Value || m_mask == 0 || a.siege != null || a.isRider || (a.api != null && a.api.IsPossessed) || a.pOrder != PlayerOrder.None)
             { a.hasRoam = false; return false; }
             // Patrols stay on their route unless search is on and no enemy is known.
             if (a.patrol != null && C.Patrols.Value && (!SearchOn(a.team) || TeamKnowsEnemy(a.team, now))) return false;

@@ -380,7 +380,7 @@ namespace TacticalSquads
             TeamState me = m_teams[t], en = m_teams[1 - t];
             var pool = new List<Agent>();
             foreach (Agent a in m_team[t])
-                if (a.active && !a.downed && (a.api == null || !a.api.IsPossessed) && a.pOrder == POrder.None) pool.Add(a);
+                if (a.active && !a.downed && (a.api == null || !a.api.IsPossessed) && a.pOrder == PlayerOrder.None) pool.Add(a);
             if (pool.Count < 4) return;
             List<PatrolGroup> groups = m_patrols[t];
             while (pool.Count > 0)

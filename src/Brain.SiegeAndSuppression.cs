@@ -186,7 +186,7 @@ namespace TacticalSquads
                 // Drops members not seen this tick, members relinked to another siege, members
                 // with a player order and possessed members; none of these counts as blowing the
                 // ambush.
-                if (a.seen != m_tick || a.siege != st || a.pOrder != POrder.None
+                if (a.seen != m_tick || a.siege != st || a.pOrder != PlayerOrder.None
                     || (a.api && a.api.IsPossessed))
                 { if (a.siege == st) a.siege = null; st.m.RemoveAt(k); continue; }
 
@@ -662,7 +662,7 @@ namespace TacticalSquads
                 {
                     Agent a = ours[k];
                     if (a.ranged || a.downed || !a.active || (a.api && a.api.IsPossessed)
-                        || a.pOrder != POrder.None || a.rescueTarget != null
+                        || a.pOrder != PlayerOrder.None || a.rescueTarget != null
                         || (a.data && a.data.inRange)) continue;
                     if (Flat(a.pos, e.pos) > 30f) continue;
                     if (!Intel(a, e, 15f, out _)) continue;
@@ -724,7 +724,7 @@ namespace TacticalSquads
                     // Melee teammates within 18 that are free charge for min(3, remaining + 1)
                     // seconds. With 1 s of reload left that gives 2; with 2.5 s left it is capped
                     // at 3.
-                    if (!a.ranged && d < 18f && a.pOrder == POrder.None && a.rescueTarget == null
+                    if (!a.ranged && d < 18f && a.pOrder == PlayerOrder.None && a.rescueTarget == null
                         && (!a.data || !a.data.inRange))
                     {
                         a.chargeUntil = now + Mathf.Min(3f, e.reloadUntil - now + 1f);
@@ -896,7 +896,7 @@ namespace TacticalSquads
                     Agent a = ours[bi];
                     if (a == amb || a.downed || !a.active
                         || (a.api && a.api.IsPossessed) || a.scoutFor != null || a.ambushPartner != null
-                        || a.cornerAmbushSince >= 0f || a.isMedic || a.pOrder != POrder.None
+                        || a.cornerAmbushSince >= 0f || a.isMedic || a.pOrder != PlayerOrder.None
                         || a.rescueTarget != null || a.hp01 < 0.6f || a.courage < 0.45f) continue;
                     float d = Flat(a.pos, amb.pos);
                     if (d > 25f) continue;

@@ -584,13 +584,13 @@ namespace TacticalSquads
             int avail = 0;
             Agent leader = null;
             foreach (var c in m_team[t])
-                if (c.role == Role.Cavalry && c.active && !c.downed && c.sqGroup == 0 && c.pOrder == POrder.None
+                if (c.role == Role.Cavalry && c.active && !c.downed && c.sqGroup == 0 && c.pOrder == PlayerOrder.None
                     && c.rescueTarget == null && avail < 8) avail++;
             if (avail < 2) return;   // a raid needs at least two riders
             avail = 0;
             foreach (var c in m_team[t])
             {
-                if (!(c.role == Role.Cavalry && c.active && !c.downed && c.sqGroup == 0 && c.pOrder == POrder.None
+                if (!(c.role == Role.Cavalry && c.active && !c.downed && c.sqGroup == 0 && c.pOrder == PlayerOrder.None
                     && c.rescueTarget == null && avail < 8)) continue;
                 c.sqGroup = 3;
                 avail++;
@@ -699,7 +699,7 @@ namespace TacticalSquads
                 int n = 0;
                 // two of them answer
                 foreach (var o in m_team[t])
-                    if (o.pOrder != POrder.Follow && C.Comms.Value && n < 2 && o != main(tm) && UnityEngine.Random.value < 0.5f)
+                    if (o.pOrder != PlayerOrder.Follow && C.Comms.Value && n < 2 && o != main(tm) && UnityEngine.Random.value < 0.5f)
                     { SayLater(o, Pick(s_hedgeAck), 0.8f + n * 0.6f); n++; }
             }
             else if (tm.hedgehog)

@@ -718,7 +718,7 @@ namespace TacticalSquads
             Agent e = a.nearestEnemy;
             if (now >= a.kiteUntil)
             {
-                if (!C.RangedTactics.Value || !a.ranged || now < a.nextKite || a.pOrder != POrder.None) return false;
+                if (!C.RangedTactics.Value || !a.ranged || now < a.nextKite || a.pOrder != PlayerOrder.None) return false;
                 // Only a melee enemy coming for this shooter (or already within 3 m) counts; two
                 // or more on him are Retreat's business.
                 if (e == null || e.ranged || (e.target != a && a.nearestEnemyDist > 3f) || a.meleeAttackersClose > 1) return false;

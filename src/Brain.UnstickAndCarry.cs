@@ -282,7 +282,7 @@ namespace TacticalSquads
             if (!C.PickupWeapons.Value || !C.WeaponUpgrade.Value) { a.wantUpgrade = null; return false; }
             if (!a.hasOrigWeapon || a.unit == null || Disarmed(a)) { a.wantUpgrade = null; return false; }
             if (a.api != null && a.api.IsPossessed) { a.wantUpgrade = null; return false; }
-            if (a.pOrder != POrder.None || a.sqGroup != 0 || a.rescueTarget != null) { a.wantUpgrade = null; return false; }
+            if (a.pOrder != PlayerOrder.None || a.sqGroup != 0 || a.rescueTarget != null) { a.wantUpgrade = null; return false; }
             if (a.data.inRange) { a.wantUpgrade = null; return false; }   // mid-engagement: stay on the enemy
             if (a.nearestEnemyDist < 7f) { a.wantUpgrade = null; return false; }   // enemy too close for a detour
 

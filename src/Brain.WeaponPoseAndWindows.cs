@@ -525,7 +525,7 @@ namespace TacticalSquads
                 a.winSince = -1f;
                 return false;
             }
-            if ((a.api != null && a.api.IsPossessed) || a.pOrder != POrder.None || now < a.holdOrderUntil
+            if ((a.api != null && a.api.IsPossessed) || a.pOrder != PlayerOrder.None || now < a.holdOrderUntil
                 || a.siege != null || a.isMedic || a.isRider)
             {
                 a.winHas = false;

@@ -204,7 +204,7 @@ namespace TacticalSquads
             // to other logic.
             if (now - a.alarmStart > a.alarmLen) return false;
             if (a.data.inRange && a.data.CanSeeTarget) return false;     // vision is fresher than sound
-            if (a.pOrder != POrder.None) return false;
+            if (a.pOrder != PlayerOrder.None) return false;
             // The turn is computed on the flat plane.
             Vector3 d = a.alarmPos - a.pos; d.y = 0f;
             if (d.sqrMagnitude < 0.25f) return false;                    // already there - vanilla reaction takes over
@@ -388,7 +388,7 @@ namespace TacticalSquads
             // Every early exit zeroes boundUntil, so the next tick that qualifies starts with a
             // fresh rush.
             if (a.api != null && a.api.IsPossessed) { a.boundUntil = 0f; return; }
-            if (a.forceStop || a.absSpeed == 0f || !BoundMode(a.mode) || a.pOrder != POrder.None)
+            if (a.forceStop || a.absSpeed == 0f || !BoundMode(a.mode) || a.pOrder != PlayerOrder.None)
             { a.boundUntil = 0f; return; }
             if (!a.ignoreInRange && a.data != null && a.data.inRange) { a.boundUntil = 0f; return; }
             // Partial steering without a nav destination rules out bounding.

@@ -7,6 +7,6 @@ namespace TacticalSquads
     internal enum Role { Melee, Shield, Ranged, Cavalry, Support };
     internal enum Tactic { Advance, Assault, Anvil, Defend };
     internal enum OrgPhase { FormUp, Advance, Hold, Charge, Brawl };
-    internal enum POrder { None, Follow, Hold, HealPlayer };
+    internal enum PlayerOrder { None, Follow, Hold, HealPlayer };
     internal enum ManPhase { None, Move, Strike };
 }

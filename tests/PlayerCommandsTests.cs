@@ -230,8 +230,8 @@ namespace TacticalSquads.Tests
 
             C.PlayerActions.Value = false;
             PlayerKit.Press(KeyCode.Alpha2);
-            Assert.Equal(POrder.None, a1.pOrder);
-            Assert.Equal(POrder.None, a2.pOrder);
+            Assert.Equal(PlayerOrder.None, a1.pOrder);
+            Assert.Equal(PlayerOrder.None, a2.pOrder);
             C.PlayerActions.Value = true;
 
             // "Follow me!": both take a slot behind the player and walk to it
@@ -242,7 +242,7 @@ namespace TacticalSquads.Tests
             Assert.Contains(Result("За мной!", "идут за тобой", 2), Host.ScreenText());
             foreach (Agent a in new[] { a1, a2 })
             {
-                Assert.Equal(POrder.Follow, a.pOrder);
+                Assert.Equal(PlayerOrder.Follow, a.pOrder);
                 Assert.Same(pa, a.pLeader);
             }
             Assert.NotEqual(a1.pSlot, a2.pSlot);
@@ -257,7 +257,7 @@ namespace TacticalSquads.Tests
 
             // "Hold position!": they stay where they stood while the player walks off
             PlayerKit.Press(KeyCode.Alpha4);
-            Assert.Equal(POrder.Hold, a1.pOrder);
+            Assert.Equal(PlayerOrder.Hold, a1.pOrder);
             Vector3 hold1 = a1.pHold, hold2 = a2.pHold;
             GameHost.PlayerMove(new Vector3(0f, 0f, 1f));
             Host.Run(1.5f);
@@ -270,7 +270,7 @@ namespace TacticalSquads.Tests
             PlayerKit.Press(KeyCode.Alpha7);
             foreach (Agent a in new[] { a1, a2 })
             {
-                Assert.Equal(POrder.None, a.pOrder);
+                Assert.Equal(PlayerOrder.None, a.pOrder);
                 Assert.Null(a.pLeader);
                 Assert.Equal(0, a.pTag);
             }
@@ -304,7 +304,7 @@ namespace TacticalSquads.Tests
             Agent threat = Flat(af.pos, pa.pos) < af.attackRange * 1.15f ? af : an;
             Assert.Same(pa, a2.overwatchFor);
             Assert.Same(threat, a2.overwatchThreat);
-            Assert.Equal(POrder.Follow, a1.pOrder);
+            Assert.Equal(PlayerOrder.Follow, a1.pOrder);
             bool covering = false;      // a dodge may come first
             for (int i = 0; i < 50 && !covering; i++) { Host.Step(); covering = a2.mode == "covering"; }
             Assert.True(covering);
@@ -313,7 +313,7 @@ namespace TacticalSquads.Tests
             Host.Run(0.4f);
             PlayerKit.Press(KeyCode.Alpha6);
             Agent nearest = Flat(an.pos, pa.pos) < Flat(af.pos, pa.pos) ? an : af;
-            Assert.Equal(POrder.None, a1.pOrder);
+            Assert.Equal(PlayerOrder.None, a1.pOrder);
             Assert.Same(nearest, a1.helpTarget);
             Assert.True(a1.chargeUntil > Time.time && a2.chargeUntil > Time.time);
         }
@@ -332,7 +332,7 @@ namespace TacticalSquads.Tests
 
             PlayerKit.Press(KeyCode.Alpha5);
             Assert.Contains(Loc.T("ПРИКАЗ «Медик!» - ты почти здоров, лечить нечего"), Host.ScreenText());
-            Assert.True(a1.pOrder == POrder.None && a2.pOrder == POrder.None);
+            Assert.True(a1.pOrder == PlayerOrder.None && a2.pOrder == PlayerOrder.None);
 
             GameHost.Damage(p, 50f);
             Host.Run(0.7f);
@@ -341,10 +341,10 @@ namespace TacticalSquads.Tests
             // a medic gets 25 m of head start over the others
             float Score(Agent a) => Flat(a.pos, pa.pos) - (a.isMedic ? 25f : 0f);
             Agent medic = Score(a1) <= Score(a2) ? a1 : a2, other = medic == a1 ? a2 : a1;
-            Assert.Equal(POrder.HealPlayer, medic.pOrder);
-            Assert.Equal(POrder.None, other.pOrder);
-            for (int i = 0; i < 40 && medic.pOrder == POrder.HealPlayer; i++) Host.Run(0.2f);
-            Assert.Equal(POrder.None, medic.pOrder);
+            Assert.Equal(PlayerOrder.HealPlayer, medic.pOrder);
+            Assert.Equal(PlayerOrder.None, other.pOrder);
+            for (int i = 0; i < 40 && medic.pOrder == PlayerOrder.HealPlayer; i++) Host.Run(0.2f);
+            Assert.Equal(PlayerOrder.None, medic.pOrder);
             Assert.Equal(1, pa.healCount);
             float share = medic.isMedic ? C.HealAmount.Value : C.PlayerHealAmount.Value;
             Assert.Equal(Mathf.Min(p.data.maxHealth, before + p.data.maxHealth * share), p.data.health, 3);
@@ -365,7 +365,7 @@ namespace TacticalSquads.Tests
             Assert.Equal("follow-me", a1.mode);
             GameHost.Possess(null);
             Host.Run(0.3f);
-            Assert.Equal(POrder.None, a1.pOrder);
+            Assert.Equal(PlayerOrder.None, a1.pOrder);
             Assert.Null(a1.pLeader);
             Assert.NotEqual("follow-me", a1.mode);
         }
