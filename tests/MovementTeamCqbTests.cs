@@ -9,7 +9,7 @@ using Xunit;
 
 namespace TacticalSquads.Tests
 {
-    /// <summary>What the tests of jobs 10-12 share: the plug-in's agents, bubbles and stepping.</summary>
+    /// <summary>What the movement, team and close-quarters tests share: the plug-in's agents, bubbles and stepping.</summary>
     internal static class Jd
     {
         public static Cfg C => TacticalPlugin.C;
@@ -55,7 +55,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 11: team tactics.</summary>
+    /// <summary>Team tactics.</summary>
     public class TeamTacticsTests
     {
         /// <summary>
@@ -269,7 +269,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 10: movement.</summary>
+    /// <summary>Movement.</summary>
     public class MovementTests
     {
         /// <summary>
@@ -531,7 +531,7 @@ namespace TacticalSquads.Tests
             }
         }
     }
-    /// <summary>Job 12: close quarters, fire and the mentor.</summary>
+    /// <summary>Close quarters, fire and the mentor.</summary>
     public class CqbFireMentorTests
     {
         /// <summary>

@@ -45,7 +45,7 @@ namespace TacticalSquads.Tests
                  (AskedLook.ContainsKey(u.api) && Vector3.Angle(AskedLook[u.api], u.api.LookDirection) > 1f))).ToList();
     }
 
-    /// <summary>Job 2: the battle overlay.</summary>
+    /// <summary>The battle overlay.</summary>
     public class OverlayTests
     {
         [Fact]
@@ -129,7 +129,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 3: targeting.</summary>
+    /// <summary>Targeting.</summary>
     public class TargetingTests
     {
         // A melee fighter of team 0 with two enemies side by side: the nearer one healthy, the other one,
@@ -190,7 +190,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 4: navigation.</summary>
+    /// <summary>Navigation.</summary>
     public class NavigationTests
     {
         [Fact]

@@ -31,7 +31,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 13: the possessed unit's interact, drag, heal and bash keys, and the help hints.</summary>
+    /// <summary>The possessed unit's interact, drag, heal and bash keys, and the help hints.</summary>
     public class PlayerTests
     {
         [Fact]
@@ -207,7 +207,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 14: the keys 1 to 7 give nearby AI teammates the player's orders, and they act on them.</summary>
+    /// <summary>The keys 1 to 7 give nearby AI teammates the player's orders, and they act on them.</summary>
     public class CommandTests
     {
         static string Result(string order, string what, int n) =>

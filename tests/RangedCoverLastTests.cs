@@ -35,7 +35,7 @@ namespace TacticalSquads.Tests
         public static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
     }
 
-    /// <summary>Job 5: ranged tactics, high ground and windows.</summary>
+    /// <summary>Ranged tactics, high ground and windows.</summary>
     public class RangedTacticsLastTests
     {
         /// <summary>
@@ -164,7 +164,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 7: cover, crossfire.</summary>
+    /// <summary>Cover, crossfire.</summary>
     public class CoverAlarmLastTests
     {
         /// <summary>

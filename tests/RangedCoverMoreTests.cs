@@ -31,7 +31,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 5: ranged tactics, the parts not covered by RangedTacticsTests.</summary>
+    /// <summary>Ranged tactics, the parts not covered by RangedTacticsTests.</summary>
     public class RangedTacticsMoreTests
     {
         /// <summary>
@@ -219,7 +219,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 7: cover and alarms, the parts not covered by CoverAlarmTests.</summary>
+    /// <summary>Cover and alarms, the parts not covered by CoverAlarmTests.</summary>
     public class CoverAlarmMoreTests
     {
         /// <summary>

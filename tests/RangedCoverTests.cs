@@ -29,7 +29,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 5: ranged tactics (hold fire, corner checks, arc aim).</summary>
+    /// <summary>Ranged tactics (hold fire, corner checks, arc aim).</summary>
     public class RangedTacticsTests
     {
         [Fact]
@@ -75,7 +75,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 7: cover and alarms.</summary>
+    /// <summary>Cover and alarms.</summary>
     public class CoverAlarmTests
     {
         /// <summary>

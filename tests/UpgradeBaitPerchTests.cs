@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TacticalSquads.Tests
 {
-    /// <summary>Job 9: weapon upgrade and carry.</summary>
+    /// <summary>Weapon upgrade and carry.</summary>
     public class UpgradeCarryTests
     {
         /// <summary>
@@ -88,7 +88,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 11: the bait.</summary>
+    /// <summary>The bait.</summary>
     public class BaitTests
     {
         /// <summary>
@@ -141,7 +141,7 @@ namespace TacticalSquads.Tests
         }
     }
 
-    /// <summary>Job 12: the fire shooter's perch, with the game's nav graph.</summary>
+    /// <summary>The fire shooter's perch, with the game's nav graph.</summary>
     public class FirePerchNavTests
     {
         /// <summary>

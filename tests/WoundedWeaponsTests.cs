@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TacticalSquads.Tests
 {
-    /// <summary>Shared set-up for the wounded and weapons jobs: a battle, the plug-in's agent of a unit, stepping until something happens.</summary>
+    /// <summary>Shared set-up for the wounded and weapons tests: a battle, the plug-in's agent of a unit, stepping until something happens.</summary>
     internal static class WW
     {
         public static Agent AgentOf(Harness h, Unit u)
