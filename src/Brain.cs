@@ -319,12 +319,12 @@ namespace TacticalSquads
             a.bashNext = now + C.BashCooldown.Value * UnityEngine.Random.Range(0.9f, 1.1f);
             Vector3 pos = d.mainRig.position;
             // The swing goes toward the target's main rig when one exists, otherwise along airDir.
-            Vector3 dir2 = e != null && e.data != null && e.data.mainRig != null ? e.data.mainRig.position - pos : airDir;
-            dir2.y = 0f;
+            Vector3 swingDir = e != null && e.data != null && e.data.mainRig != null ? e.data.mainRig.position - pos : airDir;
+            swingDir.y = 0f;
             // A zero direction falls back to the character's forward or world forward. It is
             // flattened again because that forward may tilt.
-            if (dir2.sqrMagnitude < 0.0001f) dir2 = d.characterForwardObject != null ? d.characterForwardObject.forward : Vector3.forward;
-            dir2.y = 0f; dir2.Normalize();
+            if (swingDir.sqrMagnitude < 0.0001f) swingDir = d.characterForwardObject != null ? d.characterForwardObject.forward : Vector3.forward;
+            swingDir.y = 0f; swingDir.Normalize();
             HoldingHandler held = a.unit != null ? a.unit.holdingHandler : null;
             Holdable w = held != null ? held.rightObject : null;
             // A weapon swing needs a held weapon with a rigidbody and passes a BashWeaponChance
@@ -334,12 +334,12 @@ namespace TacticalSquads
             Rigidbody fore = d.rightArm != null ? d.rightArm.GetComponent<Rigidbody>() : null;
             // A 7 m/s horizontal velocity change on the hand, half of it on the forearm and a
             // small torso push make the visible swing.
-            Vector3 shove = dir2 * 7f + Vector3.up * (useW ? 1.5f : 0.8f);
+            Vector3 shove = swingDir * 7f + Vector3.up * (useW ? 1.5f : 0.8f);
             if (hand != null) hand.AddForce(shove, ForceMode.VelocityChange);
             if (fore != null) fore.AddForce(shove * 0.5f, ForceMode.VelocityChange);
-            if (useW) w.rig.AddForce(dir2 * 6f + Vector3.up * 1f, ForceMode.VelocityChange);
+            if (useW) w.rig.AddForce(swingDir * 6f + Vector3.up * 1f, ForceMode.VelocityChange);
             Rigidbody torso = d.torso != null ? d.torso.GetComponent<Rigidbody>() : null;
-            if (torso != null) torso.AddForce(dir2 * 1.5f, ForceMode.VelocityChange);
+            if (torso != null) torso.AddForce(swingDir * 1.5f, ForceMode.VelocityChange);
             // The basher cannot fall for at least 0.4 s while these forces act.
             d.cantFallForSeconds = Mathf.Max(d.cantFallForSeconds, 0.4f);
             // With no valid target the call ends after the swing.
@@ -348,14 +348,14 @@ namespace TacticalSquads
             float dmg = C.BashDamage.Value * BashStrength(a)
                       * (useW ? 1f : 0.6f) * UnityEngine.Random.Range(0.85f, 1.15f);
             // Exceptions from TakeDamage are swallowed so the knockback below still applies.
-            try { ((Damagable)e.data.healthHandler).TakeDamage(dmg, dir2, a.unit, default(DamageType)); } catch { }
-            Rigidbody hr = e.data.mainRig;
+            try { ((Damagable)e.data.healthHandler).TakeDamage(dmg, swingDir, a.unit, default(DamageType)); } catch { }
+            Rigidbody targetRig = e.data.mainRig;
             // Force grows with the square root of strength, so strength 1.44 gives ×1.44 damage
             // but only ×1.2 knockback.
             float force = C.BashForce.Value * Mathf.Sqrt(BashStrength(a));
-            if (hr != null) hr.AddForce((dir2 * 3.5f + Vector3.up * 0.8f) * force, ForceMode.VelocityChange);
+            if (targetRig != null) targetRig.AddForce((swingDir * 3.5f + Vector3.up * 0.8f) * force, ForceMode.VelocityChange);
             Rigidbody hd = e.data.head != null ? e.data.head.GetComponent<Rigidbody>() : null;
-            if (hd != null) hd.AddForce((dir2 * 4f + Vector3.up * 1f) * force, ForceMode.VelocityChange);
+            if (hd != null) hd.AddForce((swingDir * 4f + Vector3.up * 1f) * force, ForceMode.VelocityChange);
         }
 
         /// <summary>
@@ -406,8 +406,8 @@ namespace TacticalSquads
                 for (int t = 0; t < 2; t++)
                 {
                     m_enemyShoots[t] = false;
-                    foreach (var a4 in m_team[1 - t])
-                        if (a4.active && !a4.downed && a4.ranged) { m_enemyShoots[t] = true; break; }
+                    foreach (var foe in m_team[1 - t])
+                        if (foe.active && !foe.downed && foe.ranged) { m_enemyShoots[t] = true; break; }
                 }
             }
             if (!m_enemyShoots[a.team]) { a.boundUntil = 0f; return; }
@@ -587,9 +587,9 @@ namespace TacticalSquads
             // order is under 0.75 s old, and returns that agent's nav destination.
             dest = start; float best = 0.7f; bool ok = false;
             float now = Time.time;
-            for (int t = 0; t < m_agents.Count; t++)
+            for (int i = 0; i < m_agents.Count; i++)
             {
-                Agent o = m_agents[t];
+                Agent o = m_agents[i];
                 if (!o.hasNavDest || now - o.orderTime > 0.75f || o.data == null) continue;
                 float d = Flat(start, o.data.groundPosition);
                 if (d >= best) continue;
