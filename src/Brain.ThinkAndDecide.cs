@@ -298,10 +298,10 @@ namespace TacticalSquads
         /// </summary>
         void Relations()
         {
-            float tw = C.SquadRadius.Value, sep = C.SeparationRadius.Value;
+            float squadRad = C.SquadRadius.Value, sep = C.SeparationRadius.Value;
             // Squad linking chains. If A is within SquadRadius of B and B is within it of C, all
             // three join one squad even when A and C are far apart.
-            float tw2 = tw * tw, sep2 = sep * sep;
+            float squadRad2 = squadRad * squadRad, sep2 = sep * sep;
             for (int i = 0; i < m_agents.Count; i++)
             {
                 Agent a = m_agents[i];
@@ -363,7 +363,7 @@ namespace TacticalSquads
                     {
                         // Allies within 5 m (25 squared) count toward alliesNear.
                         if (d2 < 25f) { A.alliesNear++; B.alliesNear++; }
-                        if (d2 < tw2) Union(i, j);
+                        if (d2 < squadRad2) Union(i, j);
                         // Mates close enough to be blast-hurt push each other away.
                         // Only at very close range — at normal squad spacing this
                         // races against attack motion and stalls the whole body.
@@ -627,7 +627,7 @@ namespace TacticalSquads
             TeamState tm = m_teams[a.team];
             // This local means the game reports the unit in range of its target, not that it
             // carries a ranged weapon.
-            bool ranged = a.data.inRange;
+            bool inRange = a.data.inRange;
 
             if (C.Tactics.Value && C.Retreat.Value && Retreat(a, sq, now)) return;
             if (DodgeOrClearLine(a, now)) return;
@@ -696,7 +696,7 @@ namespace TacticalSquads
             if (orderManaged && a.mode == "seek-angle") return;
 
             // A melee unit already in range gets mode "fight" and no steering.
-            if (ranged && !a.ranged) { a.mode = "fight"; return; }
+            if (inRange && !a.ranged) { a.mode = "fight"; return; }
 
             bool charging = now < a.chargeUntil;
             // With tactics disabled every team behaves as Advance.
@@ -719,7 +719,7 @@ namespace TacticalSquads
                 Flank(a, now, tac);
 
             // keep the blob
-            if (!a.ranged && a.sep.sqrMagnitude > 1e-4f && !ranged)
+            if (!a.ranged && a.sep.sqrMagnitude > 1e-4f && !inRange)
             {
                 if (a.steer)
                     a.steerDir = Flatten(a.steerDir + a.sep * 0.5f, a.steerDir);
@@ -770,8 +770,8 @@ namespace TacticalSquads
             // unit holds.
             if (C.Tactics.Value && tm.Holding(now) && !a.ranged)
             {
-                float qa = tm.rangedCount > 0 ? Vector3.Dot(a.pos - tm.rangedCenter, tm.front) : 99f;
-                if (qa > 2.5f) { a.speedMul = 0.06f; a.mode = "hold"; return; }
+                float ahead = tm.rangedCount > 0 ? Vector3.Dot(a.pos - tm.rangedCenter, tm.front) : 99f;
+                if (ahead > 2.5f) { a.speedMul = 0.06f; a.mode = "hold"; return; }
                 a.mode = "screen";
                 return;
             }
