@@ -607,7 +607,7 @@ namespace TacticalSquads
             {
                 // With no spawn accessor, or a weapon that isn't a RangeWeapon, the unit counts as
                 // no blaster.
-                GameObject spawn = (w as RangeWeapon) is RangeWeapon rw && s_objToSpawn != null
+                GameObject spawn = w is RangeWeapon rw && s_objToSpawn != null
                     ? s_objToSpawn(rw) : null;
                 if (spawn != null)
                     blast = spawn.GetComponentInChildren<Explosion>(true) != null;
