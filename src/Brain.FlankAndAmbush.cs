@@ -635,10 +635,10 @@ namespace TacticalSquads
             float bestScore = float.MinValue;
             for (int i = -4; i <= 4; i++)
             {
-                Vector3 ang = Quaternion.AngleAxis(i * 40f, Vector3.up) * front;
+                Vector3 dir = Quaternion.AngleAxis(i * 40f, Vector3.up) * front;
                 foreach (float r in s_scoutRings)
                 {
-                    Vector3 raw = amb.pos + ang * r;
+                    Vector3 raw = amb.pos + dir * r;
                     Vector3 c = Snap(raw);
                     if (Flat(c, raw) > 0.6f) continue;
                     if (Mathf.Abs(c.y - amb.pos.y) > 2f) continue;
@@ -669,7 +669,7 @@ namespace TacticalSquads
         /// </summary>
         private void ScoutReport(Agent a, Agent amb, Vector3 front, float now)
         {
-            int n = 0, cavs = 0, ranged = 0;
+            int n = 0, coming = 0, ranged = 0;
             Vector3 sum = Vector3.zero;
             foreach (Agent o in m_team[1 - a.team])
             {
@@ -687,7 +687,7 @@ namespace TacticalSquads
                     Vector3 toAmb = amb.pos - o.pos; toAmb.y = 0f;
                     // An enemy counts as approaching when its horizontal speed toward the ambusher
                     // exceeds 0.8.
-                    if (toAmb.sqrMagnitude > 0.001f && Vector3.Dot(mv, toAmb.normalized) > 0.8f) cavs++;
+                    if (toAmb.sqrMagnitude > 0.001f && Vector3.Dot(mv, toAmb.normalized) > 0.8f) coming++;
                 }
             }
             if (!C.Comms.Value) return;
@@ -712,7 +712,7 @@ namespace TacticalSquads
                 // The format arguments are {0} direction, {1} distance and {2} count.
                 msg = string.Format(how, where, dist, n);
                 msg = char.ToUpper(msg[0]) + msg.Substring(1);
-                msg += cavs > 0 ? (cavs == n ? Pick(s_scoutAllComing) : Pick(s_scoutSomeComing)) : Pick(s_scoutStill);
+                msg += coming > 0 ? (coming == n ? Pick(s_scoutAllComing) : Pick(s_scoutSomeComing)) : Pick(s_scoutStill);
                 msg += ranged > 0 ? (ranged == 1 ? Pick(s_scoutOneGun) : string.Format(Pick(s_scoutGuns), ranged)) : "";
             }
             Say(a, msg);
