@@ -603,8 +603,7 @@ namespace TacticalSquads
             // The lookout is recomputed once the ambusher has moved more than 3.5 away from it.
             if (a.hasScoutSpot && Flat(a.scoutSpot, amb.pos) > 3.5f) a.hasScoutSpot = false;
             if (!a.hasScoutSpot) { a.scoutSpot = FindLookout(a, amb, threat); a.hasScoutSpot = true; }
-            float dSpot = Flat(a.pos, a.scoutSpot);
-            if (dSpot > 0.8f)
+            if (Flat(a.pos, a.scoutSpot) > 0.8f)
             {
                 GoTo(a, a.scoutSpot, "to-lookout");
                 return true;
