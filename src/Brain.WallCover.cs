@@ -885,46 +885,46 @@ namespace TacticalSquads
                 return;
             }
             int covering = 0;
-            foreach (Agent e in m_team[m.team]) {
+            foreach (Agent mate in m_team[m.team]) {
                 if (covering >= 2) {
                     break;
                 }
-                if (ReferenceEquals(e, sender) || !e.active || e.downed || !e.ranged) {
+                if (ReferenceEquals(mate, sender) || !mate.active || mate.downed || !mate.ranged) {
                     continue;
                 }
-                if (e.mode != null && s_moveModes.Contains(e.mode)) {
+                if (mate.mode != null && s_moveModes.Contains(mate.mode)) {
                     continue;
                 }
                 // Candidates are skipped when moving, rescuing, already on overwatch, out of
                 // earshot, or more than 1.1 times their range from the threat. Reloading shooters
                 // with more than 1.5 s left are also skipped.
-                if (e.rescueTarget != null || now < e.overwatchUntil || !Perceives(e, m, Flat(e.pos, m.pos)) || Flat(e.pos, threat.pos) > e.attackRange * 1.1f) {
+                if (mate.rescueTarget != null || now < mate.overwatchUntil || !Perceives(mate, m, Flat(mate.pos, m.pos)) || Flat(mate.pos, threat.pos) > mate.attackRange * 1.1f) {
                     continue;
                 }
-                Weapon weapon = RangedWeapon(e.data);
+                Weapon weapon = RangedWeapon(mate.data);
                 if (weapon != null && weapon.IsOnCooldown() && weapon.internalCooldown - weapon.internalCounter > 1.5f) {
                     continue;
                 }
                 // Example: discipline 0.6, loyalty 0.5 and the same squad give 0.695. Being busy
                 // with another visible target subtracts 0.25. The shooter accepts when willing
                 // reaches Random.value * 0.8, so 0.8 or more always accepts.
-                float willing = 0.45f * e.discipline + 0.45f * e.loyalty + (e.squad == sender.squad ? 0.2f : 0f)
-                    - (e.data.inRange && e.data.CanSeeTarget && !ReferenceEquals(e.target, threat) ? 0.25f : 0f);
+                float willing = 0.45f * mate.discipline + 0.45f * mate.loyalty + (mate.squad == sender.squad ? 0.2f : 0f)
+                    - (mate.data.inRange && mate.data.CanSeeTarget && !ReferenceEquals(mate.target, threat) ? 0.25f : 0f);
                 if (willing < Random.value * 0.8f) {
                     continue;
                 }
                 // Overwatch and focus last 4 s, and nextRetarget 0 makes the new focus apply at
                 // once.
-                e.overwatchFor = sender;
-                e.overwatchThreat = threat;
-                e.overwatchUntil = now + 4f;
-                e.focusTarget = threat;
-                e.focusUntil = now + 4f;
-                e.nextRetarget = 0f;
+                mate.overwatchFor = sender;
+                mate.overwatchThreat = threat;
+                mate.overwatchUntil = now + 4f;
+                mate.focusTarget = threat;
+                mate.focusUntil = now + 4f;
+                mate.nextRetarget = 0f;
                 // Only the first responder answers aloud.
                 if (covering == 0) {
-                    Say(e, Pick(s_coverYes));
-                    e.nextShout = now + 2.5f;
+                    Say(mate, Pick(s_coverYes));
+                    mate.nextShout = now + 2.5f;
                 }
                 covering++;
             }
