@@ -394,7 +394,7 @@ namespace TacticalSquads
             // The preferred distance is at least 15 metres, or the attack range if larger. With a
             // 30 metre range, cone samples land 15 to 28.5 metres from the threat.
             float want = Mathf.Max(15f, a.attackRange);
-            float best2 = float.MinValue;
+            float bestScore = float.MinValue;
             int samples = 26;
             for (int i = 0; i < samples; i++)
             {
@@ -430,7 +430,7 @@ namespace TacticalSquads
                     if (Flat(o.fsSpot, spot) < 4f) { known = true; break; }
                 }
                 if (known) continue;
-                float clearAbove = 0f;
+                float groundSum = 0f;
                 int n = 0;
                 // Elevation compares the spot with the mean ground height of six points 8 metres
                 // around it. A spot at height 12 with surroundings averaging 7 has elevation 5; if
@@ -439,21 +439,21 @@ namespace TacticalSquads
                 {
                     if (Physics.Raycast(spot + Quaternion.AngleAxis(d * 60f, Vector3.up) * Vector3.forward * 8f + Vector3.up * 40f, Vector3.down, out RaycastHit rh, 100f, m_mask))
                     {
-                        clearAbove += rh.point.y;
+                        groundSum += rh.point.y;
                         n++;
                     }
                 }
-                float elevation = n > 0 ? spot.y - clearAbove / n : 0f;
+                float elevation = n > 0 ? spot.y - groundSum / n : 0f;
                 if (elevation < C.FireHeight.Value) continue;
                 int view = SpotView(spot, threat);
                 if (view < 6) continue;
                 // Height scores 1.2 per metre and view 1.5 per point, and each metre of walk costs
                 // 0.05. Elevation 5, view 8 and 40 metres away give 6 + 12 - 2 = 16.
                 float score = elevation * 1.2f + view * 1.5f - Flat(a.pos, spot) * 0.05f;
-                if (score > best2) { best2 = score; best = snapped; }
+                if (score > bestScore) { bestScore = score; best = snapped; }
             }
             // Returns true only if some sample passed every filter.
-            return best2 > float.MinValue;
+            return bestScore > float.MinValue;
         }
 
         // Enemy with a crowd nearby that this weapon's own radius can reach -> forced attack order on it.
@@ -653,11 +653,9 @@ namespace TacticalSquads
                 // anywhere in the hierarchy, or a child whose name contains shield in any case.
                 if (u.data != null && u.data.maxHealth >= C.ShieldHealth.Value) return true;
                 if (u.GetComponentInChildren<ShieldWobble>(true) != null) return true;
-                Transform[] kids = u.GetComponentsInChildren<Transform>(true);
-                foreach (Transform t in kids)
+                foreach (Transform t in u.GetComponentsInChildren<Transform>(true))
                 {
-                    string n = t.name;
-                    if (n.IndexOf("shield", System.StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                    if (t.name.IndexOf("shield", System.StringComparison.OrdinalIgnoreCase) >= 0) return true;
                 }
             }
             catch { }
