@@ -211,13 +211,13 @@ namespace TacticalSquads
             // 0.675.
             float step = Mathf.Lerp(0.35f, 1f, Mathf.Clamp01((tm.cohesion - 0.3f) / 0.5f)); // строй рассыпан — идём медленнее
             // средняя глубина юнитов со слотом (без кавалерии) относительно якоря
-            float tailDist = 0f; int main_n = 0; int ti = Array.IndexOf(m_teams, tm);
+            float depthSum = 0f; int main_n = 0; int ti = Array.IndexOf(m_teams, tm);
             foreach (var b in m_team[ti])
-                if (b.hasSlot && b.role != Role.Cavalry) { tailDist += Vector3.Dot(b.pos - tm.anchor, tm.facing); main_n++; }
+                if (b.hasSlot && b.role != Role.Cavalry) { depthSum += Vector3.Dot(b.pos - tm.anchor, tm.facing); main_n++; }
             // Depth is the signed distance along the facing, negative behind the anchor. If the
             // average slotted non-cavalry member trails more than rangedDepth + 8 m, the anchor
             // stops and only turns.
-            if (main_n > 0 && tailDist / main_n < -(tm.rangedDepth + 8f)) step = 0f;
+            if (main_n > 0 && depthSum / main_n < -(tm.rangedDepth + 8f)) step = 0f;
             MoveAnchor(tm, goal, now, dt, C.AdvanceSpeed.Value * dt * step);
         }
 
@@ -234,8 +234,7 @@ namespace TacticalSquads
                 tm.bounding = true; tm.movingTeam = 0;
                 tm.lineOff[0] = gap; tm.lineOff[1] = 0f;
                 tm.boundSince = now;
-                var mv = main(tm);
-                Order(tm, mv, Loc.T("Перекатами! Одни идут - другие прикрывают!"), now);
+                Order(tm, main(tm), Loc.T("Перекатами! Одни идут - другие прикрывают!"), now);
                 BoundBarks(t, tm, now);
             }
             MoveAnchor(tm, goal, now, dt, 0f); // якорь только поворачивается к цели (step=0), не продвигается
@@ -269,18 +268,18 @@ namespace TacticalSquads
         void BoundBarks(int t, TeamState tm, float now)
         {
             if (!C.Comms.Value || !C.Chatter.Value) return;
-            Agent g1 = null, g2 = null;
+            Agent moveSpeaker = null, coverSpeaker = null;
             foreach (var a in m_team[t])
             {
                 if (!a.active || a.role == Role.Cavalry) continue;
                 // Each later candidate replaces the current pick with probability 0.3, so the
                 // speaker varies among the group rather than always being the first in the list.
-                if (a.fireteam == tm.movingTeam) { if (g1 == null || UnityEngine.Random.value < 0.3f) g1 = a; }
-                else { if (g2 == null || UnityEngine.Random.value < 0.3f) g2 = a; }
+                if (a.fireteam == tm.movingTeam) { if (moveSpeaker == null || UnityEngine.Random.value < 0.3f) moveSpeaker = a; }
+                else { if (coverSpeaker == null || UnityEngine.Random.value < 0.3f) coverSpeaker = a; }
             }
-            if (g2 != null) Say(g2, Pick(s_overwatch));
+            if (coverSpeaker != null) Say(coverSpeaker, Pick(s_overwatch));
             // The moving group answers 0.6 s after the covering group speaks.
-            if (g1 != null) SayLater(g1, Pick(s_move), 0.6f);
+            if (moveSpeaker != null) SayLater(moveSpeaker, Pick(s_move), 0.6f);
         }
 
         /// <summary>
@@ -293,10 +292,10 @@ namespace TacticalSquads
             if (now >= tm.nextRoute || tm.route.Count < 2)
             {
                 tm.nextRoute = now + 2f;
-                Vector3 gf = goal.data != null ? goal.data.groundPosition : GroundOf(goal.pos);
+                Vector3 goalGround = goal.data != null ? goal.data.groundPosition : GroundOf(goal.pos);
                 // Index 1 skips the route's first node, which is the anchor's own ground position.
                 // If path finding fails, the old route and index are kept.
-                if (ComputePath(GroundOf(tm.anchor), gf, tm.route, false))
+                if (ComputePath(GroundOf(tm.anchor), goalGround, tm.route, false))
                     tm.routeIdx = 1;
             }
 
@@ -460,13 +459,13 @@ namespace TacticalSquads
                 float rsp = Mathf.Clamp(Mathf.Max(halfWidth * 2f, sp) / Mathf.Max(1, Mathf.Min(m_lRanged.Count, W)), 1f, sp * 1.3f);
                 // Shooters start 0.4 of a row gap before the shields' back depth and use rows 0.8
                 // gaps deep, so they tuck close behind the wall.
-                int rr = PlaceRows(m_lRanged, tm, right, off - rowGap * 0.4f, rsp, rowGap * 0.8f, W, out float rwMax);
-                off += rr * rowGap * 0.8f;
+                int rangedRows = PlaceRows(m_lRanged, tm, right, off - rowGap * 0.4f, rsp, rowGap * 0.8f, W, out float rwMax);
+                off += rangedRows * rowGap * 0.8f;
                 if (narrow)
                 {
                     // 3) боевые — третьей линией за стрелками
-                    int rm = PlaceRows(m_lMelee, tm, right, off + 0.4f, sp, rowGap, W, out float meMax);
-                    off += rm * rowGap + 0.4f;
+                    int meleeRows = PlaceRows(m_lMelee, tm, right, off + 0.4f, sp, rowGap, W, out float meMax);
+                    off += meleeRows * rowGap + 0.4f;
                 }
                 else
                 {
@@ -493,8 +492,8 @@ namespace TacticalSquads
                 // melee row with slightly wider spacing.
                 off = PlaceRows(me, tm, right, 0f, sp, rowGap, W, out halfWidth) * rowGap + 0.6f;
                 tm.rangedDepth = off;
-                int rrr = PlaceRows(m_lRanged, tm, right, off, Mathf.Max(sp * 1.15f, 2.2f), rowGap, W, out float rwMax2);
-                off += rrr * rowGap;
+                int rangedRows = PlaceRows(m_lRanged, tm, right, off, Mathf.Max(sp * 1.15f, 2.2f), rowGap, W, out float rwMax2);
+                off += rangedRows * rowGap;
                 halfWidth = Mathf.Max(halfWidth, rwMax2);
             }
             else
@@ -613,11 +612,11 @@ namespace TacticalSquads
                     if (charge) return false;
                     // враг с ближним оружием вплотную, а своего нет — отходим за строй
                     if (a.meleeThreatClose && a.nearestEnemyDist < 3.5f && !HasMelee(a)) { var off = tm.anchor - tm.facing * (tm.rangedDepth + 4f) - a.pos; off.y = 0f; if (off.sqrMagnitude > 1f) { SetNav(a, Snap(a.pos + off), "fall-back", 1f); a.ignoreInRange = true; return true; } }
-                    bool seen = a.data.CanSeeTarget, armed = a.data.inRange;
+                    bool seen = a.data.CanSeeTarget, inRange = a.data.inRange;
                     // Slack for firing from off the slot: 7 m in Hold, 2.5 m when pushing, 4 m
                     // otherwise.
-                    if (armed && seen) { a.blindTime = 0f; float fs = (tm.phase == OrgPhase.Hold) ? 7f : (tm.pushing ? 2.5f : 4f); if (Flat(a.pos, a.slot) < fs) { a.mode = "fire"; return true; } }
-                    else if (armed) a.blindTime += dt;
+                    if (inRange && seen) { a.blindTime = 0f; float fireSlack = (tm.phase == OrgPhase.Hold) ? 7f : (tm.pushing ? 2.5f : 4f); if (Flat(a.pos, a.slot) < fireSlack) { a.mode = "fire"; return true; } }
+                    else if (inRange) a.blindTime += dt;
                     else a.blindTime = 0f;
                     // After 2 s in range but without sight, and within 16 m of the slot, the
                     // shooter is left to find an angle itself. Straying 16 m or more resets that
@@ -739,13 +738,13 @@ namespace TacticalSquads
                     Vector3 cand = g + Vector3.up * 0.9f; // бедро
                     Vector3 candHead = g + Vector3.up * 1.5f; // голова
                     if (Physics.CheckSphere(cand, 0.3f, m_mask)) continue;  // в стене
-                    bool teamHidden = Physics.Linecast(src, cand, m_mask);    // бедро прикрыто
+                    bool hipHidden = Physics.Linecast(src, cand, m_mask);    // бедро прикрыто
                     bool visible = !Physics.Linecast(candHead, src, m_mask); // голова видит врага
                     float score = rad * 0.6f;
                     // A cell where the hip is hidden and the head sees the enemy gets -3, so
                     // example scores are -2.28 at 1.2 m and -1.56 at 2.4 m. These beat an exposed
                     // cell at the slot, which scores 0.
-                    if (teamHidden && visible) score -= 3f; // укрытие и обзор — лучшая клетка
+                    if (hipHidden && visible) score -= 3f; // укрытие и обзор — лучшая клетка
                     else if (!visible) score += 2.5f; // цели не видно — хуже
                     if (score < bestScore) { bestScore = score; best = cand; }
                 }
@@ -764,9 +763,9 @@ namespace TacticalSquads
             // Each angle in s_slideAngles is tried in order. The first rotated direction with no
             // obstacle within 1.4 m is used, and if every one is blocked the original direction is
             // kept.
-            foreach (var step in s_slideAngles)
+            foreach (var angle in s_slideAngles)
             {
-                var v = Quaternion.AngleAxis(step, Vector3.up) * dir;
+                var v = Quaternion.AngleAxis(angle, Vector3.up) * dir;
                 if (!Physics.Raycast(pos, v, 1.4f, m_mask)) return v;
             }
             return dir;
