@@ -183,17 +183,17 @@ namespace TacticalSquads
                     if (PerchTaken(a, pt)) continue;
                     float edge = EdgeDist(pt);
                     if (edge < 0.9f) continue;
-                    // sh and tr are a high and a low probe point above the spot. exposed means the
-                    // low ray toward the threat hits something within 1.6 m but the high ray does
-                    // not, like a parapet; behindCover means the high ray is blocked too.
-                    Vector3 sh = pt + Vector3.up * 1.4f, tr = pt + Vector3.up * 0.6f;
+                    // highProbe and lowProbe are a high and a low probe point above the spot. parapet means
+                    // the low ray toward the threat hits something within 1.6 m but the high ray does not,
+                    // like a parapet; behindCover means the high ray is blocked too.
+                    Vector3 highProbe = pt + Vector3.up * 1.4f, lowProbe = pt + Vector3.up * 0.6f;
                     Vector3 toT = threat - pt; toT.y = 0f;
                     Vector3 toward = toT.sqrMagnitude > 1e-3f ? toT.normalized : dir;
                     int cover = 0;
                     for (int j = 0; j < 8; j++)
-                        if (Physics.Raycast(tr, Quaternion.AngleAxis(j * 45f, Vector3.up) * Vector3.forward, 1.3f, m_mask)) cover++;
-                    bool exposed = Physics.Raycast(tr, toward, 1.6f, m_mask) && !Physics.Raycast(sh, toward, 1.6f, m_mask);
-                    bool behindCover = Physics.Raycast(sh, toward, 1.6f, m_mask);
+                        if (Physics.Raycast(lowProbe, Quaternion.AngleAxis(j * 45f, Vector3.up) * Vector3.forward, 1.3f, m_mask)) cover++;
+                    bool parapet = Physics.Raycast(lowProbe, toward, 1.6f, m_mask) && !Physics.Raycast(highProbe, toward, 1.6f, m_mask);
+                    bool behindCover = Physics.Raycast(highProbe, toward, 1.6f, m_mask);
                     // The base score rewards edge distance up to 2.7 m and up to three blocked
                     // directions out of the eight short rays, and slightly prefers nearer rings. A
                     // spot on a 4 m ring with edge 3 (capped to 2.7) and cover 2 scores 3.24 + 1.8
@@ -204,14 +204,14 @@ namespace TacticalSquads
                         // Ranged soldiers lose 6 if the line to the threat is blocked, gain 3 for
                         // a parapet, and lose 3 if the spot lies beyond 95% of their attack range
                         // from their target.
-                        if (Physics.Linecast(sh, threat + Vector3.up * 0.8f, m_mask)) sc -= 6f;
-                        if (exposed) sc += 3f;
+                        if (Physics.Linecast(highProbe, threat + Vector3.up * 0.8f, m_mask)) sc -= 6f;
+                        if (parapet) sc += 3f;
                         if (a.target != null && Flat(pt, a.target.pos) > a.attackRange * 0.95f) sc -= 3f;
                     }
                     else
                     {
                         if (behindCover) sc += 1.5f;
-                        else if (exposed) sc += 1f;
+                        else if (parapet) sc += 1f;
                     }
                     // штраф за каждого союзника, стоящего рядом с местом
                     List<Agent> lst = m_team[a.team];
@@ -565,27 +565,27 @@ namespace TacticalSquads
                 s.pos = e.pos; s.look = Vector3.zero; s.at = now; s.by = a;
                 return true;
             }
-            Sighting pm;
-            if (!m_intel[a.team].TryGetValue(e, out pm)) return false;
+            Sighting rec;
+            if (!m_intel[a.team].TryGetValue(e, out rec)) return false;
             // свежая непроверенная запись: своя берётся всегда, чужая - только если
             // видевший жив и стоит рядом (при включённой связи)
-            if (now - pm.at <= maxAge && pm.by != null && !CheckedSpot(a, pm.pos, pm.at))
+            if (now - rec.at <= maxAge && rec.by != null && !CheckedSpot(a, rec.pos, rec.at))
             {
-                if (pm.by == a) { s = pm; return true; }
+                if (rec.by == a) { s = rec; return true; }
                 // The spotter must stand within 3 m when his scoutFor is set, and within 4 m
                 // otherwise.
-                if (C.Comms.Value && pm.by.active && !pm.by.downed
-                    && Flat(pm.by.pos, a.pos) < (pm.by.scoutFor != null ? 3f : 4f)) { s = pm; return true; }
+                if (C.Comms.Value && rec.by.active && !rec.by.downed
+                    && Flat(rec.by.pos, a.pos) < (rec.by.scoutFor != null ? 3f : 4f)) { s = rec; return true; }
             }
             // выстрелы сверху (выше 2.5 м) слышно только до 22.5 м
-            float heardCap = C.HardToSpotAbove.Value && pm.heardPos.y - a.pos.y > 2.5f
+            float heardCap = C.HardToSpotAbove.Value && rec.heardPos.y - a.pos.y > 2.5f
                 ? HighSpotCap : HearShot;
-            if (now - pm.heardAt <= maxAge && Flat(pm.heardPos, a.pos) < heardCap
-                && !CheckedSpot(a, pm.heardPos, pm.heardAt))
+            if (now - rec.heardAt <= maxAge && Flat(rec.heardPos, a.pos) < heardCap
+                && !CheckedSpot(a, rec.heardPos, rec.heardAt))
             {
                 // Heard results carry a zero look and a null by.
                 s = m_tmpSight;
-                s.pos = pm.heardPos; s.look = Vector3.zero; s.at = pm.heardAt; s.by = null;
+                s.pos = rec.heardPos; s.look = Vector3.zero; s.at = rec.heardAt; s.by = null;
                 return true;
             }
             return false;
@@ -666,9 +666,9 @@ namespace TacticalSquads
                 int fs = UnityEngine.Random.value < 0.5f ? 1 : -1;
                 if (m_mask != 0)
                 {
-                    bool a = Physics.Raycast(tm.anchor, right, sp + 10f, m_mask);
-                    bool b = Physics.Raycast(tm.anchor, -right, sp + 10f, m_mask);
-                    if (a && !b) fs = 1; else if (b && !a) fs = -1;
+                    bool wallRight = Physics.Raycast(tm.anchor, right, sp + 10f, m_mask);
+                    bool wallLeft = Physics.Raycast(tm.anchor, -right, sp + 10f, m_mask);
+                    if (wallRight && !wallLeft) fs = 1; else if (wallLeft && !wallRight) fs = -1;
                 }
                 tm.feintSide = fs;
                 // Candidates are sorted by their offset along right times fs, so the last ones
