@@ -183,9 +183,9 @@ namespace TacticalSquads
                     if (PerchTaken(a, pt)) continue;
                     float edge = EdgeDist(pt);
                     if (edge < 0.9f) continue;
-                    // highProbe and lowProbe are a high and a low probe point above the spot. parapet means
-                    // the low ray toward the threat hits something within 1.6 m but the high ray does not,
-                    // like a parapet; behindCover means the high ray is blocked too.
+                    // highProbe and lowProbe are a high and a low probe point above the spot. parapet
+                    // means the low ray toward the threat hits something within 1.6 m but the high ray
+                    // does not, like a parapet; behindCover means the high ray is blocked too.
                     Vector3 highProbe = pt + Vector3.up * 1.4f, lowProbe = pt + Vector3.up * 0.6f;
                     Vector3 toT = threat - pt; toT.y = 0f;
                     Vector3 toward = toT.sqrMagnitude > 1e-3f ? toT.normalized : dir;
