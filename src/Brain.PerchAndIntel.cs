@@ -310,7 +310,7 @@ namespace TacticalSquads
             for (int i = 0; i < n; i++)
             {
                 if (now - m_shotAt[i] > window) continue;
-                if (Flat(m_shotPos[i], a.pos) < 45f) return true;
+                if (Flat(m_shotPos[i], a.pos) < HearShot) return true;
             }
             return false;
         }
@@ -378,7 +378,7 @@ namespace TacticalSquads
             if (a.chkPos.Count >= 8) { a.chkPos.RemoveAt(0); a.chkAt.RemoveAt(0); }
             a.chkPos.Add(p); a.chkAt.Add(now);
             // проверили место свежего контакта - контакт сбрасываем
-            if (now - a.ctAt < 45f && Flat(a.ctPos, p) < 10f)
+            if (now - a.ctAt < HearShot && Flat(a.ctPos, p) < 10f)
             {
                 a.ctAt = -999f; a.roamContact = 0; a.ctRelayAt = 0f;
             }
