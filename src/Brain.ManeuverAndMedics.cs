@@ -49,13 +49,13 @@ namespace TacticalSquads
                     // View-cone test from the dot of the watcher's forward with the direction to
                     // the sneaker: past 10 it needs dot > 0.35 (about ±70°), inside 10 nearly
                     // all-round (dot > -0.1), and at a distance near zero it always counts.
-                    bool side = (d > 0.01f ? Vector3.Dot(r.fwd, to / d) : 1f) > (d < 10f ? -0.1f : 0.35f);
+                    bool inView = (d > 0.01f ? Vector3.Dot(r.fwd, to / d) : 1f) > (d < 10f ? -0.1f : 0.35f);
                     bool prox = d < notice;
-                    if (!side && !prox) continue;
+                    if (!inView && !prox) continue;
                     bool los = HasLos(r.pos, s.pos);
                     // A sighting with line of sight ends both loops at once, while a proximity hit
                     // is only remembered so a later pair can still upgrade it to a sighting.
-                    if (side && los) { seen = r; seenUnit = s; bySight = true; break; }
+                    if (inView && los) { seen = r; seenUnit = s; bySight = true; break; }
                     // Proximity needs line of sight unless the sneaker is inside 60% of the
                     // noticing radius, so footsteps are heard through cover only at short range.
                     if (prox && (los || d < notice * 0.6f)) { seen = r; seenUnit = s; }
@@ -287,13 +287,13 @@ namespace TacticalSquads
                 if (a.unit == null || a.unit.holdingHandler == null || a.isRider || a.data.maxHealth > 2500f)
                     continue; // riders and beasts make no sense on the ground
                 // A badly hurt unit with no comrade within rescue range doesn't go down.
-                bool crowded = false;
+                bool comradeNear = false;
                 foreach (Agent o in m_team[a.team])
                     if (o != a && o.active && !o.downed && Flat(o.pos, a.pos) < C.RescueRadius.Value)
-                    { crowded = true; break; }
+                    { comradeNear = true; break; }
                 // A serious wound (below HelpThreshold) goes down only with a living comrade
                 // within RescueRadius, and a light wound may go down regardless.
-                if (a.hp01 < C.HelpThreshold.Value && !crowded) continue;
+                if (a.hp01 < C.HelpThreshold.Value && !comradeNear) continue;
                 // Chance to go down instead of dying on his feet (dice once per wound)
                 if (UnityEngine.Random.value > C.DownChance.Value) continue;
                 // Reached only when a random roll is at or under DownChance.
@@ -475,32 +475,32 @@ namespace TacticalSquads
         /// A medic is free only when active, standing, idle, off cooldown, not ordered to heal the
         /// player and with the nearest enemy more than 4 away.
         /// </summary>
-        static bool MedicFree(Agent l, float now)
+        static bool MedicFree(Agent medic, float now)
         {
-            return l.isMedic && l.active && !l.downed && l.rescueTarget == null && now >= l.rescueCooldown
-                && l.pOrder != PlayerOrder.HealPlayer
-                && !(l.meleeAttackersClose > 0 && l.nearestEnemyDist < 3f) && l.nearestEnemyDist > 4f;
+            return medic.isMedic && medic.active && !medic.downed && medic.rescueTarget == null && now >= medic.rescueCooldown
+                && medic.pOrder != PlayerOrder.HealPlayer
+                && !(medic.meleeAttackersClose > 0 && medic.nearestEnemyDist < 3f) && medic.nearestEnemyDist > 4f;
         }
 
         /// <summary>Nobody nearby took the job — send the closest free medic
         /// within a wider radius.</summary>
         void MedicSeek(Agent w, Vector3 body, float now)
         {
-            // Search radius is 2.2 × RescueRadius, and mb shrinks to each better distance so the
+            // Search radius is 2.2 × RescueRadius, and bestD shrinks to each better distance so the
             // closest free medic wins.
-            Agent most = null; float mb = C.RescueRadius.Value * 2.2f;
+            Agent nearest = null; float bestD = C.RescueRadius.Value * 2.2f;
             foreach (Agent f in m_team[w.team])
             {
                 if (!MedicFree(f, now)) continue;
                 float d = Flat(f.pos, body);
-                if (d >= mb) continue;
-                mb = d; most = f;
+                if (d >= bestD) continue;
+                bestD = d; nearest = f;
             }
-            if (most == null) return;
-            most.rescueTarget = w; most.reviveProgress = 0f; most.dragging = false;
-            w.rescuer = most;
-            if (C.Comms.Value && now >= most.nextShout)
-            { Say(most, Pick(s_medicComing)); most.nextShout = now + 3f; }
+            if (nearest == null) return;
+            nearest.rescueTarget = w; nearest.reviveProgress = 0f; nearest.dragging = false;
+            w.rescuer = nearest;
+            if (C.Comms.Value && now >= nearest.nextShout)
+            { Say(nearest, Pick(s_medicComing)); nearest.nextShout = now + 3f; }
         }
 
         /// <summary>Medic occupation: while safe, top up badly hurt allies with a bandage.</summary>
@@ -617,16 +617,16 @@ namespace TacticalSquads
             float reach = Mathf.Max(C.HearRadius.Value * 1.8f, 30f);
             Agent best = null;
             float bd = float.MaxValue;
-            foreach (Agent l in m_team[m.team])
+            foreach (Agent medic in m_team[m.team])
             {
-                if (!l.isMedic || l.active == false || l.downed) continue;
-                if (l.rescueTarget != null || now < l.rescueCooldown) continue;
-                if (l.meleeAttackersClose > 0 || l.nearestEnemyDist < 5f) continue;
-                float d = Flat(l.pos, m.pos);
+                if (!medic.isMedic || medic.active == false || medic.downed) continue;
+                if (medic.rescueTarget != null || now < medic.rescueCooldown) continue;
+                if (medic.meleeAttackersClose > 0 || medic.nearestEnemyDist < 5f) continue;
+                float d = Flat(medic.pos, m.pos);
                 // A medic must be within both max(1.8 × HearRadius, 30) and 1.6 × RescueRadius of
                 // where the call was made, and the nearest such medic answers.
                 if (d > reach || d > C.RescueRadius.Value * 1.6f) continue;
-                if (d < bd) { bd = d; best = l; }
+                if (d < bd) { bd = d; best = medic; }
             }
             if (best != null)
             {
