@@ -148,8 +148,8 @@ namespace TacticalSquads
             for (int i = 0; i < dirs; i++)
             {
                 // Twelve headings, 30° apart, all the way round.
-                float a = i * Mathf.PI * 2f / dirs;
-                Vector3 dir = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
+                float ang = i * Mathf.PI * 2f / dirs;
+                Vector3 dir = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
                 // A dot below -0.2 means more than about 101° from the flee direction.
                 if (Vector3.Dot(dir, away) < -0.2f) continue; // never go straight under fire
                 foreach (float dist in far ? s_safeFar : s_safeNear)
@@ -278,11 +278,11 @@ namespace TacticalSquads
             awayD = awayD.sqrMagnitude > 0.001f ? awayD.normalized : -r.fwd;
             Vector3 anchor = rp + awayD * 0.7f; anchor.y = rp.y - 0.1f; // low, just behind
 
-            Vector3 e = anchor - body.position;
+            Vector3 toAnchor = anchor - body.position;
             // A spring toward the anchor plus damping toward the rescuer's horizontal velocity,
             // capped at 220 per unit of power. A victim lying still 1 away from the anchor, with a
             // still rescuer, gets 90 at power 1.
-            Vector3 force = e * (90f * power) + (rv - body.velocity) * (10f * power);
+            Vector3 force = toAnchor * (90f * power) + (rv - body.velocity) * (10f * power);
             force = Vector3.ClampMagnitude(force, 220f * power);
             body.AddForce(force, ForceMode.Acceleration);
 
@@ -291,7 +291,7 @@ namespace TacticalSquads
             // Limbs whose horizontal gap to the anchor exceeds 0.6 get an extra push toward it. At
             // 1.6 away that is min(1.0, 2) * 25 = 25 at power 1, and it is never more than 50 per
             // unit of power.
-            Vector3 lag = e; lag.y = 0f; float lagDist = lag.magnitude;
+            Vector3 lag = toAnchor; lag.y = 0f; float lagDist = lag.magnitude;
             Vector3 lagPush = lagDist > 0.6f ? lag / lagDist * Mathf.Min(lagDist - 0.6f, 2f) * (25f * power) : Vector3.zero;
             foreach (Rigidbody jr in w.bodyRigs)
             {
