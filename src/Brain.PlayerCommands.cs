@@ -161,14 +161,14 @@ namespace TacticalSquads
             // A target standing almost on the shooter gives no usable direction.
             if (to.sqrMagnitude < 0.0001f) return false;
             to.Normalize();
-            Vector3 away = f.pos - a.pos;
-            away.y = 0f;
+            Vector3 toFriend = f.pos - a.pos;
+            toFriend.y = 0f;
             // perp = Cross(up, to). With the target due north (to = 0,0,1), perp points east
             // (1,0,0).
             Vector3 perp = Vector3.Cross(Vector3.up, to);
             // The shooter steps to the side opposite the friend: a friend east of the line sends
             // the shooter west.
-            Vector3 d = Vector3.Dot(perp, away) > 0f ? -perp : perp;
+            Vector3 d = Vector3.Dot(perp, toFriend) > 0f ? -perp : perp;
             // A wall within 1.2 m on that side flips the step.
             if (m_mask != 0 && Physics.Raycast(a.pos, d, 1.2f, m_mask)) d = -d;
             a.clearDir = d;
@@ -283,7 +283,7 @@ namespace TacticalSquads
             float dist = to.magnitude;
             // Targets closer than 1 m are ignored.
             if (dist < 1f) return null;
-            Vector3 fwd = to / dist;
+            Vector3 lineDir = to / dist;
             // The check stops 0.6 m short of the target, so a friend right at the target does not
             // count as blocking.
             float check = dist - 0.6f;
@@ -297,12 +297,12 @@ namespace TacticalSquads
                     // where the body lies.
                     Vector3 fp = (f.downed && f.data != null && f.data.mainRig != null ? f.data.mainRig.position : f.pos) - a.pos;
                     fp.y = 0f;
-                    float along = Vector3.Dot(fp, fwd);
+                    float along = Vector3.Dot(fp, lineDir);
                     // Friends less than 0.3 m ahead or past the check distance are ignored.
                     if (along < 0.3f || along > check) continue;
                     // The lateral tolerance widens with distance: 0.85 m at the shooter and 1.35 m
                     // at 10 m.
-                    if ((fp - fwd * along).magnitude > 0.85f + along * 0.05f) continue; // полшага в сторону - и уже не на линии
+                    if ((fp - lineDir * along).magnitude > 0.85f + along * 0.05f) continue; // полшага в сторону - и уже не на линии
                     // For ranged shooters, friends are skipped when ArcClearance exceeds 0.9
                     // (downed friend) or 1.9 (standing friend).
                     if (a.ranged && ArcClearance(a, along, dist) > (f.downed ? 0.9f : 1.9f))
@@ -334,7 +334,7 @@ namespace TacticalSquads
             if (a.pOrder != PlayerOrder.None || now < a.holdOrderUntil) return;
             string m = a.mode;
             if (m == "drag" || m == "evac" || m == "revive" || m == "dodge") return;
-            bool ranged = a.ranged && a.data.inRange && a.data.CanSeeTarget;
+            bool shooting = a.ranged && a.data.inRange && a.data.CanSeeTarget;
             Agent near = a.nearestEnemy;
             float nd = a.nearestEnemyDist;
             // A melee enemy counts as a threat within 4.5 m of a ranged agent and within 7 m of a
@@ -348,7 +348,7 @@ namespace TacticalSquads
             // A melee agent already in range is also pushed to act.
             bool holdGate = !a.ranged && a.data.inRange;
             if (!threat && !clinch && !holdGate && !cornered) return;
-            if (ranged && !threat && !clinch) return; // стреляет без существенной угрозы
+            if (shooting && !threat && !clinch) return; // стреляет без существенной угрозы
             // All movement overrides are cleared so that the normal AI moves the agent again.
             a.forceStop = false;
             a.absSpeed = -1f; // < 0 - «как обычно»
