@@ -91,9 +91,8 @@ namespace TacticalSquads
                     // discipline 1 gives the full 0.6.
                     if (Random.value > chance * (0.7f + 0.3f * a.discipline)) continue;
                     Vector3 flat = new Vector3(v.x, 0f, v.z);
-                    Vector3 up = Vector3.up;
                     // This is the horizontal perpendicular to the flight direction.
-                    Vector3 right = Vector3.Cross(up, flat).normalized;
+                    Vector3 right = Vector3.Cross(Vector3.up, flat).normalized;
                     Vector3 d = Vector3.Dot(off, right) >= 0f ? right : -right; // в ту сторону, куда снаряд промажет
                     // If a wall lies within 1.5 m on the chosen side, the agent sidesteps the
                     // other way instead.
