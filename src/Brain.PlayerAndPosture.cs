@@ -497,7 +497,7 @@ namespace TacticalSquads
         /// A drag stays valid while the body is downed or dead and its torso (or main rig) is
         /// within 4 m of the player. A revived body therefore ends the drag.
         /// </summary>
-        private bool DragStillValid(Agent p, Vector3 pp)
+        private bool DragStillValid(Agent p, Vector3 playerPos)
         {
             if (m_dragged == null || m_dragged.data == null || m_dragged.data.mainRig == null)
             {
@@ -508,7 +508,7 @@ namespace TacticalSquads
                 return false;
             }
             Vector3 bodyPos = ((m_dragged.torsoRig != null) ? m_dragged.torsoRig.position : m_dragged.data.mainRig.position);
-            return Flat(pp, bodyPos) < 4f;
+            return Flat(playerPos, bodyPos) < 4f;
         }
 
         /// <summary>
