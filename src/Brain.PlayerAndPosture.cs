@@ -675,7 +675,7 @@ namespace TacticalSquads
                     GUI.color = new Color(1f, 1f, 1f, 0.95f);
                     // The hint box is centred horizontally with its top at 68% of the screen
                     // height, padded 24 by 10 pixels around the text.
-                    GUI.Box(new Rect((float)(Screen.width - size.x) * 0.5f, Screen.height * 0.68f, size.x, size.y), content, m_hintStyle);
+                    GUI.Box(new Rect((Screen.width - size.x) * 0.5f, Screen.height * 0.68f, size.x, size.y), content, m_hintStyle);
                     GUI.color = Color.white;
                 }
             }
