@@ -109,8 +109,8 @@ namespace TacticalSquads {
 			Agent near = null; float d = 8f;
 			foreach (var x in tm) {
 				if (x == a) continue;
-				float f = Flat(x.pos, a.pos);
-				if (f < d) { d = f; near = x; }
+				float dist = Flat(x.pos, a.pos);
+				if (dist < d) { d = dist; near = x; }
 			}
 			// The two random rolls are independent. With a partner within 8 m, that gives 25%
 			// triple, 0.75 × 0.6 = 45% pair and 30% solo; without a partner, the line is always
@@ -173,8 +173,8 @@ namespace TacticalSquads {
 				if (!a.hasProneSpot) return false;
 				if (C.Comms.Value && now >= a.nextShout && Random.value < 0.2f) { SayLater(a, Pick(s_proneCover), 1.5f); a.nextShout = now + 5f; }
 			}
-			Vector3 f = threat - a.pos; f.y = 0f;
-			Vector3 fwd = f.sqrMagnitude > 0.001f ? f.normalized : a.fwd;
+			Vector3 toThreat = threat - a.pos; toThreat.y = 0f;
+			Vector3 fwd = toThreat.sqrMagnitude > 0.001f ? toThreat.normalized : a.fwd;
 			if (Flat(a.pos, a.proneSpot) > 0.6f) {
 				GoTo(a, a.proneSpot, "to-prone-cover");
 				return true;
