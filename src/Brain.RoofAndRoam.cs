@@ -43,10 +43,10 @@ namespace TacticalSquads
             UpdateRoofHigh(a, now);
             Agent tg = ThreatAgent(a);
             Sighting visIntel = null;
-            // visIntel is only filled when fresh is true. Otherwise stand becomes float.MaxValue,
+            // visIntel is only filled when fresh is true. Otherwise enemyDist becomes float.MaxValue,
             // so every range test that needs a known position fails.
             bool fresh = tg != null && Intel(a, tg, IntelAge, out visIntel);
-            float stand = fresh ? Flat(visIntel.pos, a.pos) : float.MaxValue;
+            float enemyDist = fresh ? Flat(visIntel.pos, a.pos) : float.MaxValue;
             // need is at least 8 m. With attackRange 20: the perch is given up beyond 26 m,
             // peeking happens within 22 m, and climbing is refused inside 28 m.
             float need = Mathf.Max(8f, a.attackRange);
@@ -61,7 +61,7 @@ namespace TacticalSquads
                 a.roofIdleSince = -1f;
                 // Give up the perch when a known enemy stays out of reach for too long.
                 if (heardFire) a.roofWaitSince = -1f;
-                else if (fresh && stand > need * 1.3f)
+                else if (fresh && enemyDist > need * 1.3f)
                 {
                     // The wait clock starts on the first tick the enemy is beyond 1.3×need.
                     // Hearing gunfire or the enemy coming closer resets it.
@@ -76,7 +76,7 @@ namespace TacticalSquads
                 // From here on the agent counts as holding its perch.
                 a.roofKeep = true;
                 // Known enemy below but out of sight: peek over the edge for a few seconds.
-                if (fresh && stand <= need * 1.1f && visIntel.pos.y < a.pos.y - 1.5f && !a.data.CanSeeTarget && now >= a.roofPeekBan)
+                if (fresh && enemyDist <= need * 1.1f && visIntel.pos.y < a.pos.y - 1.5f && !a.data.CanSeeTarget && now >= a.roofPeekBan)
                 {
                     // A peek needs an enemy at least 1.5 m lower, within 1.1×need, not currently
                     // seen, and no active peek ban. The shout happens only when a peek starts.
@@ -92,19 +92,19 @@ namespace TacticalSquads
                     else
                     {
                         // Horizontal unit direction toward the last known enemy position.
-                        Vector3 pd = visIntel.pos - a.pos; pd.y = 0f; pd.Normalize();
+                        Vector3 peekDir = visIntel.pos - a.pos; peekDir.y = 0f; peekDir.Normalize();
                         // Only creep forward while there is floor ahead; otherwise stand and face.
-                        if (EdgeAlong(a, pd) > 1.3f)
+                        if (EdgeAlong(a, peekDir) > 1.3f)
                         {
                             // Creeps at 0.4 speed only while more than 1.3 m of floor remains
                             // ahead, so the agent stops before the drop.
-                            SetSteer(a, pd, 1f, "roof-peek");
+                            SetSteer(a, peekDir, 1f, "roof-peek");
                             a.absSpeed = 0.4f;
                             return true;
                         }
                         // Near the edge it stops with no nav goal but keeps facing the enemy.
                         a.forceStop = true; a.hasNavDest = false;
-                        SetSteer(a, pd, 1f, "roof-peek"); a.absSpeed = 0f;
+                        SetSteer(a, peekDir, 1f, "roof-peek"); a.absSpeed = 0f;
                         return true;
                     }
                 }
@@ -114,11 +114,11 @@ namespace TacticalSquads
                 {
                     // Facing uses the live target first, then the last sighting, then the agent's
                     // own forward (a.pos + a.fwd − a.pos gives a.fwd).
-                    Vector3 fd = (a.target != null ? a.target.pos : fresh ? visIntel.pos : a.pos + a.fwd) - a.pos;
-                    fd.y = 0f;
+                    Vector3 faceDir = (a.target != null ? a.target.pos : fresh ? visIntel.pos : a.pos + a.fwd) - a.pos;
+                    faceDir.y = 0f;
                     a.forceStop = true; a.hasNavDest = false;
                     // A near-zero offset would normalize badly, so forward is used instead.
-                    SetSteer(a, fd.sqrMagnitude > 0.001f ? fd.normalized : a.fwd, 1f, "roof-fire");
+                    SetSteer(a, faceDir.sqrMagnitude > 0.001f ? faceDir.normalized : a.fwd, 1f, "roof-fire");
                     a.absSpeed = 0f;
                     return true;
                 }
@@ -141,7 +141,7 @@ namespace TacticalSquads
 
             // Not up high - only climb while out of combat.
             if (heardFire || a.data.inRange || now - a.lastShot < 6f
-                || (fresh && stand < need * 1.4f) || (a.nearestEnemy != null && a.nearestEnemyDist < need * 1.4f))
+                || (fresh && enemyDist < need * 1.4f) || (a.nearestEnemy != null && a.nearestEnemyDist < need * 1.4f))
             { a.roofIdleSince = -1f; a.roofGo = false; return false; }
 
             // Patrolling agents and agents in a corner ambush never start a climb.
@@ -169,14 +169,14 @@ namespace TacticalSquads
 
             // at most ~60% of living ranged teammates on a roof at once, so the
             // rest keep watch from the floor.
-            int rc = 0, rh = 0;
+            int rangedMates = 0, upCount = 0;
             // Counts living ranged teammates and those already climbing, up high, or holding an fs
             // spot.
             foreach (Agent x in m_team[a.team]) if (x.ranged && !x.downed && x.data != null && !x.data.Dead)
-                { rc++; if (x.roofGo || x.roofHigh || x.fsHas) rh++; }
+                { rangedMates++; if (x.roofGo || x.roofHigh || x.fsHas) upCount++; }
             // Example: 5 ranged → ceil(3.0) = 3, so with 3 already up, 3+1 > 3 refuses. A team of
             // 1 or 2 is still allowed 2.
-            if (rh + 1 > Mathf.Max(2, Mathf.CeilToInt(rc * 0.6f))) return false;
+            if (upCount + 1 > Mathf.Max(2, Mathf.CeilToInt(rangedMates * 0.6f))) return false;
 
             // Spots are scored against ThreatPoint, so line of sight toward the threat matters.
             if (!FindRoofSpot(a, ThreatPoint(a), out Vector3 pt)) return false;
@@ -306,18 +306,18 @@ namespace TacticalSquads
             if (t == null || t.team == a.team || t.data == null) return;
             float drop = a.pos.y - t.pos.y;
             if (drop < 1.5f) return;
-            Vector3 tf = t.pos - a.pos; tf.y = 0f;
-            float hd = tf.magnitude;
-            if (hd < 0.5f || hd > a.attackRange * 1.2f) return;
+            Vector3 toTarget = t.pos - a.pos; toTarget.y = 0f;
+            float flatDist = toTarget.magnitude;
+            if (flatDist < 0.5f || flatDist > a.attackRange * 1.2f) return;
             // Leans only while in range or during a roof peek.
             if (!a.data.inRange && a.mode != "roof-peek") return;
             // Example: 5 m drop over 5 m → 45° → mag 0.9. Angles under 7.5° give mag below 0.15
             // and are skipped.
-            float ang = Mathf.Atan2(drop, hd) * Mathf.Rad2Deg;
+            float ang = Mathf.Atan2(drop, flatDist) * Mathf.Rad2Deg;
             float mag = Mathf.Clamp01(ang / 50f);
             if (mag < 0.15f) return;
             // Don't lean off a ledge - lean is sticky for 0.4s, easily enough to roll off.
-            float room = EdgeAlong(a, tf / hd);
+            float room = EdgeAlong(a, toTarget / flatDist);
             // fade is 0 at 0.5 m of floor ahead or less and 1 at 1.5 m or more. At room 1.0 it is
             // 0.5.
             float fade = Mathf.Clamp01((room - 0.5f) / 1f);
@@ -325,7 +325,7 @@ namespace TacticalSquads
             // 0.35 of its size.
             if (fade <= 0.05f && room < 0.5f) return;
             // Horizontal lean vector: unit direction × mag × max(0.35, fade).
-            a.roofLeanDir = (tf / hd) * (mag * Mathf.Max(0.35f, fade));
+            a.roofLeanDir = (toTarget / flatDist) * (mag * Mathf.Max(0.35f, fade));
             a.roofLeanUntil = now + 0.4f;
         }
 
@@ -360,9 +360,9 @@ namespace TacticalSquads
                     Vector3 push = -unit * (9f * lean * mag);
                     hip.AddForce(push, ForceMode.Acceleration);
                     // Brake any hip velocity along the lean direction.
-                    float vm = Vector3.Dot(hip.velocity, unit);
+                    float towardSpeed = Vector3.Dot(hip.velocity, unit);
                     // Brakes only when the hip moves toward the lean, in proportion to that speed.
-                    if (vm > 0f) hip.AddForce(-unit * (vm * 10f), ForceMode.Acceleration);
+                    if (towardSpeed > 0f) hip.AddForce(-unit * (towardSpeed * 10f), ForceMode.Acceleration);
                 }
             }
         }
