@@ -253,23 +253,23 @@ namespace TacticalSquads
                     g.m.RemoveAll(x => x == null || !x.active || x.patrol != g);
                     if (g.m.Count == 0) { groups.RemoveAt(gi); continue; }
                     Vector3 sum = Vector3.zero;
-                    int cn = 0;
-                    bool ne = false;
+                    int alive = 0;
+                    bool contact = false;
                     foreach (Agent a in g.m)
                         if (!a.downed)
                         {
-                            sum += a.pos; cn++;
+                            sum += a.pos; alive++;
                             // The group counts as in contact when any standing member has an enemy
                             // within 25 m or reports inRange.
-                            if (a.nearestEnemyDist < 25f || (a.data != null && a.data.inRange)) ne = true;
+                            if (a.nearestEnemyDist < 25f || (a.data != null && a.data.inRange)) contact = true;
                         }
                     // With everyone down, the center follows the first member's body and tactics
                     // are skipped this tick.
-                    if (cn == 0) { g.center = g.m[0].pos; continue; }
-                    g.center = sum / cn;
+                    if (alive == 0) { g.center = g.m[0].pos; continue; }
+                    g.center = sum / alive;
                     if (g.leader == null || g.leader.downed || !g.leader.active || g.leader.patrol != g)
                         g.leader = g.m.Find(x => !x.downed);
-                    if (ne && !g.engaged) { g.engaged = true; g.helping = null; }
+                    if (contact && !g.engaged) { g.engaged = true; g.helping = null; }
 
                     int near = 0;
                     foreach (Agent e in m_team[1 - t])
@@ -278,11 +278,11 @@ namespace TacticalSquads
                     // needSince marks when an engaged group first had at least as many enemies
                     // within 22 m as standing members. It goes back to -1 as soon as that stops,
                     // so the withdraw check in PatrolGroupTactics measures an unbroken stretch.
-                    if (g.engaged && near >= cn && near > 0) { if (g.needSince < 0f) g.needSince = now; }
+                    if (g.engaged && near >= alive && near > 0) { if (g.needSince < 0f) g.needSince = now; }
                     else g.needSince = -1f;
-                    if (g.engaged && near == 0 && !ne) g.engaged = false;
+                    if (g.engaged && near == 0 && !contact) g.engaged = false;
                     {
-                        PatrolGroupTactics(t, g, now, cn);
+                        PatrolGroupTactics(t, g, now, alive);
                     }
                 }
                 groups.RemoveAll(x => x.m.Count == 0);
@@ -536,22 +536,22 @@ namespace TacticalSquads
             }
             else
             {
-                Vector3 ts = goal - lead.pos;
-                ts.y = 0f;
-                ts = ts.sqrMagnitude > 0.001f ? ts.normalized : lead.fwd;
-                Vector3 perp2 = Vector3.Cross(Vector3.up, ts);
+                Vector3 travel = goal - lead.pos;
+                travel.y = 0f;
+                travel = travel.sqrMagnitude > 0.001f ? travel.normalized : lead.fwd;
+                Vector3 perp2 = Vector3.Cross(Vector3.up, travel);
                 int idx = g.m.IndexOf(a);
                 // Followers take a slot 2.5 m behind the leader along the travel direction, to the
                 // right for even indices and to the left for odd ones. Each follows the leader's
                 // position, not the goal.
-                Vector3 slot = lead.pos - ts * 2.5f + perp2 * (idx % 2 == 0 ? 2.2f : -2.2f);
+                Vector3 slot = lead.pos - travel * 2.5f + perp2 * (idx % 2 == 0 ? 2.2f : -2.2f);
                 float d2 = Flat(a.pos, slot);
                 // A follower already within 1 m of its slot steers along the travel direction
                 // instead of re-pathing, as long as the leader is still more than 3 m from the
                 // goal.
                 if (d2 < 1f && Flat(lead.pos, goal) > 3f)
                 {
-                    SetSteer(a, ts, 0.7f, tag);
+                    SetSteer(a, travel, 0.7f, tag);
                     a.absSpeed = 1f;
                 }
                 else SetNav(a, Snap(slot), tag, d2 > 8f ? 1.2f : 1f);
@@ -595,9 +595,9 @@ namespace TacticalSquads
                 foreach (PatrolGroup o in groups)
                 {
                     if (o == g || o.withdrawTo != null) continue;
-                    int am = 0;
-                    foreach (Agent a in o.m) if (!a.downed) am++;
-                    if (am == 0) continue;
+                    int standing = 0;
+                    foreach (Agent a in o.m) if (!a.downed) standing++;
+                    if (standing == 0) continue;
                     float d = Flat(o.center, g.center);
                     if (d < bd) { bd = d; target = o; }
                 }
@@ -741,16 +741,16 @@ namespace TacticalSquads
                     // The trigger radius is 18 m, or 0.6 times a ranged member's attackRange
                     // clamped to 12–30 m, whichever is larger. For example, a 40 m range gives 24
                     // m.
-                    float armed = 18f;
+                    float triggerDist = 18f;
                     foreach (Agent a in g.m)
-                        if (!a.downed && a.ranged) armed = Mathf.Max(armed, Mathf.Clamp(a.attackRange * 0.6f, 12f, 30f));
+                        if (!a.downed && a.ranged) triggerDist = Mathf.Max(triggerDist, Mathf.Clamp(a.attackRange * 0.6f, 12f, 30f));
                     bool near = false;
                     foreach (Agent e in m_team[1 - t])
                         if (e.active && !e.downed)
                         {
                             float d = Flat(e.pos, g.center);
                             if (d < 85f) near = true;
-                            if (d < armed) brk = true;
+                            if (d < triggerDist) brk = true;
                         }
                     foreach (Agent m in g.m)
                         if (m.attackers > 0 || (m.downed && dn > 0)) brk = true;
