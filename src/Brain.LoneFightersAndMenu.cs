@@ -116,20 +116,20 @@ namespace TacticalSquads
             // идёт контратака — держим цель, пока она жива
             if (now < a.counterUntil)
             {
-                Agent cu = a.counterTarget;
+                Agent foe = a.counterTarget;
                 // If the target is gone, downed or dead, the counterattack ends and the call falls
                 // through to the later states.
-                if (cu == null || cu.downed || cu.data == null || cu.data.Dead) { a.counterUntil = 0f; a.counterTarget = null; }
+                if (foe == null || foe.downed || foe.data == null || foe.data.Dead) { a.counterUntil = 0f; a.counterTarget = null; }
                 else
                 {
-                    a.focusTarget = cu;
+                    a.focusTarget = foe;
                     // Keeps focus on the target for at least one more second without cutting short
                     // a longer focus.
                     a.focusUntil = Mathf.Max(a.focusUntil, now + 1f);
                     // Returning false leaves movement to normal combat, which is enough for
                     // shooters and agents already in range.
                     if (a.ranged || a.data.inRange) return false;   // стрелок или уже в зоне — бьёт сам
-                    SetNav(a, cu.pos, "counter-attack", 1f);
+                    SetNav(a, foe.pos, "counter-attack", 1f);
                     return true;
                 }
             }
@@ -146,9 +146,9 @@ namespace TacticalSquads
                 }
                 if (a.data.inRange) return false;
                 // Faces the nearest enemy, or the team's front vector when no enemy is known.
-                Vector3 df = a.nearestEnemy != null ? a.nearestEnemy.pos - a.pos : m_teams[a.team].front;
-                df.y = 0f;
-                SetSteer(a, df.sqrMagnitude > 0.001f ? df.normalized : a.fwd, 1f, "regroup");
+                Vector3 face = a.nearestEnemy != null ? a.nearestEnemy.pos - a.pos : m_teams[a.team].front;
+                face.y = 0f;
+                SetSteer(a, face.sqrMagnitude > 0.001f ? face.normalized : a.fwd, 1f, "regroup");
                 a.absSpeed = 0f;                  // стоять и ждать, лицом к врагу
                 return true;
             }
@@ -360,18 +360,18 @@ namespace TacticalSquads
             s_group.Clear(); s_group.Add(a);
             // Sums positions and health over the agent and non-possessed standing allies within 10
             // units. ctr becomes their mean.
-            Vector3 ctr = a.pos; float stHp = a.hp01;
+            Vector3 ctr = a.pos; float hpSum = a.hp01;
             foreach (Agent o in m_team[a.team])
             {
                 if (o == a || o.downed || o.data == null || Flat(o.pos, a.pos) > 10f) continue;
                 if (o.api != null && o.api.IsPossessed) continue;
-                s_group.Add(o); ctr += o.pos; stHp += o.hp01;
+                s_group.Add(o); ctr += o.pos; hpSum += o.hp01;
             }
             int n = s_group.Count;
             if (n < 2) return false;            // в одиночку не контратакуют
 
             ctr /= n;
-            float avgHp = stHp / n;
+            float avgHp = hpSum / n;
             // A group whose average health is below 0.35 does not counterattack.
             if (avgHp < 0.35f) return false;     // слишком избиты
 
@@ -703,9 +703,9 @@ namespace TacticalSquads
             ConfigFile conf = TacticalPlugin.File;
             // Stops a save on every single set. The finally block restores the flag and saves
             // once, even if the action throws; m_edit is cleared only when it does not throw.
-            bool b = conf.SaveOnConfigSet; conf.SaveOnConfigSet = false;
+            bool saveOnSet = conf.SaveOnConfigSet; conf.SaveOnConfigSet = false;
             try { act(); }
-            finally { conf.SaveOnConfigSet = b; conf.Save(); }
+            finally { conf.SaveOnConfigSet = saveOnSet; conf.Save(); }
             m_edit.Clear();
         }
         private void ApplyPreset(Preset p)
