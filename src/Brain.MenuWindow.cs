@@ -102,7 +102,7 @@ namespace TacticalSquads
             GUILayout.BeginVertical();
             // The clamp stops m_menuTab from indexing past the list if it is larger than the
             // current section count.
-            string section2 = m_sections[Mathf.Clamp(m_menuTab, 0, m_sections.Count - 1)];
+            string shownSection = m_sections[Mathf.Clamp(m_menuTab, 0, m_sections.Count - 1)];
             List<ConfigEntryBase> secEntries = null;
             if (m_search.Length > 0)   // поиск - по всем разделам сразу
             {
@@ -117,10 +117,10 @@ namespace TacticalSquads
                     // These five entries are never listed as search hits; they are reachable only
                     // from their own section pages.
                     if (sk == "10_Wounded/ReviveHealth" || sk == "0_General/ToggleKey" || sk == "0_General/DebugKey" || sk == "5_Comms/BubbleKey" || sk == "12_Player/HelpKey") continue;
-                    string hh; string nm = OptName(e, out hh);
+                    string hint; string nm = OptName(e, out hint);
                     // An entry matches when the query appears in its display name, its hint or its
                     // raw config key.
-                    if (nm.ToLowerInvariant().Contains(q) || hh.ToLowerInvariant().Contains(q) || e.Definition.Key.ToLowerInvariant().Contains(q)) secEntries.Add(e);
+                    if (nm.ToLowerInvariant().Contains(q) || hint.ToLowerInvariant().Contains(q) || e.Definition.Key.ToLowerInvariant().Contains(q)) secEntries.Add(e);
                 }
                 m_menuScroll = GUILayout.BeginScrollView(m_menuScroll);
                 if (secEntries.Count == 0)
@@ -130,7 +130,7 @@ namespace TacticalSquads
                 foreach (var e in secEntries) DrawOption(e, true);
                 GUILayout.EndScrollView();
             }
-            else if (section2 == PresetTab)
+            else if (shownSection == PresetTab)
             {
                 // раздел сам прокручивается: на маленьком окне не помещается
                 GUILayout.Label(Loc.T("Наборы и профили"), m_mTitle);
@@ -141,16 +141,16 @@ namespace TacticalSquads
             else
             {
                 string secTitle;
-                GUILayout.Label(section2 == QuickTab ? Loc.T("Главные переключатели") : (s_secRu.TryGetValue(section2, out secTitle) ? secTitle : section2), m_mTitle);
+                GUILayout.Label(shownSection == QuickTab ? Loc.T("Главные переключатели") : (s_secRu.TryGetValue(shownSection, out secTitle) ? secTitle : shownSection), m_mTitle);
                 m_menuScroll = GUILayout.BeginScrollView(m_menuScroll);
-                if (section2 == QuickTab)
+                if (shownSection == QuickTab)
                 {
                     DrawPresetRow();           // с главной сразу можно включить набор
                     DrawSpectateRow();         // …или посмотреть за бойцом от первого лица
                 }
                 // A section with no entries draws only its title. secEntries then stays null,
                 // which also hides the section reset button below.
-                if (m_bySection.TryGetValue(section2, out secEntries))
+                if (m_bySection.TryGetValue(shownSection, out secEntries))
                     foreach (var e in secEntries) DrawOption(e, false);
                 GUILayout.EndScrollView();
             }
@@ -161,7 +161,7 @@ namespace TacticalSquads
             GUILayout.BeginHorizontal();
             // The section reset is offered only on a real section page, not during a search and
             // not on the quick or presets pages.
-            if (m_search.Length == 0 && section2 != QuickTab && section2 != PresetTab && secEntries != null && GUILayout.Button(new GUIContent(Loc.T("Сбросить раздел"), Loc.T("Вернуть по умолчанию все настройки только этого раздела.")), GUILayout.Height(26)))
+            if (m_search.Length == 0 && shownSection != QuickTab && shownSection != PresetTab && secEntries != null && GUILayout.Button(new GUIContent(Loc.T("Сбросить раздел"), Loc.T("Вернуть по умолчанию все настройки только этого раздела.")), GUILayout.Height(26)))
             {
                 var es = secEntries;
                 // es captures this frame's list for the delegate; every entry in it gets its
