@@ -205,9 +205,9 @@ namespace TacticalSquads
 
             // Squad awareness: witness timer and nearest known threat.
             bool nearAny = false;
-            // inCapped starts as blown, so a blown siege fires at once even when no enemy is
+            // sprung starts as blown, so a blown siege fires at once even when no enemy is
             // inside the trigger radius.
-            bool inDirect = false, inCapped = blown;
+            bool awareInside = false, sprung = blown;
             Agent trig = null;
             float trigD = float.MaxValue;
 
@@ -246,21 +246,21 @@ namespace TacticalSquads
                 // advancing, and the nearest such enemy becomes trig. Any other enemy in the
                 // radius only counts toward the witness timer.
                 if (sd < 8f || committed || (!shotRecent && !advancing))
-                { inCapped = true; if (sd < trigD) { trigD = sd; trig = en; } }
-                else inDirect = true;
+                { sprung = true; if (sd < trigD) { trigD = sd; trig = en; } }
+                else awareInside = true;
             }
 
             // When only aware or advancing enemies are inside, the siege fires after 1 + 3 ×
             // discipline seconds; a discipline of 0.5 waits 2.5 s. The timer resets once none
             // remain.
-            if (!inCapped && inDirect)
+            if (!sprung && awareInside)
             {
                 if (st.seenSince < 0f) st.seenSince = now;
-                if (now - st.seenSince > 1f + 3f * st.leader.discipline) inCapped = true;
+                if (now - st.seenSince > 1f + 3f * st.leader.discipline) sprung = true;
             }
-            else if (!inDirect) st.seenSince = -1f;
+            else if (!awareInside) st.seenSince = -1f;
 
-            if (inCapped && st.phase >= 1) { SiegeFire(st, trig, blown, now); return; }
+            if (sprung && st.phase >= 1) { SiegeFire(st, trig, blown, now); return; }
 
             // The siege ends with a 30 s member cooldown when no enemy is within 90 or SiegeTime
             // has run out.
@@ -418,22 +418,22 @@ namespace TacticalSquads
                 {
                     Vector3 dir = Quaternion.AngleAxis(i * 30f, Vector3.up) * fwd;
                     if (!Ground(st.center + dir * R, out Vector3 raw)) continue;
-                    Vector3 f = Snap(raw);
+                    Vector3 spot = Snap(raw);
                     // Rejects a point when Snap moves it more than 1 from the ground hit or it
                     // lies more than 3 above or below the siege center, and keeps it 2 away from
                     // other members' spots.
-                    if (Flat(f, raw) > 1f) continue;
-                    if (Mathf.Abs(f.y - st.center.y) > 3f) continue;
+                    if (Flat(spot, raw) > 1f) continue;
+                    if (Mathf.Abs(spot.y - st.center.y) > 3f) continue;
 
                     bool dup = false;
                     foreach (Agent o in st.m)
-                        if (o != a && o.hasSiegeSpot && Flat(o.siegeSpot, f) < 2f) { dup = true; break; }
+                        if (o != a && o.hasSiegeSpot && Flat(o.siegeSpot, spot) < 2f) { dup = true; break; }
                     if (dup) continue;
 
                     // Linecast returns true when blocked. The lines run from 0.5 and 1.5 above the
                     // point to 1.2 above the threat.
-                    bool losT = Physics.Linecast(f + Vector3.up * 0.5f, eye, m_mask);
-                    bool shotT = Physics.Linecast(f + Vector3.up * 1.5f, eye, m_mask);
+                    bool lowBlocked = Physics.Linecast(spot + Vector3.up * 0.5f, eye, m_mask);
+                    bool highBlocked = Physics.Linecast(spot + Vector3.up * 1.5f, eye, m_mask);
 
                     float s;
                     if (a.ranged)
@@ -441,29 +441,29 @@ namespace TacticalSquads
                         // Ranged: low blocked with high clear (firing over cover) scores 6, high
                         // blocked scores 3, fully open scores −5, and a point beyond attack range
                         // from the threat loses another 2.
-                        s = (losT && !shotT) ? 6f : shotT ? 3f : -5f;
-                        if (Flat(f, st.threat) > a.attackRange) s -= 2f;
+                        s = (lowBlocked && !highBlocked) ? 6f : highBlocked ? 3f : -5f;
+                        if (Flat(spot, st.threat) > a.attackRange) s -= 2f;
                     }
                     else
                     {
                         // Melee: fully hidden scores 5, low-only cover scores 2, open scores −4,
                         // plus a bonus for points ahead toward the threat. At R 9 straight ahead
                         // the bonus is +1.5; straight behind it is −1.5.
-                        s = shotT ? 5f : losT ? 2f : -4f;
+                        s = highBlocked ? 5f : lowBlocked ? 2f : -4f;
                         s += Vector3.Dot(dir, fwd) * (R / 9f) * 1.5f;
                     }
-                    Vector3 d = f + Vector3.up * 0.6f;
+                    Vector3 rayFrom = spot + Vector3.up * 0.6f;
                     // j steps 0, 2, 4, 6, giving four rays at 90° spacing; any hit within 1.2 adds
                     // 0.5 once.
                     for (int j = 0; j < 8; j += 2)
                     {
-                        if (Physics.Raycast(d, Quaternion.AngleAxis(j * 45f, Vector3.up) * Vector3.forward, 1.2f, m_mask))
+                        if (Physics.Raycast(rayFrom, Quaternion.AngleAxis(j * 45f, Vector3.up) * Vector3.forward, 1.2f, m_mask))
                         { s += 0.5f; break; }
                     }
                     // Costs 0.15 per unit of travel. A ranged point with ideal cover, a wall and 4
                     // units away scores 6 + 0.5 − 0.6 = 5.9.
-                    s -= Flat(a.pos, f) * 0.15f;
-                    if (s > bestS) { bestS = s; best = f; }
+                    s -= Flat(a.pos, spot) * 0.15f;
+                    if (s > bestS) { bestS = s; best = spot; }
                 }
             }
             return best;
@@ -490,9 +490,9 @@ namespace TacticalSquads
 
         private void SmartScan(float now)
         {
-            // The closest-approach test looks ahead rad seconds; a ThinkInterval of 0.1 gives 0.2
+            // The closest-approach test looks ahead lookAhead seconds; a ThinkInterval of 0.1 gives 0.2
             // s.
-            float rad = C.ThinkInterval.Value * 1.5f + 0.05f;
+            float lookAhead = C.ThinkInterval.Value * 1.5f + 0.05f;
             foreach (MoveTransform proj in Patches.Projectiles)
             {
                 if (proj == null || !proj.isActiveAndEnabled) continue;
@@ -520,15 +520,15 @@ namespace TacticalSquads
                     // lastNearMiss stops one projectile from counting twice against the same
                     // agent.
                     if (!a.active || a.downed || a.lastNearMiss == proj) continue;
-                    Vector3 ac = a.pos + Vector3.up;
-                    Vector3 wv = ac - p1;
+                    Vector3 chest = a.pos + Vector3.up;
+                    Vector3 toChest = chest - p1;
                     // Skips agents more than 30 from the projectile (900 squared).
-                    if (wv.sqrMagnitude > 900f) continue;
-                    // tc is the time of closest approach, clamped to 0..rad. A shot at the origin
+                    if (toChest.sqrMagnitude > 900f) continue;
+                    // tc is the time of closest approach, clamped to 0..lookAhead. A shot at the origin
                     // moving 50 along x against a chest at (10, 0, 2) gives tc = 0.2 and a miss
                     // distance of 2, which counts because it is within 3.
-                    float tc = Mathf.Clamp(Vector3.Dot(wv, v) / v2, 0f, rad);
-                    if ((wv - v * tc).sqrMagnitude > 9f) continue;
+                    float tc = Mathf.Clamp(Vector3.Dot(toChest, v) / v2, 0f, lookAhead);
+                    if ((toChest - v * tc).sqrMagnitude > 9f) continue;
                     a.lastNearMiss = proj;
                     if (C.Suppression.Value) a.suppression = Mathf.Min(a.suppression + 1f, 10f);
                     if (C.DangerZones.Value) AddZone(a, m_shotOrigin[proj], now);
@@ -548,10 +548,10 @@ namespace TacticalSquads
             if (!C.Comms.Value) return;
             // Shares the zone with every living teammate within 4 across the whole team list, not
             // only the squad.
-            List<Agent> sq = m_team[a.team];
-            for (int i = 0; i < sq.Count; i++)
+            List<Agent> mates = m_team[a.team];
+            for (int i = 0; i < mates.Count; i++)
             {
-                Agent o = sq[i];
+                Agent o = mates[i];
                 if (o == a || o.downed) continue;
                 if (Flat(o.pos, a.pos) > 4f) continue;
                 AddZoneTo(o, from, now);
