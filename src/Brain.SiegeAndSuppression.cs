@@ -42,7 +42,7 @@ namespace TacticalSquads
 
                 // When the team is holding, any sighted enemy in the band qualifies; otherwise the
                 // enemy must also be moving toward the squad.
-                bool intent = own.Holding(now);
+                bool holding = own.Holding(now);
                 Agent hostile = null; Vector3 threat = Vector3.zero;
                 foreach (Agent en in m_team[1 - t])
                 {
@@ -61,13 +61,13 @@ namespace TacticalSquads
                     // against 0.6. An enemy moving at 2 straight at the squad passes; a sideways
                     // drift of 0.5 does not.
                     bool approach = toSq.sqrMagnitude > 0.001f && Vector3.Dot(vel, toSq.normalized) > 0.6f;
-                    if (approach || intent) { hostile = en; threat = info.pos; break; }
+                    if (approach || holding) { hostile = en; threat = info.pos; break; }
                 }
                 if (hostile == null) continue;
 
                 // Holding scales the chance by 1.6. A SiegeChance of 0.5 becomes 0.8, and any
                 // value of 0.625 or more can never fail, because 0.625 × 1.6 = 1.
-                if (Random.value > C.SiegeChance.Value * (intent ? 1.6f : 1f)) continue;
+                if (Random.value > C.SiegeChance.Value * (holding ? 1.6f : 1f)) continue;
 
                 // Phase 1 means members are moving to their spots, phase 2 means they are waiting,
                 // and phase 0 means the siege has ended. until is the timeout that SiegeUpdate
