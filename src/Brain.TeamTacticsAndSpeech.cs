@@ -272,9 +272,9 @@ namespace TacticalSquads
 
         private void AnnounceTactic(int t, TeamState tm, float now)
         {
-            Agent ack = tm.main != null ? tm.main.leader : null;
+            Agent speaker = tm.main != null ? tm.main.leader : null;
             // A spoken line needs the main squad's leader as speaker and C.Tactics.Value on.
-            if (ack == null || !C.Tactics.Value) return;
+            if (speaker == null || !C.Tactics.Value) return;
             string line;
             switch (tm.tactic)
             {
@@ -283,7 +283,7 @@ namespace TacticalSquads
                 case Tactic.Anvil: line = Loc.T("Стрелки за нами! Держим линию!"); break;
                 default: line = Loc.T("Вперёд, строем!"); break;
             }
-            Order(tm, ack, line, now);
+            Order(tm, speaker, line, now);
         }
 
         // Приказ командира голосом — с антиспамом: между приказами пауза,
@@ -358,9 +358,9 @@ namespace TacticalSquads
                 Agent spk = tm.main != null && tm.main.leader != null && tm.main.leader.seen == m_tick && tm.main.leader.active ? tm.main.leader : null;
                 if (spk == null) foreach (Agent a in m_team[t]) if (a.active) { spk = a; break; }
                 if (spk == null) continue;
-                Agent ack = null; float ad = C.HearRadius.Value;
+                Agent ack = null; float ackDist = C.HearRadius.Value;
                 foreach (Agent a in m_team[t])
-                    if (a != spk && a.active && Flat(a.pos, spk.pos) < ad) { ad = Flat(a.pos, spk.pos); ack = a; }
+                    if (a != spk && a.active && Flat(a.pos, spk.pos) < ackDist) { ackDist = Flat(a.pos, spk.pos); ack = a; }
                 Say(spk, Pick(line)); spk.nextShout = now + 4f;
                 if (ack != null) SayLater(ack, Pick(s_adAck), 1.3f);
             }
@@ -420,7 +420,7 @@ namespace TacticalSquads
             m_delivering.Clear();
 
             // Зов о помощи: зажат в ближнем бою, тяжело ранен или стрелка прижали.
-            float am = C.HearRadius.Value;
+            float hearRadius = C.HearRadius.Value;
             foreach (Agent a in m_agents)
             {
                 if (!a.active || now < a.nextShout) continue;
@@ -490,7 +490,7 @@ namespace TacticalSquads
                     // threatened agent. It must also have the attacker within SightRadius, roughly
                     // in front (dot ≥ −0.1) and in line of sight.
                     if (ReferenceEquals(b, a) || !b.active || now < b.nextShout
-                        || Flat(b.pos, a.pos) > am * 0.75f) continue;
+                        || Flat(b.pos, a.pos) > hearRadius * 0.75f) continue;
                     Vector3 d = att.pos - b.pos; d.y = 0f;
                     float len = d.magnitude;
                     if (len > C.SightRadius.Value || len < 0.01f
@@ -506,13 +506,13 @@ namespace TacticalSquads
 
         private void Deliver(Msg m, float now)
         {
-            float am = C.HearRadius.Value;
+            float hearRadius = C.HearRadius.Value;
             switch (m.type)
             {
                 case MsgType.Help:
-                    // ho counts accepted helpers up to MaxHelpers. bsh lets at most one busy agent
-                    // answer that it cannot come.
-                    int ho = 0; int cap = C.MaxHelpers.Value; bool bsh = false;
+                    // helpers counts accepted helpers up to MaxHelpers. busySaid lets at most one busy
+                    // agent answer that it cannot come.
+                    int helpers = 0; int cap = C.MaxHelpers.Value; bool busySaid = false;
                     foreach (Agent a in m_team[m.team])
                     {
                         if (ReferenceEquals(a, m.sender) || !a.active || !a.enemyTargeting || now < a.retreatUntil) continue;
@@ -533,38 +533,38 @@ namespace TacticalSquads
                                       - dist / Mathf.Max(1f, C.SightRadius.Value) * 0.35f
                                       - (busy ? 0.6f : 0f)
                                       - (1f - a.hp01) * 0.4f;
-                        if (ho < cap && score > UnityEngine.Random.value * 0.9f + 0.1f)
+                        if (helpers < cap && score > UnityEngine.Random.value * 0.9f + 0.1f)
                         {
                             a.helpTarget = m.subject; a.helpUntil = now + 5f; a.nextRetarget = 0f;
-                            ho++;
+                            helpers++;
                             // The first helper always answers aloud. Later helpers answer with a
                             // 35% chance.
-                            if (ho == 1 || UnityEngine.Random.value < 0.35f) Say(a, Pick(s_coming));
+                            if (helpers == 1 || UnityEngine.Random.value < 0.35f) Say(a, Pick(s_coming));
                         }
-                        else if (!bsh && busy && dist < 8f && UnityEngine.Random.value < 0.35f)
+                        else if (!busySaid && busy && dist < 8f && UnityEngine.Random.value < 0.35f)
                         {
-                            bsh = true; SayLater(a, Pick(s_busy), 0.4f);
+                            busySaid = true; SayLater(a, Pick(s_busy), 0.4f);
                         }
                     }
                     // никто не откликнулся — жалуется
-                    if (ho == 0 && C.Chatter.Value && UnityEngine.Random.value < 0.5f) SayLater(m.sender, Pick(s_noHelp), 1.5f);
+                    if (helpers == 0 && C.Chatter.Value && UnityEngine.Random.value < 0.5f) SayLater(m.sender, Pick(s_noHelp), 1.5f);
                     break;
 
                 case MsgType.Reload:
-                    int ho2 = 0;
+                    int covers = 0;
                     foreach (Agent a in m_team[m.team])
                     {
-                        // Up to two ranged teammates cover a reload call. Because ho2 is checked
+                        // Up to two ranged teammates cover a reload call. Because covers is checked
                         // at the top of the loop, the rest are skipped once two have answered.
-                        if (ho2 >= 2 || ReferenceEquals(a, m.sender) || !a.active || !a.ranged) continue;
+                        if (covers >= 2 || ReferenceEquals(a, m.sender) || !a.active || !a.ranged) continue;
                         if (!Perceives(a, m, Flat(a.pos, m.pos))) continue;
                         Weapon w = RangedWeapon(a.data);
                         // An agent whose own ranged weapon still has more than 1 left of
                         // internalCooldown − internalCounter does not cover.
                         if (w != null && w.IsOnCooldown() && w.internalCooldown - w.internalCounter > 1f) continue;
                         a.focusTarget = m.subject; a.focusUntil = now + 4f; a.nextRetarget = 0f;
-                        if (ho2 == 0) SayLater(a, Pick(s_cover), 0.5f);
-                        ho2++;
+                        if (covers == 0) SayLater(a, Pick(s_cover), 0.5f);
+                        covers++;
                     }
                     break;
 
@@ -582,7 +582,7 @@ namespace TacticalSquads
                     break;
 
                 case MsgType.Charge:
-                    int chn = 0;
+                    int cheers = 0;
                     foreach (Agent a in m_team[m.team])
                     {
                         if (ReferenceEquals(a, m.sender) || !a.active || a.squad != m.sender.squad) continue;
@@ -590,7 +590,7 @@ namespace TacticalSquads
                         a.chargeUntil = now + 4f;
                         // At most two squad mates cheer, each with a 20% roll. All who perceive
                         // the call get chargeUntil set.
-                        if (chn < 2 && UnityEngine.Random.value < 0.2f) { chn++; Say(a, Pick(s_cheer)); }
+                        if (cheers < 2 && UnityEngine.Random.value < 0.2f) { cheers++; Say(a, Pick(s_cheer)); }
                     }
                     break;
 
@@ -599,7 +599,7 @@ namespace TacticalSquads
                     // A warning reaches only its recipient, who must still be seen this tick and
                     // within HearRadius of where the warner stood. The recipient must also pass a
                     // roll of 50% to 100%, depending on discipline.
-                    if (r != null && r.seen == m_tick && r.active && Flat(r.pos, m.pos) <= am
+                    if (r != null && r.seen == m_tick && r.active && Flat(r.pos, m.pos) <= hearRadius
                         && UnityEngine.Random.value < 0.5f + 0.5f * r.discipline)
                     {
                         r.helpTarget = m.subject; r.helpUntil = now + 3f; r.nextRetarget = 0f;
