@@ -71,7 +71,7 @@ namespace TacticalSquads
             // The aim point is 0.5 m above the target, and candidates are tested from 1.3 m above
             // their snapped point, so the linecast runs roughly from a shooter's head to the
             // target's body.
-            Vector3 eye = a.target.pos + Vector3.up * 0.5f;
+            Vector3 aim = a.target.pos + Vector3.up * 0.5f;
             Vector3 off = a.target.pos - a.pos; off.y = 0f;
             float d0 = off.magnitude;
             Vector3 outward = d0 > 0.01f ? off / d0 : a.fwd;
@@ -93,7 +93,7 @@ namespace TacticalSquads
                     if (Flat(cand, a.target.pos) > a.attackRange * 0.95f) continue; // дотянуться должен
                     Vector3 s = Snap(cand);
                     if (Flat(s, cand) > 1.2f) continue; // мимо навигации
-                    if (Physics.Linecast(s + Vector3.up * 1.3f, eye, m_mask)) continue; // за укрытием
+                    if (Physics.Linecast(s + Vector3.up * 1.3f, aim, m_mask)) continue; // за укрытием
                     // Score is the ring radius plus a penalty of 6 for landing under 5 m from the
                     // target. Within one ring only the penalty matters, and ties go to the first
                     // angle. On the 2 m ring, spots 4 m and 8 m from the target score 8 and 2.
@@ -302,9 +302,9 @@ namespace TacticalSquads
                 m_specNear = Mathf.Clamp(r * 1.2f + 0.06f, 0.12f, 0.8f);
                 return bb.center;
             }
-            Vector3 ahead = a.data.torso != null ? (h.position - a.data.torso.position).normalized : Vector3.up;
+            Vector3 fromTorso = a.data.torso != null ? (h.position - a.data.torso.position).normalized : Vector3.up;
             m_specNear = 0.3f;
-            return h.position + ahead * 0.15f;
+            return h.position + fromTorso * 0.15f;
         }
 
         // Куда смотреть: на главную цель, если она не вплотную и не дальше 150 м, иначе - вперёд по телу.
@@ -488,29 +488,29 @@ namespace TacticalSquads
                 if (a.stairDir < 0 || now < a.stairCd) continue; // спуск или пауза после неудачного толчка
                 float push = strength * d.muscleControl;
                 if (a.stairFoot != d.isRight) { a.stairFoot = d.isRight; a.stairPush = 0f; }
-                Transform legT = d.isRight ? d.footRight : d.footLeft;
-                Transform uplift = d.isRight ? d.legRight : d.legLeft;
-                Rigidbody leg = legT != null ? legT.GetComponent<Rigidbody>() : null;
-                if (leg != null)
+                Transform footT = d.isRight ? d.footRight : d.footLeft;
+                Transform thighT = d.isRight ? d.legRight : d.legLeft;
+                Rigidbody foot = footT != null ? footT.GetComponent<Rigidbody>() : null;
+                if (foot != null)
                 {
                     // Worked example: with a step top of 1.20 and the foot at 1.05, err is 0.27
                     // and ps 0.9, giving an upward acceleration of (35 + 99) × push.
-                    float stop = a.stairTop + 0.12f;
-                    float err = stop - leg.position.y;   // положительный - нога ниже верха ступени
+                    float footGoalY = a.stairTop + 0.12f;
+                    float err = footGoalY - foot.position.y;   // положительный - нога ниже верха ступени
                     if (err > 0f)
                     {
                         // Stall time builds while the foot rises slower than 0.25 m/s and drains
                         // otherwise; after 0.7 s of stall, pushing stops for 2 s.
-                        if (leg.velocity.y < 0.25f) a.stairPush += Time.fixedDeltaTime;
+                        if (foot.velocity.y < 0.25f) a.stairPush += Time.fixedDeltaTime;
                         else a.stairPush = Mathf.Max(0f, a.stairPush - Time.fixedDeltaTime);
                         if (a.stairPush > 0.7f) { a.stairPush = 0f; a.stairCd = now + 2f; continue; } // нога не поднимается: пауза
                         float ps = Mathf.Clamp01(err / 0.3f);
-                        leg.AddForce((Vector3.up * (35f + 110f * ps) + dir * 8f) * push, ForceMode.Acceleration);
+                        foot.AddForce((Vector3.up * (35f + 110f * ps) + dir * 8f) * push, ForceMode.Acceleration);
                     }
-                    else { a.stairPush = 0f; leg.AddForce(dir * 12f * push, ForceMode.Acceleration); } // нога уже выше: только вперёд
-                    Rigidbody up = uplift != null ? uplift.GetComponent<Rigidbody>() : null;
+                    else { a.stairPush = 0f; foot.AddForce(dir * 12f * push, ForceMode.Acceleration); } // нога уже выше: только вперёд
+                    Rigidbody thigh = thighT != null ? thighT.GetComponent<Rigidbody>() : null;
                     // The thigh is lifted only while the foot is still below the target height.
-                    if (up != null && err > 0f) up.AddForce((Vector3.up * 45f + dir * 6f) * push, ForceMode.Acceleration);
+                    if (thigh != null && err > 0f) thigh.AddForce((Vector3.up * 45f + dir * 6f) * push, ForceMode.Acceleration);
                 }
                 // Hip lift scales with step height: the factor is clamp01(rise / 0.25 + 0.3), so a
                 // 0.1 m rise gives 0.7 and 0.175 m or more gives 1. Descents never reach this
@@ -525,33 +525,33 @@ namespace TacticalSquads
         {
             // Any disabling condition resets spPhase to 0, which ends a running pause at once.
             if (!C.StairPace.Value || !C.StairAssist.Value || a.data == null || a.downed || a.data.hip == null || (a.api != null && a.api.IsPossessed)) { a.spPhase = 0; return; }
-            // raptor, meaning an enemy within StairPaceEnemyRange or damage in the last 2 s,
+            // threat, meaning an enemy within StairPaceEnemyRange or damage in the last 2 s,
             // cancels pausing.
-            bool raptor = (a.nearestEnemy != null && a.nearestEnemyDist < C.StairPaceEnemyRange.Value) || now - a.nfHurtAt < 2f;
-            float hy = a.data.hip.position.y;
+            bool threat = (a.nearestEnemy != null && a.nearestEnemyDist < C.StairPaceEnemyRange.Value) || now - a.nfHurtAt < 2f;
+            float hipY = a.data.hip.position.y;
             if (a.spPhase == 2)   // пауза: стоит, пока не выйдет время или не появится угроза
             {
                 // During a pause, forceStop and a zero speed are set on every call; StairsFixed
                 // keeps the agent from falling in phase 2.
-                if (now < a.spUntil && !raptor) { a.forceStop = true; a.absSpeed = 0f; return; }
-                a.spPhase = 1; a.spStepStart = now; a.spBaseY = hy; a.spSteps = 0;
+                if (now < a.spUntil && !threat) { a.forceStop = true; a.absSpeed = 0f; return; }
+                a.spPhase = 1; a.spStepStart = now; a.spBaseY = hipY; a.spSteps = 0;
                 // stairUntil is extended by 0.6 s so the up-step state lasts until the next probe
                 // after walking resumes.
                 a.stairUntil = Mathf.Max(a.stairUntil, now + 0.6f);
                 return;
             }
-            // drop is true only for an up step seen no more than 0.6 s past stairUntil.
-            bool drop = a.stairDir > 0 && now < a.stairUntil + 0.6f;
+            // climbing is true only for an up step seen no more than 0.6 s past stairUntil.
+            bool climbing = a.stairDir > 0 && now < a.stairUntil + 0.6f;
             bool walk = a.absSpeed != 0f && !a.forceStop && (a.hasNavDest || a.steer);
-            if (!drop || !walk || raptor) { a.spPhase = 0; return; }
+            if (!climbing || !walk || threat) { a.spPhase = 0; return; }
             // The first call only records a base height; counting steps starts on the next call.
-            if (a.spPhase == 0) { a.spPhase = 1; a.spStepStart = now; a.spBaseY = hy; a.spSteps = 0; return; }
+            if (a.spPhase == 0) { a.spPhase = 1; a.spStepStart = now; a.spBaseY = hipY; a.spSteps = 0; return; }
             // Ступенька засчитана, если бедро поднялось на 3/4 её высоты (не меньше 8 см) или прошло 1.2 с.
             float tgt = Mathf.Max(0.08f, a.stairRise * 0.75f);
             // A 0.2 m rise gives a target of 0.15 m, and a 0.05 m rise is floored at 0.08 m.
-            if (hy - a.spBaseY >= tgt || now - a.spStepStart > 1.2f)
+            if (hipY - a.spBaseY >= tgt || now - a.spStepStart > 1.2f)
             {
-                ++a.spSteps; a.spBaseY = hy; a.spStepStart = now;
+                ++a.spSteps; a.spBaseY = hipY; a.spStepStart = now;
                 if (a.spSteps >= C.StairStepsPerPause.Value)
                 {
                     // The pause is StairPauseMs ±10%: 800 ms gives 0.72–0.88 s.
