@@ -28,8 +28,8 @@ namespace TacticalSquads
         {
             // Shooters are counted from the other team's list; 1 - t means teams are indexed 0 and
             // 1.
-            int en_r = 0;
-            foreach (Agent g in m_team[1 - t]) if (g.ranged) en_r++;
+            int enShooters = 0;
+            foreach (Agent g in m_team[1 - t]) if (g.ranged) enShooters++;
             if (tm.raid)
             {
                 // A running raid only counts living group-3 members and then returns, so it never
@@ -37,7 +37,7 @@ namespace TacticalSquads
                 // s have passed, or the team has formed a circle.
                 int alive = 0;
                 foreach (Agent g in m_team[t]) if (g.sqGroup == 3 && !g.downed) alive++;
-                if (alive == 0 || en_r == 0 || now - tm.raidSince > 35f || tm.hedgehog) EndRaid(t, tm, now);
+                if (alive == 0 || enShooters == 0 || now - tm.raidSince > 35f || tm.hedgehog) EndRaid(t, tm, now);
                 return;
             }
             // The 4 s throttle is set before the start conditions are checked, so a failed check
@@ -46,7 +46,7 @@ namespace TacticalSquads
             tm.nextRaid = now + 4f;
             // A raid needs at least 3 enemy shooters making up at least 30% of the enemy
             // (rangedShare). It is not started during a Brawl phase or inside a circle.
-            if (en_r < 3 || en.rangedShare < 0.3f || tm.phase == OrgPhase.Brawl || tm.hedgehog) return;
+            if (enShooters < 3 || en.rangedShare < 0.3f || tm.phase == OrgPhase.Brawl || tm.hedgehog) return;
             // Flat distance between the enemy shooters' centre and the own centre must be 15–130
             // m; at 10 m the fight is already close, and at 150 m the target is too far.
             float rng = Flat(en.rangedCenter, tm.center);
@@ -289,8 +289,8 @@ namespace TacticalSquads
                     // final line is used, from 1 to 6 a kill line plus the count, and above that a
                     // plain kill line.
                     int left = m_team[dead.team].Count + m_downed.Count(d => d.team == dead.team);
-                    string t = left == 0 ? Loc.T("Последний! Чисто!") : left <= 6 ? Pick(s_kill) + Loc.F(" Осталось {0}!", left) : Pick(s_kill);
-                    SayLater(killer, t, 0.3f);
+                    string line = left == 0 ? Loc.T("Последний! Чисто!") : left <= 6 ? Pick(s_kill) + Loc.F(" Осталось {0}!", left) : Pick(s_kill);
+                    SayLater(killer, line, 0.3f);
                     n++;
                 }
                 // A witness speaks with a 55% chance, 0.5 s after the killer's line.
@@ -298,10 +298,10 @@ namespace TacticalSquads
                 {
                     // the witness's nerve picks the line: sad, panicked,
                     // vengeful or a plain man-down call
-                    string t = (C.SadTalk.Value && UnityEngine.Random.value < 0.30f) ? Pick(s_sadWitness)
+                    string line = (C.SadTalk.Value && UnityEngine.Random.value < 0.30f) ? Pick(s_sadWitness)
                              : witness.courage < 0.35f ? Pick(s_panic)
                              : witness.courage > 0.8f ? Pick(s_avenge) : Pick(s_manDown);
-                    SayLater(witness, t, 0.8f);
+                    SayLater(witness, line, 0.8f);
                     n++;
                 }
             }
@@ -350,8 +350,8 @@ namespace TacticalSquads
                         tm.contact = true;
                         Say(spotter, Pick(s_contact));
                         spotter.nextShout = now + 3f;
-                        Agent cc = main(tm);
-                        if (cc != null && cc != spotter) SayLater(cc, Pick(s_contactOrder), 1.0f);
+                        Agent leader = main(tm);
+                        if (leader != null && leader != spotter) SayLater(leader, Pick(s_contactOrder), 1.0f);
                     }
                 }
                 else if (tm.contact && now - tm.lastSeen > 8f) tm.contact = false;
@@ -482,7 +482,7 @@ namespace TacticalSquads
         // True if the floor ahead along `dir` drops past the limit: near
         // probes first, then farther ones out to what speed covers in ~0.6s.
         // `deep` means a hole or a drop well past the limit.
-        private bool EdgeAhead(Agent a, Vector3 dir, float my, float speed, out bool deep)
+        private bool EdgeAhead(Agent a, Vector3 dir, float myGround, float speed, out bool deep)
         {
             deep = false;
             float lim = C.EdgeDrop.Value;
@@ -490,18 +490,18 @@ namespace TacticalSquads
             // the footprint is ~0.44m wide and a single dead-centre ray lets a
             // corner run off the edge.
             Vector3 lat = new Vector3(dir.z, 0f, -dir.x) * 0.22f;
-            bool none = false;
+            bool dropFound = false;
             // Probes closer than 1.1 m use three rays (centre, left and right at 0.22 m), farther
-            // probes use one. Any probe whose drop exceeds the limit sets `none`.
+            // probes use one. Any probe whose drop exceeds the limit sets `dropFound`.
             foreach (float dist in s_edgeNear)
                 for (int i = 0; i < (dist < 1.1f ? 3 : 1); i++)
                 {
                     Vector3 p = a.pos + dir * dist + (i == 1 ? lat : i == 2 ? -lat : Vector3.zero);
                     bool h; float gy = GroundY(p, 1.2f, 10f, out h);
-                    float d = h ? my - gy : 99f;
+                    float d = h ? myGround - gy : 99f;
                     // A drop is deep when no floor is found within 10 m, or when it is more than 3
                     // m past the limit.
-                    if (d > lim) { none = true; if (!h || d > lim + 3f) deep = true; }
+                    if (d > lim) { dropFound = true; if (!h || d > lim + 3f) deep = true; }
                 }
             // A deep drop close by returns at once, without the far probes.
             if (deep) return true;
@@ -512,10 +512,10 @@ namespace TacticalSquads
             for (float dist = 2.2f; dist <= far + 0.01f; dist += 0.6f)
             {
                 bool h; float gy = GroundY(a.pos + dir * dist, 1.2f, 10f, out h);
-                float d = h ? my - gy : 99f;
-                if (d > lim + 0.8f) { none = true; if (!h || d > lim + 3f) deep = true; }
+                float d = h ? myGround - gy : 99f;
+                if (d > lim + 0.8f) { dropFound = true; if (!h || d > lim + 3f) deep = true; }
             }
-            return none;
+            return dropFound;
         }
         // Live per-agent check, runs every tick: moving agents have their
         // heading probed; a drop ahead means trying detour angles toward the
@@ -551,19 +551,19 @@ namespace TacticalSquads
             dir.y = 0f;
             if (dir.sqrMagnitude < 0.001f) return;
             dir.Normalize();
-            bool gh;
+            bool hit;
             // Own floor is sought from 0.3 m above to 4 m below; an agent with no floor under it
             // is not guarded.
-            float my = GroundY(a.pos, 0.3f, 4f, out gh);
-            if (!gh) return;
+            float myGround = GroundY(a.pos, 0.3f, 4f, out hit);
+            if (!hit) return;
             float lim = C.EdgeDrop.Value;
             Rigidbody mr = a.data.mainRig;
             float speed = mr != null ? new Vector2(mr.velocity.x, mr.velocity.z).magnitude : 0f;
-            bool edge = EdgeAhead(a, dir, my, speed, out bool deep);
+            bool edge = EdgeAhead(a, dir, myGround, speed, out bool deep);
             // Nav happily routes along floor edges, and stopping here would
             // just leave the agent wedged at the navmesh border. When the drop
             // is shallow and nav has walkable floor ahead, trust nav.
-            if (edge && !deep && a.hasNavDest && NavWalkable(a.pos + dir * 1.2f, my)) edge = false;
+            if (edge && !deep && a.hasNavDest && NavWalkable(a.pos + dir * 1.2f, myGround)) edge = false;
             if (!edge)
             {
                 // With no edge ahead, a detour found within the last 0.8 s keeps steering the
@@ -580,14 +580,14 @@ namespace TacticalSquads
             foreach (float ra in s_edgeAngles)
             {
                 Vector3 cand = Quaternion.AngleAxis(ra * (a.side > 0 ? 1f : -1f), Vector3.up) * dir;
-                if (!EdgeAhead(a, cand, my, speed, out _) && !Blocked(a.pos, cand, 1.2f)) { alt = cand; break; }
+                if (!EdgeAhead(a, cand, myGround, speed, out _) && !Blocked(a.pos, cand, 1.2f)) { alt = cand; break; }
             }
             if (alt != Vector3.zero)
             {
                 a.edgeDir = alt; a.edgeUntil = now + 0.8f;
                 SetSteer(a, alt, 1f, "edge");
             }
-            else if (DropAhead(a, dir, 0.6f, my) > lim || DropAhead(a, dir, 0.35f, my) > lim)
+            else if (DropAhead(a, dir, 0.6f, myGround) > lim || DropAhead(a, dir, 0.35f, myGround) > lim)
             { SetSteer(a, -dir, 1f, "edge-back"); a.absSpeed = 0.5f; a.edgeUntil = 0f; }   // stepped off: back off the way you came
             else { SetSteer(a, dir, 1f, "edge-stop"); a.absSpeed = 0f; a.edgeUntil = 0f; }
             // The nav destination is dropped whenever an edge was found, so nav cannot steer the
@@ -630,9 +630,9 @@ namespace TacticalSquads
             if (now < a.nextHighCheck) return false;
             a.nextHighCheck = now + 4f + UnityEngine.Random.value * 2f;
             if (Flat(a.pos, v.pos) > a.attackRange * 1.3f) return false;
-            bool ggh;
-            float myG = GroundY(a.pos, 0.3f, 4f, out ggh);
-            if (!ggh) return false;
+            bool hit;
+            float myGround = GroundY(a.pos, 0.3f, 4f, out hit);
+            if (!hit) return false;
             Vector3 best = Vector3.zero; float bestS = 0f;
             // 24 candidates are checked: 12 directions, 30° apart, on each ring. A candidate must
             // be at least 1.5 m above the agent's floor, 6 m to 0.95× range from the target, and
@@ -647,7 +647,7 @@ namespace TacticalSquads
                     Vector3 dir = Quaternion.AngleAxis(k * 30f, Vector3.up) * Vector3.forward;
                     Vector3 cand;
                     if (!Ground(a.pos + dir * rd, out cand)) continue;
-                    float up = cand.y - myG;
+                    float up = cand.y - myGround;
                     if (up < 1.5f) continue;
                     float vd = Flat(cand, v.pos);
                     if (vd > a.attackRange * 0.95f || vd < 6f) continue;
