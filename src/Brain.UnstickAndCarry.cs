@@ -218,10 +218,10 @@ namespace TacticalSquads
                 if (m < 0.05f) continue;
                 f /= m;
                 // never shove the hip toward a drop - it tips the character over the edge
-                float hipY = GroundY(a.pos, 0.3f, 4f, out bool hipF);
+                float groundY = GroundY(a.pos, 0.3f, 4f, out bool hasGround);
                 // Both probes, 0.6 and 1.1 units ahead, are measured from the ground height under
                 // the hip. When no ground is found, no drop check is made.
-                if (hipF && (DropAhead(a, f, 0.6f, hipY) > C.EdgeDrop.Value || DropAhead(a, f, 1.1f, hipY) > C.EdgeDrop.Value)) continue;
+                if (hasGround && (DropAhead(a, f, 0.6f, groundY) > C.EdgeDrop.Value || DropAhead(a, f, 1.1f, groundY) > C.EdgeDrop.Value)) continue;
                 a.data.cantFallForSeconds = Mathf.Max(a.data.cantFallForSeconds, 0.5f);
                 // Horizontal 18 plus the lift, scaled by muscleControl with a floor of 0.3. With
                 // muscleControl 0.5 during a lift, that is 9 sideways and 11 up.
@@ -606,8 +606,8 @@ namespace TacticalSquads
             if (rangedH && a.data.inRange && a.data.targetMainRig != null &&
                 a.data.mainRig != null)
             {
-                bool apiA = a.api != null && a.api.IsPossessed;
-                if (!apiA)   // player owns aim
+                bool possessed = a.api != null && a.api.IsPossessed;
+                if (!possessed)   // player owns aim
                 {
                     Vector3 tgt = a.data.targetMainRig.position - a.data.mainRig.position;
                     tgt.y = 0f;
@@ -636,13 +636,13 @@ namespace TacticalSquads
                 float pLim = 15f, nLim = 20f;   // pitch limits when not aiming at a target
                 if (atEnemy)
                 {
-                    Vector3 slv = a.data.targetMainRig.position - holdPos;
-                    float spitch = Mathf.Atan2(slv.y,
-                        new Vector2(slv.x, slv.z).magnitude) * Mathf.Rad2Deg;
+                    Vector3 sightLine = a.data.targetMainRig.position - holdPos;
+                    float sightPitch = Mathf.Atan2(sightLine.y,
+                        new Vector2(sightLine.x, sightLine.z).magnitude) * Mathf.Rad2Deg;
                     // An arcing projectile is allowed 35° above the sight line, and a straight one
                     // 12°.
-                    pLim = Mathf.Clamp(spitch + (GetArc(a).ok ? 35f : 12f), 10f, 60f);
-                    nLim = Mathf.Clamp(-spitch + 12f, 10f, 60f);
+                    pLim = Mathf.Clamp(sightPitch + (GetArc(a).ok ? 35f : 12f), 10f, 60f);
+                    nLim = Mathf.Clamp(-sightPitch + 12f, 10f, 60f);
                 }
                 curPitch = Mathf.Clamp(curPitch, -nLim, pLim);
                 Vector3 axis = Vector3.Cross(Vector3.up, lookDir);
@@ -703,8 +703,8 @@ namespace TacticalSquads
                     }
                     rb = h.rig;
                     // The rotation needed to go from the current weapon rotation to the target.
-                    Quaternion cur = target * Quaternion.Inverse(rb.rotation);
-                    cur.ToAngleAxis(out float ang, out Vector3 axis);
+                    Quaternion delta = target * Quaternion.Inverse(rb.rotation);
+                    delta.ToAngleAxis(out float ang, out Vector3 axis);
                     if (ang > 180f) ang -= 360f;
                     if (float.IsNaN(axis.x) || axis.sqrMagnitude < 1e-6f) continue;
                     // Severity is 0 at 30° and 1 at 120°, so the gain runs from 0.06 to 0.2. At
@@ -713,8 +713,8 @@ namespace TacticalSquads
                     float gain = 0.06f + 0.14f * failSeverity;
                     // The angular velocity would close the gap in 0.35 s, capped at 9 rad/s, and
                     // is blended in by the gain each step.
-                    Vector3 torque = Vector3.ClampMagnitude(axis.normalized * (ang * Mathf.Deg2Rad) / 0.35f, 9f);
-                    rb.angularVelocity = Vector3.Lerp(rb.angularVelocity, torque, gain);
+                    Vector3 spin = Vector3.ClampMagnitude(axis.normalized * (ang * Mathf.Deg2Rad) / 0.35f, 9f);
+                    rb.angularVelocity = Vector3.Lerp(rb.angularVelocity, spin, gain);
                 } catch { }
             }
         }
