@@ -366,10 +366,10 @@ namespace TacticalSquads
                     rb.angularVelocity = Vector3.Lerp(rb.angularVelocity, av, 0.35f * k);
                     // Carried along so the wielder's speed and turning don't drag it.
                     Vector3 chase = pos - rb.position;
-                    Vector3 wy = a.data.mainRig != null ? a.data.mainRig.velocity : Vector3.zero;
+                    Vector3 wielderVel = a.data.mainRig != null ? a.data.mainRig.velocity : Vector3.zero;
                     // Target velocity is the wielder's plus 8 times the offset, capped at 6k: 0.5
                     // m off in stage 1 gives 4 m/s, blended 25% per step.
-                    rb.velocity = Vector3.Lerp(rb.velocity, wy + Vector3.ClampMagnitude(chase * 8f, 6f * k), 0.25f * k);
+                    rb.velocity = Vector3.Lerp(rb.velocity, wielderVel + Vector3.ClampMagnitude(chase * 8f, 6f * k), 0.25f * k);
                 }
                 catch
                 {
@@ -392,12 +392,12 @@ namespace TacticalSquads
         /// </summary>
         private Agent FriendOnLineFrom(Agent a, Vector3 from)
         {
-            Rigidbody m = a.data.targetMainRig;
-            if (m == null)
+            Rigidbody targetRig = a.data.targetMainRig;
+            if (targetRig == null)
                 return null;
-            Vector3 d = m.position - from;
-            float dist = new Vector2(d.x, d.z).magnitude;
-            return FriendAlongWho(a, from, d, d.magnitude, dist, true);
+            Vector3 d = targetRig.position - from;
+            float flatDist = new Vector2(d.x, d.z).magnitude;
+            return FriendAlongWho(a, from, d, d.magnitude, flatDist, true);
         }
 
         /// <summary>
@@ -422,8 +422,8 @@ namespace TacticalSquads
             bool active = now < a.wsUntil;
             // Once the bow holds, it holds - the target crossing over is not reason
             // to snap straight back to where it was.
-            Vector3 line = active ? muz - a.wsWorld : muz;
-            if (FriendOnLineFrom(a, line) == null)
+            Vector3 baseMuzzle = active ? muz - a.wsWorld : muz;
+            if (FriendOnLineFrom(a, baseMuzzle) == null)
             {
                 // A clear line keeps an active shift no more than 0.4 s longer, and leaves an
                 // inactive agent without one.
@@ -498,8 +498,8 @@ namespace TacticalSquads
                     // Example: 0.3 m of error asks for 3 m/s on top of the wielder's velocity (cap
                     // 5), blended 30% per step.
                     Vector3 err = pos + a.wsWorld - rb.position;
-                    Vector3 wy = a.data.mainRig.velocity;
-                    rb.velocity = Vector3.Lerp(rb.velocity, wy + Vector3.ClampMagnitude(err * 10f, 5f), 0.3f);
+                    Vector3 wielderVel = a.data.mainRig.velocity;
+                    rb.velocity = Vector3.Lerp(rb.velocity, wielderVel + Vector3.ClampMagnitude(err * 10f, 5f), 0.3f);
                     // The hand is pushed along with the weapon.
                     var rh = a.data.rightHand != null ? a.data.rightHand.GetComponent<Rigidbody>() : null;
                     if (rh != null)
@@ -670,14 +670,14 @@ namespace TacticalSquads
         {
             best = Vector3.zero;
             bestKneel = false;
-            bool gok;
-            float gy = GroundY(a.pos, 0.3f, 3f, out gok);
-            if (!gok)
+            bool onGround;
+            float gy = GroundY(a.pos, 0.3f, 3f, out onGround);
+            if (!onGround)
                 return false;
             // The agent's own eye point is 0.5 m above its ground, used to check that each spot
             // can be reached in a straight line.
             Vector3 eye = new Vector3(a.pos.x, gy + 0.5f, a.pos.z);
-            float best2 = float.MaxValue;
+            float bestScore = float.MaxValue;
             float reach = Mathf.Max(8f, a.attackRange);
             float maxR = C.WindowSearchRadius.Value;
             Vector3 to = threat - a.pos; to.y = 0f;
@@ -742,18 +742,18 @@ namespace TacticalSquads
                                 - (lowBlocked ? 2f : 0f) - (kneel ? 1f : 0f);
                     if (Vector3.Dot(dir, fwd) < -0.3f)
                         score += 2f;                    // behind us: no ground won
-                    if (score < best2)
+                    if (score < bestScore)
                     {
-                        best2 = score;
+                        bestScore = score;
                         best = s;
                         bestKneel = kneel;
                     }
                 }
                 // A nearer ring that is already good enough ends the search.
-                if (best2 < R * 0.7f - 1.5f)
+                if (bestScore < R * 0.7f - 1.5f)
                     break;
             }
-            if (best2 == float.MaxValue)
+            if (bestScore == float.MaxValue)
                 return false;
             // The snapped point is used only when within 0.8 m flat and 0.6 m in height, otherwise
             // the raw ground hit is kept.
