@@ -636,22 +636,22 @@ namespace TacticalSquads
                 // Squares are taken from the front of the sorted queue, nearest the middle first.
                 float x0 = m_gridTodo[0].x, z0 = m_gridTodo[0].y;
                 m_gridTodo.RemoveAt(0);
-                float d = 0f; int n = 0;                // openness by four points inside
+                float openness = 0f; int n = 0;                // openness by four points inside
                 for (int i = 0; i < 4; i++)
                 {
                     // The four samples sit at the quarter points, 12.5 and 37.5 m into the square
                     // on each axis; bit 0 of i picks x, bit 1 picks z.
                     if (GroundFromAbove(x0 + 50f * (0.25f + 0.5f * (i & 1)), z0 + 50f * (0.25f + 0.5f * (i >> 1)), out var g))
-                    { d += Openness(g); n++; }
+                    { openness += Openness(g); n++; }
                 }
                 // A square with no ground under any of its samples gets no block at all.
                 if (n == 0) continue;               // no ground under the square -- we skip it
-                d /= n;
+                openness /= n;
                 // A mean openness of 18 gives one 50 m block, 9 gives the 30/20 split and 4 gives
                 // twenty-five 10 m blocks; size limits on the grid override the finer splits.
-                if (d >= 14f || !m_gridAllow30)     // closed (or the net is too big): 50 m
+                if (openness >= 14f || !m_gridAllow30)     // closed (or the net is too big): 50 m
                     AddBlock(x0, z0, 50f, 50f);
-                else if (d >= 6f || !m_gridAllow10)  // partially open: 30 m + the rest to the right and forward
+                else if (openness >= 6f || !m_gridAllow10)  // partially open: 30 m + the rest to the right and forward
                 {
                     // 30 + 20 on each axis covers the 50 m square exactly.
                     AddBlock(x0, z0, 30f, 30f);
@@ -842,14 +842,14 @@ namespace TacticalSquads
             // Sectors: under 25 degrees either side counts as ahead, then 25-65, 65-115 and
             // 115-155 on each side, and beyond 155 as behind; 90 degrees, for instance, gives the
             // word for the right.
-            float a = Vector3.SignedAngle(front, d, Vector3.up);      // + -- to the right
-            if (a > -25f && a < 25f) return "впереди";
-            if (a >= 25f && a < 65f) return "впереди справа";
-            if (a <= -25f && a > -65f) return "впереди слева";
-            if (a >= 65f && a < 115f) return "справа";
-            if (a <= -65f && a > -115f) return "слева";
-            if (a >= 115f && a < 155f) return "сзади справа";
-            if (a <= -115f && a > -155f) return "сзади слева";
+            float ang = Vector3.SignedAngle(front, d, Vector3.up);      // + -- to the right
+            if (ang > -25f && ang < 25f) return "впереди";
+            if (ang >= 25f && ang < 65f) return "впереди справа";
+            if (ang <= -25f && ang > -65f) return "впереди слева";
+            if (ang >= 65f && ang < 115f) return "справа";
+            if (ang <= -65f && ang > -115f) return "слева";
+            if (ang >= 115f && ang < 155f) return "сзади справа";
+            if (ang <= -115f && ang > -155f) return "сзади слева";
             return "сзади";
         }
     }
