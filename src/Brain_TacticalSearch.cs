@@ -623,7 +623,7 @@ namespace TacticalSquads
                 for (int j = 0; j < nz && j < 40; j++)
                     m_gridTodo.Add(new Vector2(gx0 + i * 50f, gz0 + j * 50f));
             // squares nearest to the middle of the battle area are examined first
-            m_gridTodo.Sort((p, q) => { Vector2 a = p - mid; float d1 = a.sqrMagnitude; return d1.CompareTo((q - mid).sqrMagnitude); });
+            m_gridTodo.Sort((p, q) => (p - mid).sqrMagnitude.CompareTo((q - mid).sqrMagnitude));
         }
 
         // examines a few squares per call: a closed square stays one 50 m block, a partly open one is split
