@@ -120,10 +120,10 @@ namespace TacticalSquads
             try
             {
                 // Looked up by name rather than by type; a null result only logs a warning.
-                var ev = AccessTools.Method(AccessTools.TypeByName("TFBGames.CursorController"),
+                var pointerOver = AccessTools.Method(AccessTools.TypeByName("TFBGames.CursorController"),
                     "IsPointerOverGameObject");
-                if (ev != null)
-                    h.Patch(ev, postfix: new HarmonyMethod(typeof(Brain), "PointerOverPostfix"));
+                if (pointerOver != null)
+                    h.Patch(pointerOver, postfix: new HarmonyMethod(typeof(Brain), "PointerOverPostfix"));
                 else Log.LogWarning("CursorController.IsPointerOverGameObject not found: menu clicks may reach the game.");
             }
             catch (System.Exception e)
