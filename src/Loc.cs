@@ -481,7 +481,7 @@ namespace TacticalSquads
 
             var texLines = new Dictionary<string, List<string>>();
             var talkLines = new Dictionary<string, List<string[]>>();
-            int count = 0;
+            int skipped = 0;
             using (Stream s = asm.GetManifestResourceStream(res))
             using (StreamReader sr = new StreamReader(s, Encoding.UTF8))
             {
@@ -505,7 +505,7 @@ namespace TacticalSquads
                         // Example: if the pool's first dialogue has 3 lines, the Russian side must
                         // be "a|b|c". A mismatch is counted, warned about and dropped.
                         int seq = group[0].Length;
-                        if (parts.Length != seq) { count++; continue; }
+                        if (parts.Length != seq) { skipped++; continue; }
                         for (int q = 0; q < seq; q++)
                         {
                             parts[q] = parts[q].Trim();
@@ -552,8 +552,8 @@ namespace TacticalSquads
             }
             s_extraTalkAll = allTalk.ToArray();
 
-            if (count > 0)
-                TacticalPlugin.Log.LogWarning("Extra lines: " + count
+            if (skipped > 0)
+                TacticalPlugin.Log.LogWarning("Extra lines: " + skipped
                     + " dialogues with a wrong number of lines skipped");
             // The total counts every added dialogue plus the text lines that turned out to be new.
             int total = allTalk.Count;
