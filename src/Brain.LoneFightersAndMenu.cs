@@ -448,7 +448,7 @@ namespace TacticalSquads
             int sideways = 0;
             for (int i = 0; i < 4; i++)
             {
-                Vector3 dir = Quaternion.AngleAxis(i * 90f + HearShot, Vector3.up) * Vector3.forward;
+                Vector3 dir = Quaternion.AngleAxis(i * 90f + 45f, Vector3.up) * Vector3.forward;
                 // Each of four horizontal 3-unit rays that hits something adds 1, rewarding spots
                 // close to walls.
                 if (Physics.Raycast(eye, dir, 3f, m_mask)) sideways++;

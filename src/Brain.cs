@@ -473,7 +473,7 @@ namespace TacticalSquads
             if (er != null)
             {
                 float flat = new Vector2(er.position.x - from.x, er.position.z - from.z).magnitude;
-                // The line to the target uses the arc check; the muzzle-direction check at 315
+                // The line to the target uses the arc check; the muzzle-direction check below
                 // does not.
                 if (FriendAlong(a, from, er.position - from, dist, flat, true)) return true;
             }
@@ -490,7 +490,7 @@ namespace TacticalSquads
             // A degenerate direction or a distance under 1 m never reports a blocker.
             if (dir.sqrMagnitude < 0.0001f || dist < 1f) return null;
             dir.Normalize();
-            // Pass 0 scans the shooter's team, pass 1 m_downed; the team test at 330 skips enemies
+            // Pass 0 scans the shooter's team, pass 1 m_downed; the team test below skips enemies
             // from m_downed.
             for (int pass = 0; pass < 2; pass++)
                 foreach (var f in pass == 0 ? m_team[a.team] : m_downed)
