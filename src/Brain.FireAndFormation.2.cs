@@ -468,7 +468,7 @@ namespace TacticalSquads {
                             if (flank != tm.maneuver && now - tm.maneuverSince > 10f) {
                                 tm.maneuverSince = now;
                                 tm.maneuver = flank;
-                                if (flank) Order(tm, main(tm), Loc.T("Стрелки прикрывают! Пехота - в обход!"), now); } } }
+                                if (flank) Order(tm, MainLeader(tm), Loc.T("Стрелки прикрывают! Пехота - в обход!"), now); } } }
                     break;
                 case OrgPhase.Charge: {
                     // When pushing with ranged, twice the pushing charge distance; regroups only
@@ -511,7 +511,7 @@ namespace TacticalSquads {
                 tm.lineOff[0] = step;
                 tm.lineOff[1] = 0f;
                 tm.boundSince = now;
-                Order(tm, main(tm), Loc.T("Перекатами! Одни идут - другие прикрывают!"), now);
+                Order(tm, MainLeader(tm), Loc.T("Перекатами! Одни идут - другие прикрывают!"), now);
                 BoundBarks(t, tm, now); }
             // Step 0 only refreshes the route and turns the facing.
             MoveAnchor(tm, goal, now, dt, 0f);

@@ -175,7 +175,7 @@ namespace TacticalSquads
                             if (man_ok != tm.maneuver && now - tm.maneuverSince > 10f)
                             {
                                 tm.maneuverSince = now; tm.maneuver = man_ok;
-                                if (man_ok) Order(tm, main(tm), Loc.T("Стрелки прикрывают! Пехота - в обход!"), now);
+                                if (man_ok) Order(tm, MainLeader(tm), Loc.T("Стрелки прикрывают! Пехота - в обход!"), now);
                             }
                         }
                         break;
@@ -234,7 +234,7 @@ namespace TacticalSquads
                 tm.bounding = true; tm.movingTeam = 0;
                 tm.lineOff[0] = gap; tm.lineOff[1] = 0f;
                 tm.boundSince = now;
-                Order(tm, main(tm), Loc.T("Перекатами! Одни идут - другие прикрывают!"), now);
+                Order(tm, MainLeader(tm), Loc.T("Перекатами! Одни идут - другие прикрывают!"), now);
                 BoundBarks(t, tm, now);
             }
             MoveAnchor(tm, goal, now, dt, 0f); // якорь только поворачивается к цели (step=0), не продвигается
@@ -372,7 +372,7 @@ namespace TacticalSquads
         /// Returns the leader of the team's main group, or null when there is no main group. Order
         /// receives that agent.
         /// </summary>
-        static Agent main(TeamState tm) { return tm.main != null ? tm.main.leader : null; }
+        static Agent MainLeader(TeamState tm) { return tm.main != null ? tm.main.leader : null; }
 
         void StartCharge(int t, TeamState tm, float now)
         {
@@ -392,7 +392,7 @@ namespace TacticalSquads
             if (p != OrgPhase.Hold) tm.maneuver = false;
             if (p != OrgPhase.Advance) tm.bounding = false;
             if (p == OrgPhase.Advance) tm.nextRoute = 0f;
-            Order(tm, main(tm), shout, now);
+            Order(tm, MainLeader(tm), shout, now);
         }
 
         // роли → порядок в строю: щиты впереди, стрелки за ними, боевые — третьей линией или крыльями, поддержка — сзади, кавалерия — на флангах

@@ -48,7 +48,7 @@ namespace TacticalSquads
         }
 
         /// <summary>The agent leading the squad, if any.</summary>
-        private static Agent main(TeamState tm) { return tm.main == null ? null : tm.main.leader; }
+        private static Agent MainLeader(TeamState tm) { return tm.main == null ? null : tm.main.leader; }
 
         private void StartCharge(int t, TeamState tm, float now)
         {
@@ -69,7 +69,7 @@ namespace TacticalSquads
             if (p != OrgPhase.Hold) tm.maneuver = false; // the flank is abandoned
             if (p != OrgPhase.Advance) tm.bounding = false; // bound ends, everyone back in one line
             if (p == OrgPhase.Advance) tm.nextRoute = 0f; // probe afresh, never a stale plan
-            Order(tm, main(tm), shout, now);
+            Order(tm, MainLeader(tm), shout, now);
         }
 
         /// <summary>Roles claim formation slots. Only our side's agents, so the two teams

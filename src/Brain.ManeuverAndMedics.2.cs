@@ -129,7 +129,7 @@ namespace TacticalSquads
                 tm.nextOrder = 0f;
                 if (tm.pincer) // symmetric encirclement instead of "feint up front, strike from behind"
                 {
-                    Order(tm, main(tm) ?? leader, Pick(s_pincerOrder), now);
+                    Order(tm, MainLeader(tm) ?? leader, Pick(s_pincerOrder), now);
                     if (C.Comms.Value)
                     {
                         if (leader != null) SayLater(leader, Loc.T("Левое крыло - пошли!").Replace(Loc.T("Левое"), side > 0 ? Loc.T("Правое") : Loc.T("Левое")), 1.2f);
@@ -137,7 +137,7 @@ namespace TacticalSquads
                     }
                     return;
                 }
-                Order(tm, main(tm) ?? leader, Loc.T("Отвлекающий - ") + sideName + Loc.T("! Ударная - в обход ") + otherSide + Loc.T("! Остальные - в лоб!"), now);
+                Order(tm, MainLeader(tm) ?? leader, Loc.T("Отвлекающий - ") + sideName + Loc.T("! Ударная - в обход ") + otherSide + Loc.T("! Остальные - в лоб!"), now);
                 if (C.Comms.Value)
                 {
                     if (leader != null) SayLater(leader, Pick(s_feintGo), 1.2f);
@@ -225,7 +225,7 @@ namespace TacticalSquads
                     foreach (var s in my) if (Sneaking(s, tm)) s.chargeUntil = now + 6f;
                     if (C.Comms.Value && striker != null && !tm.strikeSpotted) { Say(striker, tm.pincer ? Pick(s_pincerClose) : Pick(s_strikeHit)); striker.nextShout = now + 3f; }
                     tm.nextOrder = 0f;
-                    Order(tm, main(tm), tm.pincer ? Loc.T("Захлопываем! Все разом!") : Loc.T("Ударная пошла! Все - давим!"), now);
+                    Order(tm, MainLeader(tm), tm.pincer ? Loc.T("Захлопываем! Все разом!") : Loc.T("Ударная пошла! Все - давим!"), now);
                     if (tm.phase == OrgPhase.Advance || tm.phase == OrgPhase.Hold) StartCharge(t, tm, now);
                 }
             }

@@ -722,8 +722,8 @@ namespace TacticalSquads
                 tm.nextOrder = 0f;
                 if (tm.pincer)
                 {
-                    // main(tm) is preferred as the speaker of the order, with f0 as the fallback.
-                    Order(tm, main(tm) ?? f0, Pick(s_pincerOrder), now);
+                    // MainLeader(tm) is preferred as the speaker of the order, with f0 as the fallback.
+                    Order(tm, MainLeader(tm) ?? f0, Pick(s_pincerOrder), now);
                     if (C.Comms.Value)
                     {
                         // The feint wing is named after fs: the localized "Left" is replaced with
@@ -734,7 +734,7 @@ namespace TacticalSquads
                 }
                 else
                 {
-                    Order(tm, main(tm) ?? f0, Loc.T("Отвлекающий - ") + side + Loc.T("! Ударная - в обход ") + enSide + Loc.T("! Остальные - в лоб!"), now);
+                    Order(tm, MainLeader(tm) ?? f0, Loc.T("Отвлекающий - ") + side + Loc.T("! Ударная - в обход ") + enSide + Loc.T("! Остальные - в лоб!"), now);
                     if (C.Comms.Value)
                     {
                         if (f0 != null) SayLater(f0, Pick(s_feintGo), 1.2f);
@@ -810,7 +810,7 @@ namespace TacticalSquads
                     if (C.Comms.Value && sR != null && !tm.strikeSpotted)
                     { Say(sR, tm.pincer ? Pick(s_pincerClose) : Pick(s_strikeHit)); sR.nextShout = now + 3f; }
                     tm.nextOrder = 0f;
-                    Order(tm, main(tm), tm.pincer ? Loc.T("Захлопываем! Все разом!")
+                    Order(tm, MainLeader(tm), tm.pincer ? Loc.T("Захлопываем! Все разом!")
                                        : Loc.T("Ударная пошла! Все - давим!"), now);
                     // A charge is started only from Advance or Hold.
                     if (tm.phase == OrgPhase.Advance || tm.phase == OrgPhase.Hold) StartCharge(t, tm, now);

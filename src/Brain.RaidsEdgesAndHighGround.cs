@@ -72,8 +72,8 @@ namespace TacticalSquads
             // A random ±1 picks the flank; RaidDecide multiplies the sideways vector by it.
             tm.raidSide = UnityEngine.Random.value < 0.5f ? 1 : -1;
             tm.nextOrder = 0f;
-            // If main(tm) returns null, the boldest raider gives the order instead.
-            Order(tm, main(tm) ?? raider, Pick(s_raidOrder), now);
+            // If MainLeader(tm) returns null, the boldest raider gives the order instead.
+            Order(tm, MainLeader(tm) ?? raider, Pick(s_raidOrder), now);
             // The 1 s delay lets the raider's line follow the order instead of overlapping it.
             if (C.Comms.Value && raider != null) SayLater(raider, Pick(s_raidGo), 1.0f);
         }
@@ -177,13 +177,13 @@ namespace TacticalSquads
                 // Any running maneuver is ended before the circle order is given.
                 if (tm.man != ManPhase.None) EndManeuver(t, tm, now, 20f);
                 tm.nextOrder = 0f;
-                Order(tm, main(tm), Pick(s_hedgeOrder), now);
+                Order(tm, MainLeader(tm), Pick(s_hedgeOrder), now);
                 // At most two acknowledgements are spoken, each with a 50% chance, never by the
                 // main agent or by agents on a Follow order. They are staggered at 0.8 s and 1.4
                 // s.
                 int talked = 0;
                 foreach (Agent a in m_team[t])
-                    if (a.pOrder != PlayerOrder.Follow && C.Comms.Value && talked < 2 && a != main(tm) && UnityEngine.Random.value < 0.5f)
+                    if (a.pOrder != PlayerOrder.Follow && C.Comms.Value && talked < 2 && a != MainLeader(tm) && UnityEngine.Random.value < 0.5f)
                     { SayLater(a, Pick(s_hedgeAck), 0.8f + talked * 0.6f); talked++; }
             }
             else if (tm.hedgehog)
@@ -198,7 +198,7 @@ namespace TacticalSquads
                     if (now - tm.hedgeSince > 6f)
                     {
                         tm.hedgehog = false; tm.nextOrder = 0f;
-                        Order(tm, main(tm), Pick(s_hedgeEnd), now);
+                        Order(tm, MainLeader(tm), Pick(s_hedgeEnd), now);
                     }
                 }
             }
@@ -350,7 +350,7 @@ namespace TacticalSquads
                         tm.contact = true;
                         Say(spotter, Pick(s_contact));
                         spotter.nextShout = now + 3f;
-                        Agent leader = main(tm);
+                        Agent leader = MainLeader(tm);
                         if (leader != null && leader != spotter) SayLater(leader, Pick(s_contactOrder), 1.0f);
                     }
                 }

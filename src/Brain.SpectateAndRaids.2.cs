@@ -601,7 +601,7 @@ namespace TacticalSquads
             // 1 flanks to the right of the line toward the archers, -1 to the left.
             tm.raidSide = UnityEngine.Random.value < 0.5f ? 1 : -1;
             tm.nextOrder = 0f;
-            Order(tm, main(tm) ?? leader, Pick(s_raidOrder), now);
+            Order(tm, MainLeader(tm) ?? leader, Pick(s_raidOrder), now);
             if (C.Comms.Value && leader != null) SayLater(leader, Pick(s_raidGo), 1.0f);
         }
 
@@ -693,13 +693,13 @@ namespace TacticalSquads
                 tm.hedgeR = Mathf.Clamp(1.2f + tm.count * 0.3f, 2.5f, 7f);
                 if (tm.man != Maneuver.None) EndManeuver(t, tm, now, 20f);   // a hedgehog rounds men up into a ring
                 tm.nextOrder = 0f;
-                Order(tm, main(tm), Pick(s_hedgeOrder), now);
+                Order(tm, MainLeader(tm), Pick(s_hedgeOrder), now);
                 // At most two replies, each with a 50% chance, spaced 0.8 and 1.4 s after the
                 // order.
                 int n = 0;
                 // two of them answer
                 foreach (var o in m_team[t])
-                    if (o.pOrder != PlayerOrder.Follow && C.Comms.Value && n < 2 && o != main(tm) && UnityEngine.Random.value < 0.5f)
+                    if (o.pOrder != PlayerOrder.Follow && C.Comms.Value && n < 2 && o != MainLeader(tm) && UnityEngine.Random.value < 0.5f)
                     { SayLater(o, Pick(s_hedgeAck), 0.8f + n * 0.6f); n++; }
             }
             else if (tm.hedgehog)
@@ -710,7 +710,7 @@ namespace TacticalSquads
                     if (now - tm.hedgeSince > 6f)
                     {
                         tm.hedgehog = false; tm.nextOrder = 0f;
-                        Order(tm, main(tm), Pick(s_hedgeEnd), now);
+                        Order(tm, MainLeader(tm), Pick(s_hedgeEnd), now);
                     }
                 }
             }

@@ -468,7 +468,7 @@ namespace TacticalSquads {
 			if (!tm.contact) { m_nextStatus[t] = Mathf.Max(m_nextStatus[t], now + 10f); return; }
 			if (now < m_nextStatus[t]) return;
 			m_nextStatus[t] = now + Random.Range(25f, 40f);
-			Agent lead = main(tm);
+			Agent lead = MainLeader(tm);
 			if (lead == null || now < lead.nextShout) return;
 			// s_tmpAgents is a shared scratch list, cleared before each use. It holds active
 			// teammates within 22 m of the lead.

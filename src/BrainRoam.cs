@@ -15,7 +15,7 @@ namespace TacticalSquads {
       // The next check is scheduled before the caller checks. A busy caller or a lone caller
       // therefore skips this round instead of retrying every frame.
       m_nextStatus[t] = now + Random.Range(25f, 40f);
-      Agent caller = main(tm);
+      Agent caller = MainLeader(tm);
       if (caller == null || now < caller.nextShout) return;
       s_tmpAgents.Clear();
       foreach (Agent mate in m_team[t]) {

@@ -151,7 +151,7 @@ namespace TacticalSquads
                         Say(seeing, Pick(s_contact));
                         seeing.nextShout = now + 3f;
                         // The team's main agent answers the contact report.
-                        Agent up = main(tm);
+                        Agent up = MainLeader(tm);
                         if (up != null && up != seeing)
                             SayLater(up, Pick(s_contactOrder), 1f);
                     }
