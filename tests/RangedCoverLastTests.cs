@@ -68,6 +68,13 @@ namespace TacticalSquads.Tests
             }
         }
 
+        /// <summary>A 2 m rise east of x = 6, and a ramp up to it from x = 1, around z = -10.</summary>
+        static void RampAndRise()
+        {
+            GameHost.AddBox(new Vector3(3.574f, 0.8143f, -10f), new Vector3(5.8f, 0.4f, 4f), "Ramp").transform.rotation = Quaternion.Euler(0f, 0f, 21.8f);
+            GameHost.AddBox(new Vector3(9f, 1f, -10f), new Vector3(6f, 2f, 6f), "Rise");
+        }
+
         /// <summary>
         /// A shooter on flat ground next to a rise reached by a ramp climbs up there ("high-ground") to a spot
         /// at least 1.5 m higher that still sees the target; with HighGround off he stays down.
@@ -79,8 +86,7 @@ namespace TacticalSquads.Tests
             {
                 var h = new Harness();
                 Harness.C.HighGround.Value = on;
-                GameHost.AddBox(new Vector3(3.574f, 0.8143f, -10f), new Vector3(5.8f, 0.4f, 4f), "Ramp").transform.rotation = Quaternion.Euler(0f, 0f, 21.8f);
-                GameHost.AddBox(new Vector3(9f, 1f, -10f), new Vector3(6f, 2f, 6f), "Rise");
+                RampAndRise();
                 Unit shooter = GameHost.SpawnUnit(0, new Vector3(1f, 0f, -10f), true);
                 Unit foe = GameHost.SpawnUnit(1, new Vector3(0f, 0f, 14f), false);
                 GameHost.Possess(foe);
@@ -108,8 +114,7 @@ namespace TacticalSquads.Tests
         public void AShooterJustOutOfRangeKeepsThePerchHeChose()
         {
             var h = new Harness();
-            GameHost.AddBox(new Vector3(3.574f, 0.8143f, -10f), new Vector3(5.8f, 0.4f, 4f), "Ramp").transform.rotation = Quaternion.Euler(0f, 0f, 21.8f);
-            GameHost.AddBox(new Vector3(9f, 1f, -10f), new Vector3(6f, 2f, 6f), "Rise");
+            RampAndRise();
             Unit shooter = GameHost.SpawnUnit(0, new Vector3(1f, 0f, -10f), true);
             GameHost.Possess(GameHost.SpawnUnit(1, new Vector3(24.3f, 0f, 13.3f), false));   // 33 m off, 27 m from the rise
             GameHost.StartBattle();
